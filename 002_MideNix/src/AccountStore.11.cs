@@ -363,7 +363,7 @@ namespace MideNix
         /// checked for state-based conditions only. Passing the last step sets status 3 and the
         /// completion time.
         /// </summary>
-        private void AdvanceQuest(AccountRecord account, Dictionary<string, object> definition, QuestProgress progress, string type, string payload, TrainingResultRecord training = null, string entityClassName = null, string entityState = null, string quizCode = null, double? quizValue = null)
+        private void AdvanceQuest(AccountRecord account, Dictionary<string, object> definition, QuestProgress progress, string type = null, string payload = null, TrainingResultRecord training = null, string entityClassName = null, string entityState = null, string quizCode = null, double? quizValue = null)
         {
             var steps = new List<Dictionary<string, object>>(QuestCatalog.Rows(QuestCatalog.Field(definition, "steps")));
             while (progress.Step < steps.Count)

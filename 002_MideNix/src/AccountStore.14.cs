@@ -330,8 +330,8 @@ namespace MideNix
                         var club = Club(acc.Avatar);
                         if (club == null) throw PostalFault("SERVICE_PROBLEM", "You do not belong to a club.");
                         foreach (var member in club.Members) {
-                            if (member.AvatarId == acc.Avatar.Id) continue;
-                            var fellow = SocialAvatar(member.AvatarId);
+                            if (member == acc.Avatar.Id) continue;
+                            var fellow = SocialAvatar(member);
                             if (fellow != null) recipients.Add(fellow);
                         }
                         if (recipients.Count == 0) throw PostalFault("SERVICE_PROBLEM", "No other club member is available.");
@@ -859,7 +859,7 @@ namespace MideNix
         /// first manual objective; otherwise it returns the first state objective that starts with
         /// the family and that Quests accepts as clickable-object only.
         /// </summary>
-        private Dictionary<string, object> ObjectStateObjective(Dictionary<string, object> definition, QuestProgress progress, string family, string wanted)
+        private Dictionary<string, object> ObjectStateObjective(Dictionary<string, object> definition, QuestProgress progress, string family, string wanted = null)
         {
             var steps = new List<Dictionary<string, object>>(QuestCatalog.Rows(QuestCatalog.Field(definition, "steps")));
             if (progress == null || progress.Status != 2 || progress.Step < 0 || progress.Step >= steps.Count)

@@ -74,7 +74,7 @@ namespace MideNix
                 // For example, n = 5 drops notices 3 and 5 but keeps 7, and a missing n removes
                 // only ids of zero or below.
                 int id = PortalInt(payload, "n", 0);
-                portalNotices.RemoveAll(value => value.AvatarId == account.Avatar.Id && value.Notice.Id <= id);
+                portalNotices.RemoveAll(value => value.Avatar == account.Avatar.Id && value.Number <= id);
                 return PortalMap("op", op, "reply", result, "events", new object[0]);
             }
 

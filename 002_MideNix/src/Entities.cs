@@ -218,10 +218,10 @@ namespace MideNix {
         /// </summary>
         public bool Accepted;
         /// <summary>
-        /// Leaving out the two trailing optional parameters gives Accepted false and Mission null.
+        /// Leaving out the trailing optional parameters gives Unit null, Accepted false and Mission null.
         /// The five leading parameters are all strings, so the compiler cannot catch a caller that
         /// passes two of them in swapped order. Calls must keep this order or use named arguments.
         /// </summary>
-        public SportMode(string id, string name, string module, string entry, string unit, bool accepted = false, string mission = null) { Id = id; Name = name; Module = module; Entry = entry; Unit = unit; Accepted = accepted; Mission = mission; }
+        public SportMode(string id, string name, string module, string entry, string unit = null, bool accepted = false, string mission = null) { Id = id; Name = name; Module = module; Entry = entry; Unit = unit; Accepted = accepted; Mission = mission; }
     }
 }

@@ -1,0 +1,73 @@
+/*
+ * Starts the local service. Solo play (the default) opens the account store on the solo save
+ * folder, configured with every catalog from the content files, and serves the game's native
+ * port 50001 and the pages and API on 60080 from one polling loop. --online SERVER-FILE plays
+ * against an online server instead (OnlinePlayer.Run).
+ */
+using System;
+using System.IO;
+using System.Text;
+using System.Threading;
+
+namespace MideNix
+{
+    public static class LocalService
+    {
+        const string Usage = "Usage: BrirariaLocalService.exe [--root directory] [--key protected-key] [--online server-file]";
+
+        public static int Main(string[] args)
+        {
+            try
+            {
+                string root = Directory.GetCurrentDirectory(), key = null, online = null;
+                for (int i = 0; i < args.Length; i++)
+                {
+                    if (args[i] == "--root" && i + 1 < args.Length) root = args[++i];
+                    else if (args[i] == "--key" && i + 1 < args.Length) key = Path.GetFullPath(args[++i]);
+                    else if (args[i] == "--online" && i + 1 < args.Length) online = Path.GetFullPath(args[++i]);
+                    else throw new ArgumentException(Usage);
+                }
+                root = Path.GetFullPath(root);
+                if (online != null) return OnlinePlayer.Run(root, online);
+                return Solo(root, key);
+            }
+            catch (Exception exception)
+            {
+                Console.Error.WriteLine("Local service failed: " + exception.Message);
+                return 1;
+            }
+        }
+
+        static Action<string> Log()
+        {
+            var gate = new object();
+            return message => { lock (gate) Console.WriteLine(DateTime.UtcNow.ToString("o") + " " + message); };
+        }
+
+        static int Solo(string root, string key)
+        {
+            var log = Log();
+            string privateDirectory = Path.Combine(root, "local-service", "private");
+            AccountStore store = ContentStore.Open(root, Path.Combine(privateDirectory, "solo"));
+            bool running = true;
+            Console.CancelKeyPress += (sender, cancel) => { cancel.Cancel = true; running = false; };
+            using (var listener = new ConnectionListener(50001, null, log))
+            using (var api = new AccountApi(60080, store, root, log, true))
+            {
+                listener.Accounts = store;
+                listener.AuthKeyPath = key;
+                log("Local service: game login on " + listener.Endpoint + (key == null ? " (no --key: logins get status 4)" : "") +
+                    ", pages on http://127.0.0.1:" + api.Port + "/. Press Ctrl+C to stop.");
+                var faults = new ServiceFaults(log);
+                while (running)
+                {
+                    faults.Run("native port", listener.ProcessOne);
+                    faults.Run("account service", api.ProcessOne);
+                    Thread.Sleep(10);
+                }
+            }
+            log("Local service stopped.");
+            return 0;
+        }
+    }
+}
