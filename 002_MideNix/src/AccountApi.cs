@@ -30,6 +30,8 @@ namespace MideNix
         public readonly int Port;
         // Set in online play: answers every /api/ request (method, path, ticket, data).
         public Func<string, string, string, Dictionary<string, object>, object> Online;
+        // Solo play: the public login key file a launched city client encrypts its credentials with.
+        public string LoginKeyPath;
 
         // localLaunch: the page's "launch" request starts the city client on this machine (solo
         // play); online play passes false, as its launches go through its own activities.
@@ -146,7 +148,7 @@ namespace MideNix
                 return new { pid = StartOnlineGame(tour, null, null, null),
                     message = "The original login screen is opening. Enter your account credentials and click Connect." };
             var grant = (Dictionary<string, object>)json.DeserializeObject(json.Serialize(store.OnlineOperation("launch/grant", ticket, null)));
-            return new { pid = StartOnlineGame(tour, (string)grant["username"], (string)grant["grant"], null),
+            return new { pid = StartOnlineGame(tour, (string)grant["username"], (string)grant["grant"], LoginKeyPath),
                 message = "Signing your character in through the original native login." };
         }
 

@@ -186,19 +186,23 @@ namespace MideNix
         // of the login key (RSA key XML, the form the game encrypts its credentials with).
         public static void WriteServerFile(string file, string name, string host, int port, X509Certificate2 serverCertificate, string authKeyPath)
         {
+            File.WriteAllText(file, new JavaScriptSerializer().Serialize(new OnlineServer { Name = name, host = host, port = port,
+                certificatePin = RemoteFrames.CertificatePin(serverCertificate), publicKey = PublicKey(authKeyPath) }), new UTF8Encoding(false));
+            // The file is checked as players will load it.
+            OnlineServer.Load(file);
+        }
+
+        // The public half of a DPAPI-protected login key, as RSA key XML.
+        public static string PublicKey(string authKeyPath)
+        {
             byte[] rsaXml = ProtectedData.Unprotect(File.ReadAllBytes(authKeyPath), null, DataProtectionScope.CurrentUser);
-            string publicKey;
             using (var provider = new RSACryptoServiceProvider())
             {
                 provider.PersistKeyInCsp = false;
                 try { provider.FromXmlString(Encoding.UTF8.GetString(rsaXml)); }
                 finally { Array.Clear(rsaXml, 0, rsaXml.Length); }
-                publicKey = provider.ToXmlString(false);
+                return provider.ToXmlString(false);
             }
-            File.WriteAllText(file, new JavaScriptSerializer().Serialize(new OnlineServer { Name = name, host = host, port = port,
-                certificatePin = RemoteFrames.CertificatePin(serverCertificate), publicKey = publicKey }), new UTF8Encoding(false));
-            // The file is checked as players will load it.
-            OnlineServer.Load(file);
         }
 
         public void Dispose()

@@ -1,0 +1,150 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Sockets;
+using System.Web.Script.Serialization;
+using Xunit;
+
+namespace MideNix.Tests
+{
+    public class LocalServiceTests
+    {
+        static readonly JavaScriptSerializer json = new JavaScriptSerializer();
+
+
+        [Fact]
+        public void RegisterLoginCreateAvatarAndSeeInventory()
+        {
+            using (var api = new LocalApi())
+            {
+                api.Call("register", null, new { username = "runner1", password = LocalApi.Password });
+                string ticket = (string)api.Call("login", null, new { username = "runner1", password = LocalApi.Password })["ticket"];
+                var options = api.Call("avatar-options", ticket);
+                string head = (string)((Dictionary<string, object>)((ArrayList)options["heads"])[0])["code"];
+                var avatar = api.Call("create-character", ticket, new { name = "Runner One", gender = "M", height = 185, build = 0.5, head });
+                Assert.Equal("Runner One", avatar["Name"]);
+                Assert.Equal(head, avatar["Head"]);
+                var inventory = api.Call("inventory", ticket);
+                Assert.Equal(1000, inventory["silver"]);
+            }
+        }
+
+        [Fact]
+        public void ShopPurchaseMovesSilverAndAddsTheGood()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                var offers = (ArrayList)api.Call("shop", ticket)["offers"];
+                var offer = (Dictionary<string, object>)((Dictionary<string, object>)offers[0])["offer"];
+                api.Call("buy", ticket, new { offerId = offer["Id"], operationId = "buy-operation-1" });
+                var inventory = api.Call("inventory", ticket);
+                Assert.Equal(1000 - (int)offer["SilverPrice"], inventory["silver"]);
+                var good = (Dictionary<string, object>)((ArrayList)inventory["goods"])[0];
+                Assert.Equal(offer["ItemId"], good["ItemId"]);
+                Dictionary<string, object> error;
+                Assert.Equal(400, api.Post("buy", ticket, new { offerId = "no-such-offer", operationId = "buy-operation-2" }, out error));
+            }
+        }
+
+        [Fact]
+        public void WorldStatusAndTravelRequest()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                var status = api.Call("world-status", ticket);
+                Assert.Equal(CityLocations.Outdoor, status["scene"]);
+                Assert.Equal(false, status["connected"]);
+                api.EnterCity("runner1");
+                Assert.Equal(true, api.Call("world-status", ticket)["connected"]);
+                var travel = api.Call("travel", ticket, new { scene = CityLocations.FranceOutdoor });
+                Assert.Equal(1, travel["requestId"]);
+                Assert.Equal(true, api.Call("world-status", ticket)["pending"]);
+            }
+        }
+
+        [Fact]
+        public void FriendRequestBetweenTwoAccounts()
+        {
+            using (var api = new LocalApi())
+            {
+                string first = api.Player("runner1", "Runner One"), second = api.Player("runner2", "Runner Two");
+                api.Call("friend-request", first, new { characterName = "Runner Two" });
+                var incoming = (ArrayList)api.Call("social", second)["incoming"];
+                var request = (Dictionary<string, object>)incoming[0];
+                api.Call("friend-accept", second, new { requestId = request["requestId"] });
+                Assert.Single((ArrayList)api.Call("social", first)["friends"]);
+            }
+        }
+
+        [Fact]
+        public void CommunityLetterReachesItsRecipient()
+        {
+            using (var api = new LocalApi())
+            {
+                string first = api.Player("runner1", "Runner One"), second = api.Player("runner2", "Runner Two");
+                api.EnterCity("runner1", 0, 400);
+                string letter = json.Serialize(new { Action = "send", Recipient = "Runner Two", Subject = "Hello", Body = "See you at the track." });
+                api.Call("community-command", first, new { kind = "postal", npc = "NPC_Post_A", payload = letter, operationId = "letter-operation-1" });
+                api.EnterCity("runner2", 0, 400);
+                string view = json.Serialize(api.Call("community", second, new { kind = "postal", npc = "NPC_Post_A" }));
+                Assert.Contains("See you at the track.", view);
+            }
+        }
+
+        [Fact]
+        public void NativeLoginWithAStoreAccount()
+        {
+            string keyFile = Path.GetTempFileName();
+            using (var key = NativeLogin.MakeKeyFile(keyFile))
+            using (var api = new LocalApi())
+            using (var listener = new ConnectionListener(0, null, null) { AuthKeyPath = keyFile, Accounts = api.Store })
+            {
+                api.Player("runner1", "Runner One");
+                using (var client = new TcpClient("127.0.0.1", listener.Endpoint.Port))
+                {
+                    byte[] success = ConnectionProbeTests.LogIn(listener.ProcessOne, client.GetStream(), key, "runner1", LocalApi.Password);
+                    Assert.Equal(0x0C, success[19]);
+                    Assert.True(api.Store.HasNativeSession(1));
+                }
+                using (var client = new TcpClient("127.0.0.1", listener.Endpoint.Port))
+                {
+                    byte[] failure = ConnectionProbeTests.LogIn(listener.ProcessOne, client.GetStream(), key, "nobody", LocalApi.Password);
+                    Assert.Equal(0x71, failure[19]);
+                    Assert.Equal(9u, BitConverter.ToUInt32(failure, 24));
+                }
+            }
+            File.Delete(keyFile);
+        }
+
+        [Fact]
+        public void BridgeLoopAppliesStateAndWritesWorldSnapshot()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                LocalSession native = api.EnterCity("runner1", 120, -80);
+                var avatar = api.Store.GetAccount(ticket).Avatar;
+                Assert.Equal(120, avatar.X);
+                Assert.Equal(-80, avatar.Z);
+                Assert.True(File.Exists(Path.Combine(api.Store.BridgeDirectory, native.Ticket + "-world.lua")));
+            }
+        }
+
+        [Fact]
+        public void RefusalsMapToStatusCodes()
+        {
+            using (var api = new LocalApi())
+            {
+                Dictionary<string, object> answer;
+                api.Call("register", null, new { username = "runner1", password = LocalApi.Password });
+                Assert.Equal(401, api.Post("login", null, new { username = "runner1", password = "wrong-password" }, out answer));
+                Assert.Equal(401, api.Post("inventory", null, null, out answer));
+                Assert.Equal(400, api.Post("no-such-request", null, null, out answer));
+                Assert.Contains("no-such-request", (string)answer["error"]);
+            }
+        }
+    }
+}
