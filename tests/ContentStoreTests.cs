@@ -1,0 +1,168 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Web.Script.Serialization;
+using Xunit;
+
+namespace MideNix.Tests
+{
+    // The account store configured from the shipped content files, through its own calls.
+    public class ContentStoreTests
+    {
+        static readonly JavaScriptSerializer json = new JavaScriptSerializer();
+
+        static Dictionary<string, object> Plain(object value) { return (Dictionary<string, object>)json.DeserializeObject(json.Serialize(value)); }
+
+        // One request of the game's native inventory channel.
+        static Dictionary<string, object> Native(LocalApi api, LocalSession native, NativeInventoryRequest request)
+        {
+            request.Counter = native.LastInventoryCounter + 1;
+            request.AvatarId = api.Store.GetAccount(native.Ticket).Avatar.Id;
+            request.OperationId = "native-operation-" + request.Counter;
+            var reply = Plain(api.Store.ApplyNativeInventoryRequest(native.Ticket, request));
+            Assert.Null(reply["error"]);
+            return reply["result"] as Dictionary<string, object>;
+        }
+
+        // Runs a 100m race through the sport bridge, as the game reports it.
+        static void Race(LocalApi api, string ticket, string quest, int timeMs)
+        {
+            LocalSession sport = api.Store.StartLocalSport(ticket, "100m", quest, false);
+            File.WriteAllText(Path.Combine(api.Store.BridgeDirectory, sport.Ticket + "-sport-result.json"),
+                json.Serialize(new { Counter = 1, Name = api.Store.GetAccount(ticket).Avatar.Name, Sport = "100m", Unit = "ms", Value = timeMs, TimeMs = timeMs }));
+            api.Store.EndLocalSport(sport.Ticket);
+        }
+
+        [Fact]
+        public void EquipUnequipAndSellABoughtShirt()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                api.Store.BuyItem(ticket, "city-tshirt-m", "shirt-purchase");
+                long good = api.Store.GetAccount(ticket).Inventory.Goods[0].Id;
+                api.Store.EquipItem(ticket, good, "shirt-equip-1");
+                Assert.Contains(101, api.Store.GetAccount(ticket).Avatar.Gear);
+                api.Store.UnequipItem(ticket, good, "shirt-unequip-1");
+                Assert.DoesNotContain(101, api.Store.GetAccount(ticket).Avatar.Gear ?? new int[0]);
+                api.Store.SellItem(ticket, good, "shirt-sell-1");
+                var inventory = api.Store.GetAccount(ticket).Inventory;
+                Assert.Empty(inventory.Goods);
+                Assert.InRange(inventory.Silver, 701, 999);
+            }
+        }
+
+        [Fact]
+        public void ShopRefusesUnknownOffersAndMissingSilver()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                Assert.Throws<ArgumentException>(() => api.Store.BuyItem(ticket, "no-such-offer", "refused-purchase-1"));
+                api.Store.BuyItem(ticket, "original-106", "jacket-purchase-1");
+                var refused = Assert.Throws<ArgumentException>(() => api.Store.BuyItem(ticket, "original-106", "jacket-purchase-2"));
+                Assert.Contains("silver", refused.Message);
+                Assert.Equal(400, api.Store.GetAccount(ticket).Inventory.Silver);
+            }
+        }
+
+        [Fact]
+        public void HealthItemFromTheFruitMachineRestoresHealth()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                Race(api, ticket, null, 14000);
+                Assert.Equal(90, api.Store.GetAccount(ticket).Avatar.CurrentHealth);
+                LocalSession native = api.EnterCity("runner1");
+                Native(api, native, new NativeInventoryRequest { Method = "BuyOffer", ShopCode = "ITEM_FRU_GOLD_A", OfferId = "vendor-fruit-apple" });
+                var account = api.Store.GetAccount(ticket);
+                Assert.Equal(1000 + 10 - 10, account.Inventory.Silver);
+                api.Store.UseHealthItem(ticket, account.Inventory.Goods[0].Id, "apple-eaten-1");
+                account = api.Store.GetAccount(ticket);
+                Assert.Equal(100, account.Avatar.CurrentHealth);
+                Assert.Empty(account.Inventory.Goods);
+            }
+        }
+
+        [Fact]
+        public void QuestIsAcceptedAndAdvancedAtItsNpc()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                Assert.Throws<ArgumentException>(() => api.Store.QuestCommand(ticket, "accept", "Starter_Run_01", "NPC_Guide_A", "quest-accept-0"));
+                LocalSession native = api.EnterCity("runner1");
+                var far = Assert.Throws<ArgumentException>(() => api.Store.QuestCommand(ticket, "accept", "Starter_Run_01", "NPC_Far_A", "quest-accept-1"));
+                Assert.Contains("close", far.Message);
+                api.Store.QuestCommand(ticket, "accept", "Starter_Run_01", "NPC_Guide_A", "quest-accept-2");
+                api.Store.QuestCommand(ticket, "talk", "Starter_Run_01", "NPC_Guide_A", "quest-talk-1");
+                QuestChallengeSpec challenge = api.Store.GetQuestChallenge(ticket, "Starter_Run_01");
+                Assert.Equal("100m", challenge.SportModeId);
+                Assert.Equal(2, challenge.ObjectiveId);
+                api.Store.EndNativeSession(native.Ticket);
+                Race(api, ticket, "Starter_Run_01", 14000);
+                api.EnterCity("runner1");
+                api.Store.QuestCommand(ticket, "claim", "Starter_Run_01", "NPC_Guide_A", "quest-claim-1");
+                var account = api.Store.GetAccount(ticket);
+                Assert.Equal(4, account.Quests.Entries["Starter_Run_01"].Status);
+                Assert.Equal(1000 + 10 + 100, account.Inventory.Silver);
+            }
+        }
+
+        [Fact]
+        public void SportResultGivesProgressionAndRecordTitle()
+        {
+            using (var api = new LocalApi())
+            {
+                string first = api.Player("runner1", "Runner One"), second = api.Player("runner2", "Runner Two");
+                Race(api, first, null, 14000);
+                var progression = Plain(api.Store.GetProgression(first, "Athletics"));
+                Assert.Equal(25, progression["totalExperience"]);
+                Assert.Equal(1010, api.Store.GetAccount(first).Inventory.Silver);
+                Race(api, second, null, 12000);
+                var account = api.Store.GetAccount(second);
+                Assert.Equal(12000, account.Bests["Race100m"]);
+                Assert.Equal("Race100m", Assert.Single(account.RecordNotices).Mode);
+            }
+        }
+
+        [Fact]
+        public void TrainingResultIsScored()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                LocalSession native = api.EnterCity("runner1");
+                Func<int, NativeInventoryRequest> training = evaluation => new NativeInventoryRequest { Method = "CompleteTraining", MachineType = 1,
+                    Machine = "NPC_Trainer_A", Scene = CityLocations.Outdoor, Difficulty = 1, Evaluation = evaluation, Score = 500, Efficiency = 1 };
+                Native(api, native, training(3));
+                var account = api.Store.GetAccount(ticket);
+                Assert.Equal(1002, account.Inventory.Silver);
+                Assert.Equal(10, account.Training.Gauges["Athletics"]);
+                Native(api, native, training(8));
+                account = api.Store.GetAccount(ticket);
+                Assert.Equal(1002, account.Inventory.Silver);
+                Assert.Equal(2, account.Training.Completions);
+            }
+        }
+
+        [Fact]
+        public void TalentIsLearnedAndResetIsPriced()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                api.Store.LearnTalent(ticket, "SKI_Talent01", "talent-learn-1");
+                Assert.Equal("[" + api.Store.Items.GetByCode("SKI_Talent01").id + "]", json.Serialize(api.Store.GetOwnedTalents(ticket, "Ski")));
+                var costs = (object[])api.Store.GetTalentResetCosts(ticket, "Ski");
+                Assert.Equal(100, Plain(costs[0])["gold"]);
+                Assert.Throws<ArgumentException>(() => api.Store.ResetTalents(ticket, "Ski", 50, 0, "talent-reset-1"));
+                api.Store.ResetTalents(ticket, "Ski", 100, 0, "talent-reset-2");
+                Assert.Equal("[]", json.Serialize(api.Store.GetOwnedTalents(ticket, "Ski")));
+                Assert.Equal(900, api.Store.GetAccount(ticket).Inventory.Silver);
+            }
+        }
+    }
+}
