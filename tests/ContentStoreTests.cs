@@ -108,6 +108,10 @@ namespace MideNix.Tests
                 var account = api.Store.GetAccount(ticket);
                 Assert.Equal(4, account.Quests.Entries["Starter_Run_01"].Status);
                 Assert.Equal(1000 + 10 + 100, account.Inventory.Silver);
+                // The reward pack is a consumable: opening it gives the skis it holds.
+                OwnedGood pack = Assert.Single(account.Inventory.Goods);
+                api.Store.OpenGoodPack(ticket, pack.Id, "pack-open-1");
+                Assert.Equal("U_SKI_Skis_AA_XMAS_01_Amateur", api.Store.Items.Get(Assert.Single(api.Store.GetAccount(ticket).Inventory.Goods).ItemId).data.code);
             }
         }
 
