@@ -70,6 +70,9 @@ namespace MideNix
                     api.LoginKeyPath = Path.Combine(privateDirectory, "solo", "login-key.pb");
                     File.WriteAllText(api.LoginKeyPath, RemoteServer.PublicKey(key), new UTF8Encoding(false));
                 }
+                // Sports and the city's activities start their clients as online play does.
+                var game = new OnlineGameProcess(root, Path.Combine(privateDirectory, "solo"), key == null ? null : RemoteServer.PublicKey(key)) { Api = api };
+                api.Activities = new LocalActivities(store, api, game, root, log);
                 log("Local service: game login on " + listener.Endpoint + (key == null ? " (no --key: logins get status 4)" : "") +
                     ", pages on http://127.0.0.1:" + api.Port + "/. Press Ctrl+C to stop.");
                 var faults = new ServiceFaults(log);

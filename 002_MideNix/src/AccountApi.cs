@@ -32,6 +32,12 @@ namespace MideNix
         public Func<string, string, string, Dictionary<string, object>, object> Online;
         // Solo play: the public login key file a launched city client encrypts its credentials with.
         public string LoginKeyPath;
+        // Solo play: runs the pages' sport and quest launches and the activities the city asks for.
+        public LocalActivities Activities;
+        // The city client this API started last. Under Mono a managed client runs as "mono", so
+        // the name check cannot see it; an activity from the city ends it if it stays open.
+        Process cityClient;
+        readonly object cityGate = new object();
 
         // localLaunch: the page's "launch" request starts the city client on this machine (solo
         // play); online play passes false, as its launches go through its own activities.
@@ -66,6 +72,7 @@ namespace MideNix
                 Handle(listener.EndGetContext(done));
             }
             if (store != null) store.PollWorldBridge();
+            if (Activities != null) Activities.ProcessOne();
         }
 
         void Handle(HttpListenerContext context)
@@ -96,6 +103,8 @@ namespace MideNix
                 status = 500; body = Error("The service failed to answer; see its log.");
             }
             HttpListenerResponse response = context.Response;
+            // The game's browser opens the in-game pages from file:// URLs, whose origin is "null".
+            if (context.Request.Headers["Origin"] == "null") response.AddHeader("Access-Control-Allow-Origin", "null");
             response.StatusCode = status;
             response.ContentType = type;
             response.ContentLength64 = body.Length;
@@ -134,6 +143,7 @@ namespace MideNix
             if (Online != null) return Online(request.HttpMethod, path, ticket, data);
             string messageType = path.Substring(5);
             if (localLaunch && messageType == "launch") return Launch(ticket, data);
+            if (Activities != null && (messageType == "launch-sport" || messageType == "launch-quest")) return Activities.Page(messageType, ticket, data);
             return Route(store, messageType, ticket, data);
         }
 
@@ -142,7 +152,9 @@ namespace MideNix
         {
             Process[] running = Process.GetProcessesByName("EmpireOfSports");
             foreach (Process p in running) p.Dispose();
-            if (running.Length != 0) throw new ArgumentException("A client is already open.");
+            bool open;
+            lock (cityGate) open = cityClient != null && !cityClient.HasExited;
+            if (running.Length != 0 || open) throw new ArgumentException("A client is already open.");
             bool tour = Flag(data, "tour");
             if (!Flag(data, "autoLogin"))
                 return new { pid = StartOnlineGame(tour, null, null, null),
@@ -165,7 +177,22 @@ namespace MideNix
             var info = new ProcessStartInfo(Path.Combine(city, "EmpireOfSports.exe"), arguments);
             info.WorkingDirectory = city;
             info.UseShellExecute = false;
-            using (Process p = Process.Start(info)) return p.Id;
+            Process started = Process.Start(info);
+            lock (cityGate)
+            {
+                if (cityClient != null) cityClient.Dispose();
+                cityClient = started;
+            }
+            return started.Id;
+        }
+
+        // Ends the city client this API started, if it still runs.
+        internal void EndCity()
+        {
+            lock (cityGate)
+                if (cityClient != null && !cityClient.HasExited)
+                    try { cityClient.Kill(); }
+                    catch (InvalidOperationException) { } // it exited meanwhile
         }
 
         public void Dispose() { listener.Close(); }
