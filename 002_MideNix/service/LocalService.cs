@@ -8,7 +8,6 @@
 using System;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Threading;
 
 namespace MideNix
@@ -65,13 +64,10 @@ namespace MideNix
             {
                 listener.Accounts = store;
                 listener.AuthKeyPath = key;
-                if (key != null)
-                {
-                    api.LoginKeyPath = Path.Combine(privateDirectory, "solo", "login-key.pb");
-                    File.WriteAllText(api.LoginKeyPath, RemoteServer.PublicKey(key), new UTF8Encoding(false));
-                }
-                // Sports and the city's activities start their clients as online play does.
+                // Sports and the city's activities start their clients as online play does; the
+                // game process keeps the public login key the city encrypts its credentials with.
                 var game = new OnlineGameProcess(root, Path.Combine(privateDirectory, "solo"), key == null ? null : RemoteServer.PublicKey(key)) { Api = api };
+                if (key != null) api.LoginKeyPath = Path.Combine(privateDirectory, "solo", "server-login-key.pb");
                 api.Activities = new LocalActivities(store, api, game, root, log);
                 log("Local service: game login on " + listener.Endpoint + (key == null ? " (no --key: logins get status 4)" : "") +
                     ", pages on http://127.0.0.1:" + api.Port + "/. Press Ctrl+C to stop.");

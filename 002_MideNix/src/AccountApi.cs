@@ -278,17 +278,15 @@ namespace MideNix
             { "race-room", (s, t, d) => s.GetRaceRoomSnapshot(t) },
             { "world-status", (s, t, d) => s.WorldStatus(t) },
             { "travel", (s, t, d) => new { requestId = s.RequestTravel(t, Text(d, "scene")) } },
-            { "exit", (s, t, d) => s.OnlineOperation("exit", t, d) },
-            { "launch/grant", (s, t, d) => s.OnlineOperation("launch/grant", t, d) },
-            { "sport/begin", (s, t, d) => s.OnlineOperation("sport/begin", t, d) },
-            { "sport/start", (s, t, d) => s.OnlineOperation("sport/start", t, d) },
-            { "sport/result", (s, t, d) => s.OnlineOperation("sport/result", t, d) },
-            { "sport/snapshot", (s, t, d) => s.OnlineOperation("sport/snapshot", t, d) },
-            { "sport/end", (s, t, d) => s.OnlineOperation("sport/end", t, d) },
-            { "sport/return", (s, t, d) => s.OnlineOperation("sport/return", t, d) },
-            { "sport/status", (s, t, d) => s.OnlineOperation("sport/status", t, d) },
-            { "sport/done", (s, t, d) => s.OnlineOperation("sport/done", t, d) },
         };
+
+        // The operations of OnlineOperation keep their own names as message types.
+        static AccountApi()
+        {
+            foreach (string operation in new[] { "exit", "launch/grant", "sport/begin", "sport/start", "sport/result",
+                "sport/snapshot", "sport/end", "sport/return", "sport/status", "sport/done" })
+                Routes.Add(operation, (s, t, d) => s.OnlineOperation(operation, t, d));
+        }
 
         // One web-facing store call per message type; a missing data dictionary reads as empty.
         public static object Route(AccountStore store, string messageType, string ticket, Dictionary<string, object> data)

@@ -374,7 +374,7 @@ public sealed partial class AccountStore
         return launch;
     }
 
-    static object SportModeFields(SportMode mode)
+    internal static object SportModeFields(SportMode mode)
     {
         return new { id = mode.Id, name = mode.Name, module = mode.Module, entry = mode.Entry,
             mission = mode.Mission, tutorial = mode.Tutorial, track = mode.Track,

@@ -76,20 +76,18 @@ namespace MideNix
             });
         }
 
-        // The fields OnlineActivities.StartSport reads from a started sport (the store already
-        // wrote the profile and world files, so there are none to write). A client that fails to
-        // start ends the sport session.
+        // The fields OnlineActivities.StartSport reads from a started sport, the mode as the store
+        // hands it to online play (the store already wrote the profile and world files, so there
+        // are none to write). A client that fails to start ends the sport session.
         int StartSport(LocalSession sport)
         {
-            SportMode mode = SportCatalog.Require(sport.SportMode);
             try
             {
                 return sports.StartSport(new Dictionary<string, object>
                 {
                     { "ticket", sport.Ticket }, { "official", sport.Official }, { "files", null },
                     { "quest", sport.QuestChallenge == null ? null : store.QuestChallengeLua(sport) },
-                    { "mode", new Dictionary<string, object> { { "id", mode.Id }, { "module", mode.Module }, { "entry", mode.Entry },
-                        { "mission", mode.Mission }, { "tutorial", mode.Tutorial }, { "track", mode.Track }, { "gameType", mode.GameType }, { "crew", mode.Crew } } }
+                    { "mode", json.DeserializeObject(json.Serialize(AccountStore.SportModeFields(SportCatalog.Require(sport.SportMode)))) }
                 });
             }
             catch { store.EndLocalSport(sport.Ticket); throw; }
@@ -130,7 +128,7 @@ namespace MideNix
                 store.RestoreNativeLaunchReturnLocation(intent);
                 var grant = (Dictionary<string, object>)json.DeserializeObject(json.Serialize(store.OnlineOperation("launch/grant", intent.CoordinatorTicket, null)));
                 // Reopened in tour mode, as online play reopens it.
-                int city = api.StartOnlineGame(true, (string)grant["username"], (string)grant["grant"], api.LoginKeyPath);
+                int city = game.StartCity(true, (string)grant["username"], (string)grant["grant"]);
                 log("Local activity ended; the city is opening where the character stood.");
                 // Completing the intent drops the grant, so the city signs in first.
                 for (int waited = 0; waited < 30000 && game.Running(city) && !store.HasNativeSession(intent.AccountId); waited += 250) Thread.Sleep(250);

@@ -110,6 +110,15 @@ namespace MideNix
             }
         }
 
+        // A new link to the server, checked by Verify before anything is sent over it.
+        RemoteClient Connect()
+        {
+            var remote = new RemoteClient(host, port, pin);
+            try { if (Verify != null) Verify(remote); }
+            catch { remote.Dispose(); throw; }
+            return remote;
+        }
+
         void Send(Peer peer, byte[] bytes) { peer.Client.GetStream().Write(bytes, 0, bytes.Length); }
 
         void Frame(Peer peer, byte[] raw)
@@ -126,13 +135,7 @@ namespace MideNix
             Dictionary<string, object> result;
             try
             {
-                if (peer.Remote == null)
-                {
-                    var remote = new RemoteClient(host, port, pin);
-                    try { if (Verify != null) Verify(remote); }
-                    catch { remote.Dispose(); throw; }
-                    peer.Remote = remote;
-                }
+                if (peer.Remote == null) peer.Remote = Connect();
                 result = (Dictionary<string, object>)peer.Remote.Call("native/frame", null,
                     new Dictionary<string, object> { { "frame", Convert.ToBase64String(raw) } });
             }
@@ -249,8 +252,7 @@ namespace MideNix
             RemoteClient remote = null;
             try
             {
-                remote = new RemoteClient(host, port, pin);
-                if (Verify != null) Verify(remote);
+                remote = Connect();
                 object snapshot = remote.Call("native/resume", peer.Ticket, null);
                 peer.Remote = remote; remote = null;
                 log(peer.Name + " server link resumed");
