@@ -15,7 +15,7 @@ namespace MideNix.Tests
         static Dictionary<string, object> Plain(object value) { return (Dictionary<string, object>)json.DeserializeObject(json.Serialize(value)); }
 
         // One request of the game's native inventory channel.
-        static Dictionary<string, object> Native(LocalApi api, LocalSession native, NativeInventoryRequest request)
+        internal static Dictionary<string, object> Native(LocalApi api, LocalSession native, NativeInventoryRequest request)
         {
             request.Counter = native.LastInventoryCounter + 1;
             request.AvatarId = api.Store.GetAccount(native.Ticket).Avatar.Id;

@@ -146,5 +146,21 @@ namespace MideNix.Tests
                 Assert.Contains("no-such-request", (string)answer["error"]);
             }
         }
+
+        [Fact]
+        public void LeavingARaceRoomKeepsTheWorldSnapshotGoing()
+        {
+            using (var api = new LocalApi())
+            {
+                api.Player("runner1", "Runner One");
+                api.Player("runner2", "Runner Two");
+                LocalSession first = api.EnterCity("runner1"), second = api.EnterCity("runner2");
+                string room = api.Store.ApplyRaceCommand(first.Ticket, new RaceCommand { Counter = 1, Method = "Create", Sport = "100m" }).roomId;
+                Assert.Null(api.Store.ApplyRaceCommand(second.Ticket, new RaceCommand { Counter = 1, Method = "Join", RoomId = room }).error);
+                Assert.Null(api.Store.ApplyRaceCommand(second.Ticket, new RaceCommand { Counter = 2, Method = "Leave", RoomId = room }).error);
+                api.Store.PollWorldBridge(true);
+                Assert.Contains("race=nil", File.ReadAllText(Path.Combine(api.Store.BridgeDirectory, second.Ticket + "-world.lua")));
+            }
+        }
     }
 }

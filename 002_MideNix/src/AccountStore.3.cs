@@ -166,8 +166,8 @@ namespace MideNix
             // typed objects into dictionaries for ServiceLua, and a missing room serializes as
             // null.
             if (session.RaceReply == null && session.RaceRoomId == null) return "";
-            return ",raceReply=" + ServiceLua(json.DeserializeObject(json.Serialize(session.RaceReply)))
-                + ",race=" + ServiceLua(json.DeserializeObject(json.Serialize(RaceSnapshot(session))));
+            return ",raceReply=" + ServiceLua(Reparse(json.Serialize(session.RaceReply)))
+                + ",race=" + ServiceLua(Reparse(json.Serialize(RaceSnapshot(session))));
         }
         private string ChatFingerprint(ChatRequest request)
         {

@@ -349,7 +349,7 @@ namespace MideNix
                     {
                         if (receipt.Fingerprint != fingerprint) throw new ArgumentException("That operation identifier was already used for a different request.");
                         // Return the original effect without another balance movement.
-                        return json.DeserializeObject(receipt.Response);
+                        return Reparse(receipt.Response);
                     }
                     object result = action(account);
                     // Purchases and pet submissions can satisfy a gear/egg requirement in the
@@ -374,7 +374,7 @@ namespace MideNix
                     if ((session.Native || session.Sport) && session.AccountId == account.Id)
                         try { WriteProfile(session, account.Avatar); }
                         catch (IOException) { }
-                return json.DeserializeObject(serialized);
+                return Reparse(serialized);
             }
         }
 

@@ -252,6 +252,15 @@ namespace MideNix
         }
 
         /// <summary>
+        /// Reads serialized JSON back as plain values. Mono's DeserializeObject throws on "null"
+        /// where .NET returns null, so a null stays null here.
+        /// </summary>
+        private object Reparse(string serialized)
+        {
+            return serialized == "null" ? null : json.DeserializeObject(serialized);
+        }
+
+        /// <summary>
         /// Renders JSON-shaped values as Lua literals. null becomes nil and booleans become true or
         /// false. Strings are quoted, with backslash and quote escaped and control characters
         /// written as three-digit decimal escapes, so a newline becomes \010. Dictionaries become
