@@ -162,5 +162,28 @@ namespace MideNix.Tests
                 Assert.Contains("race=nil", File.ReadAllText(Path.Combine(api.Store.BridgeDirectory, second.Ticket + "-world.lua")));
             }
         }
+
+        [Fact]
+        public void SilverAttachedToANativeLetterReachesItsRecipient()
+        {
+            using (var api = new LocalApi())
+            {
+                string first = api.Player("runner1", "Runner One"), second = api.Player("runner2", "Runner Two");
+                api.Store.BuyItem(first, "city-tshirt-m", "shirt-purchase");
+                var bought = api.Store.GetAccount(first).Inventory;
+                long shirt = bought.Goods[0].Id;
+                LocalSession sender = api.EnterCity("runner1", 0, 400);
+                ContentStoreTests.Native(api, sender, new NativeInventoryRequest { Method = "PostalCreateMail",
+                    CommunityPayload = json.Serialize(new { Recipient = "Runner Two", Subject = "Silver", CodSilver = 40, Goods = new[] { shirt } }) });
+                LocalSession recipient = api.EnterCity("runner2", 0, 400);
+                var mail = (Dictionary<string, object>)((object[])ContentStoreTests.Native(api, recipient, new NativeInventoryRequest { Method = "PostalGetPaginatedMails", PageSize = 20 })["mails"])[0];
+                Assert.Equal(40, mail["goldValue"]);
+                ContentStoreTests.Native(api, recipient, new NativeInventoryRequest { Method = "PostalTakeMoney", ObjectiveId = (int)mail["id"] });
+                ContentStoreTests.Native(api, recipient, new NativeInventoryRequest { Method = "PostalTakeItem", ObjectiveId = (int)mail["id"], GoodId = shirt });
+                Assert.Equal(bought.Silver - 40, api.Store.GetAccount(first).Inventory.Silver);
+                Assert.Equal(1040, api.Store.GetAccount(second).Inventory.Silver);
+                Assert.Equal(shirt, Assert.Single(api.Store.GetAccount(second).Inventory.Goods).Id);
+            }
+        }
     }
 }

@@ -157,21 +157,11 @@ namespace MideNix
                         CommunityMail letter = NativeLetter(acc, mailId);
                         // at is -1 when the letter does not hold a good with that id.
                         int at = letter.Goods.FindIndex(item => item.Id == goodId);
-                        CommunityMail target = SenderMail(acc);
-                        // A missing good and a target holding 1000 goods are both refused with the
-                        // same message.
-                        if (at < 0 || target.Goods.Count >= 1000) throw new ArgumentException("A letter cannot hold more than 1000 items.");
-                        // The new id is one past the id of the last good in the inventory, or 1
-                        // for an empty inventory; a last id of 41 gives 42.
-                        long copy = acc.Inventory.Goods.Count == 0 ? 1 : acc.Inventory.Goods[acc.Inventory.Goods.Count - 1].Id + 1;
-                        // Rejects an id that wrapped to zero or below, or that reached
-                        // long.MaxValue.
-                        if (copy <= 0 || copy == long.MaxValue) throw new ArgumentException("No item identifier is free.");
-                        OwnedGood good = letter.Goods[at];
-                        // The good is re-identified and added to the target before it is removed
-                        // from the letter.
-                        good.Id = copy;
-                        target.Goods.Add(good);
+                        if (at < 0) throw new ArgumentException("That item is not attached to this letter.");
+                        if (acc.Inventory.Goods.Count >= 1000) throw new ArgumentException("Your inventory is full.");
+                        // The good keeps its id, as a claim on the postal page keeps it, and is
+                        // added to the inventory before it is removed from the letter.
+                        acc.Inventory.Goods.Add(letter.Goods[at]);
                         letter.Goods.RemoveAt(at);
                         Save();
                         return null;
@@ -182,14 +172,13 @@ namespace MideNix
                     InventoryTransaction(session.Ticket, operation, "postal-take-money:" +
                         mailId.ToString(CultureInfo.InvariantCulture), acc => {
                         CommunityMail letter = NativeLetter(acc, mailId);
-                        CommunityMail target = SenderMail(acc);
-                        // Refuses when the letter holds no silver, or when the target's total
-                        // would pass int.MaxValue.
-                        if (letter.CodSilver <= 0 || target.CodSilver + letter.CodSilver > int.MaxValue) throw new ArgumentException("There is no money attached to take.");
-                        // The silver is added to the target first and then zeroed on the letter,
+                        // Refuses when the letter holds no silver, or when the purse would pass
+                        // int.MaxValue.
+                        if (letter.Silver <= 0 || (long)acc.Inventory.Silver + letter.Silver > int.MaxValue) throw new ArgumentException("There is no money attached to take.");
+                        // The silver is added to the purse first and then zeroed on the letter,
                         // so it is never counted in both.
-                        target.CodSilver += letter.CodSilver;
-                        letter.CodSilver = 0;
+                        acc.Inventory.Silver += letter.Silver;
+                        letter.Silver = 0;
                         Save();
                         return null;
                     });
@@ -223,8 +212,8 @@ namespace MideNix
                         if (SocialAvatar(open.SenderId) == null)
                             throw PostalFault("SENDER_DELETED", "The sender is unavailable.");
                         // The letter moves to the sender's mailbox while RecipientId keeps the
-                        // original addressee. Attached silver is cleared and the letter becomes
-                        // unread again; goods stay with it.
+                        // original addressee. Payment on delivery is cleared and the letter
+                        // becomes unread again; goods and attached silver stay with it.
                         open.MailboxId = open.SenderId; open.Status = "returned";
                         open.CodSilver = 0; open.ReadUtc = null; Save(); return null;
                     }
@@ -266,7 +255,7 @@ namespace MideNix
                         Sender = acc.Avatar.Name, Recipient = recipient.Avatar.Name,
                         Subject = Clean(letter.Subject, 40), Body = Clean(letter.Body, 2000),
                         CreatedUtc = DateTime.UtcNow.ToString("o"), Kind = "message",
-                        CodSilver = Math.Max(0, letter.CodSilver)
+                        Silver = Math.Max(0, letter.CodSilver)
                     };
                     // A set removes repeated ids, so offering the same id twice attaches that good
                     // once.
@@ -278,7 +267,7 @@ namespace MideNix
                         throw new ArgumentException("Bound, worn or equipped items cannot be mailed.");
                     // Silver is taken only after all goods pass, so a refused good never costs
                     // money.
-                    if (mail.CodSilver > 0 && !ConsumeInventory(acc, 0, mail.CodSilver))
+                    if (mail.Silver > 0 && !ConsumeInventory(acc, 0, mail.Silver))
                         throw new ArgumentException("You do not have enough silver.");
                     // Goods leave the inventory only after the debit succeeds; this branch charges
                     // no postage.
@@ -393,7 +382,7 @@ namespace MideNix
                             RecipientId = recipients[index].Avatar.Id, MailboxId = recipients[index].Avatar.Id,
                             Sender = acc.Avatar.Name, Recipient = recipients[index].Avatar.Name,
                             Subject = subject, Body = body, CreatedUtc = now,
-                            CodSilver = index == 0 ? attached : 0
+                            Silver = index == 0 ? attached : 0
                         };
                         // Only the first copy holds the chosen goods; the rest carry none.
                         if (index == 0) mail.Goods.AddRange(chosen);

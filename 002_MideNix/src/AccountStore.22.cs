@@ -2,9 +2,9 @@
  * Serves the game's native auction requests (every inventory-channel method starting with
  * "Broker"): listing what is on sale, one listing, the seller's own sales, putting a good on sale,
  * buying through hw.Buy, taking a listing back through Withdrawal.Withdraw, and the seller's
- * sold/returned notices. Also holds the small helpers the postal requests use (the letter that
- * collects what a player takes, the "Editor" recipient, text cleaning, paying silver, the sender's
- * club and the recipient order), and the fields of the purchase holder hw and its store link ht.
+ * sold/returned notices. Also holds the small helpers the postal requests use (the "Editor"
+ * recipient, text cleaning, paying silver, the sender's club and the recipient order), and the
+ * fields of the purchase holder hw and its store link ht.
  */
 using System;
 using System.Collections.Generic;
@@ -136,17 +136,6 @@ namespace MideNix
                 }
             }
             throw new ArgumentException("Unknown auction request.");
-        }
-
-        /// <summary>
-        /// The letter a player keeps for what they take out of their letters: their newest
-        /// undeleted letter to themselves, or a new one.
-        /// </summary>
-        private CommunityMail SenderMail(AccountRecord account)
-        {
-            int self = account.Avatar.Id;
-            CommunityMail kept = database.Mail.FindLast(m => m.SenderId == self && m.MailboxId == self && m.Status != "deleted");
-            return kept ?? NewMail(account, account, "Taken from your letters", "");
         }
 
         /// <summary>
