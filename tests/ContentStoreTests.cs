@@ -41,14 +41,15 @@ namespace MideNix.Tests
             {
                 string ticket = api.Player("runner1", "Runner One");
                 api.Store.BuyItem(ticket, "city-tshirt-m", "shirt-purchase");
-                long good = api.Store.GetAccount(ticket).Inventory.Goods[0].Id;
+                // Goods[0] is the welcome gift every new character holds.
+                long good = api.Store.GetAccount(ticket).Inventory.Goods[1].Id;
                 api.Store.EquipItem(ticket, good, "shirt-equip-1");
                 Assert.Contains(101, api.Store.GetAccount(ticket).Avatar.Gear);
                 api.Store.UnequipItem(ticket, good, "shirt-unequip-1");
                 Assert.DoesNotContain(101, api.Store.GetAccount(ticket).Avatar.Gear ?? new int[0]);
                 api.Store.SellItem(ticket, good, "shirt-sell-1");
                 var inventory = api.Store.GetAccount(ticket).Inventory;
-                Assert.Empty(inventory.Goods);
+                Assert.NotEqual(good, Assert.Single(inventory.Goods).Id);
                 Assert.InRange(inventory.Silver, 701, 999);
             }
         }
@@ -79,10 +80,10 @@ namespace MideNix.Tests
                 Native(api, native, new NativeInventoryRequest { Method = "BuyOffer", ShopCode = "ITEM_FRU_GOLD_A", OfferId = "vendor-fruit-apple" });
                 var account = api.Store.GetAccount(ticket);
                 Assert.Equal(1000 + 10 - 10, account.Inventory.Silver);
-                api.Store.UseHealthItem(ticket, account.Inventory.Goods[0].Id, "apple-eaten-1");
+                api.Store.UseHealthItem(ticket, account.Inventory.Goods[1].Id, "apple-eaten-1");
                 account = api.Store.GetAccount(ticket);
                 Assert.Equal(100, account.Avatar.CurrentHealth);
-                Assert.Empty(account.Inventory.Goods);
+                Assert.Equal(101, Assert.Single(account.Inventory.Goods).ItemId);
             }
         }
 
@@ -108,10 +109,10 @@ namespace MideNix.Tests
                 var account = api.Store.GetAccount(ticket);
                 Assert.Equal(4, account.Quests.Entries["Starter_Run_01"].Status);
                 Assert.Equal(1000 + 10 + 100, account.Inventory.Silver);
-                // The reward pack is a consumable: opening it gives the skis it holds.
-                OwnedGood pack = Assert.Single(account.Inventory.Goods);
+                // The reward pack (beside the welcome gift, item 101) is a consumable: opening it gives the skis it holds.
+                OwnedGood pack = Assert.Single(account.Inventory.Goods, good => good.ItemId != 101);
                 api.Store.OpenGoodPack(ticket, pack.Id, "pack-open-1");
-                Assert.Equal("U_SKI_Skis_AA_XMAS_01_Amateur", api.Store.Items.Get(Assert.Single(api.Store.GetAccount(ticket).Inventory.Goods).ItemId).data.code);
+                Assert.Equal("U_SKI_Skis_AA_XMAS_01_Amateur", api.Store.Items.Get(Assert.Single(api.Store.GetAccount(ticket).Inventory.Goods, good => good.ItemId != 101).ItemId).data.code);
             }
         }
 
@@ -166,6 +167,103 @@ namespace MideNix.Tests
                 api.Store.ResetTalents(ticket, "Ski", 100, 0, "talent-reset-2");
                 Assert.Equal("[]", json.Serialize(api.Store.GetOwnedTalents(ticket, "Ski")));
                 Assert.Equal(900, api.Store.GetAccount(ticket).Inventory.Silver);
+            }
+        }
+
+        // Reports the character standing in the room the game was asked to change to.
+        static void Reach(LocalApi api, LocalSession native, string zone, object travelId)
+        {
+            string state = Path.Combine(api.Store.BridgeDirectory, native.Ticket + "-state.json");
+            File.WriteAllText(state, json.Serialize(new { Zone = zone, X = 0, Y = 0, Z = 0, AngleX = 0, AngleY = 0, AngleZ = 0, TourEnabled = true, TravelCompletedId = travelId }));
+            File.SetLastWriteTimeUtc(state, DateTime.UtcNow);
+            api.Store.PollWorldBridge(true);
+        }
+
+        [Fact]
+        public void FlightFromTheAgencyServesAMealAndLands()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                LocalSession native = api.EnterCity("runner1");
+                string agency = "Decor/Arabia1/Decor_Ara1_In_AirFranceAgency";
+                Reach(api, native, agency, Native(api, native, new NativeInventoryRequest { Method = "TravelToLocation", Scene = agency })["travelId"]);
+                var flight = Native(api, native, new NativeInventoryRequest { Method = "TravelByAirportGuide", Npc = "NPC_Ara1_CentralArea_Airport_GUI_A", Scene = CityLocations.FranceOutdoor, FlightClass = "Tempo" });
+                Reach(api, native, (string)flight["cabin"], flight["travelId"]);
+                Native(api, native, new NativeInventoryRequest { Method = "EatFlightMeal" });
+                Assert.True(api.Store.GetAccount(ticket).Avatar.Flight.Eaten);
+                Reach(api, native, CityLocations.FranceOutdoor, Native(api, native, new NativeInventoryRequest { Method = "LandFlight", Scene = "France2" })["travelId"]);
+                Assert.Equal(CityLocations.FranceOutdoor, api.Store.GetAccount(ticket).Avatar.Zone);
+                // A travel guide outdoors arranges a direct trip instead.
+                var trip = Native(api, native, new NativeInventoryRequest { Method = "TravelByAirportGuide", Npc = "NPC_Fra2_CentralArea_Out_GUI_H", Scene = CityLocations.EnglandOutdoor });
+                Assert.Equal(CityLocations.EnglandOutdoor, trip["scene"]);
+            }
+        }
+
+        [Fact]
+        public void ZoneTouchStateAndQuizEventsCompleteAQuest()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                LocalSession native = api.EnterCity("runner1");
+                api.Store.QuestCommand(ticket, "accept", "Starter_Tour_01", "NPC_Guide_A", "quest-accept-1");
+                Assert.Equal(false, Native(api, native, new NativeInventoryRequest { Method = "QuestZoneEvent", ZoneCode = "Decor/Arabia1/Decor_Ara1C_Out_A" })["accepted"]);
+                Assert.Equal(true, Native(api, native, new NativeInventoryRequest { Method = "QuestZoneEvent", ZoneCode = "Decor/Arabia1/Decor_Ara1B_Out_A" })["accepted"]);
+                Assert.Equal(true, Native(api, native, new NativeInventoryRequest { Method = "QuestEntityEvent", EventKind = "EntityTouched", EntityId = "Ara1_Fountain" })["accepted"]);
+                Assert.Equal(true, Native(api, native, new NativeInventoryRequest { Method = "QuestEntityEvent", EventKind = "EntityStateReached", EntityId = "Ara1_Fountain", State = "Ara1_Fountain_On" })["accepted"]);
+                Assert.Equal(2, api.Store.GetAccount(ticket).Quests.Entries["Starter_Tour_01"].Status);
+                Assert.Equal(true, Native(api, native, new NativeInventoryRequest { Method = "QuestQuizEvent", QuizCode = "Quiz_Ara1_01", QuizValue = 7 })["accepted"]);
+                Assert.Equal(3, api.Store.GetAccount(ticket).Quests.Entries["Starter_Tour_01"].Status);
+            }
+        }
+
+        [Fact]
+        public void PhoneDialogGivesConfirmsAndPaysItsQuest()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                LocalSession native = api.EnterCity("runner1");
+                Reach(api, native, CityLocations.EnglandOutdoor, Native(api, native, new NativeInventoryRequest { Method = "TravelToLocation", Scene = CityLocations.EnglandOutdoor })["travelId"]);
+                string dialog = "CKY_Eng2_Phone_UK_01_01_init";
+                foreach (string action in new[] { "accept", "confirm", "claim" })
+                {
+                    var entry = (Dictionary<string, object>)((ArrayList)api.Call("object-dialog", ticket, new { dialogCode = dialog })["entries"])[0];
+                    Assert.Equal(action, entry["objectAction"]);
+                    api.Call("object-dialog-command", ticket, new { dialogCode = dialog, action, code = "Phone_UK_01_01", operationId = "phone-" + action });
+                }
+                Assert.Equal(4, api.Store.GetAccount(ticket).Quests.Entries["Phone_UK_01_01"].Status);
+            }
+        }
+
+        [Fact]
+        public void BoostItemHandedOverByItsQuestIsUsedForIt()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                LocalSession native = api.EnterCity("runner1");
+                api.Store.QuestCommand(ticket, "accept", "VIP_DSM_01_04", "NPC_Guide_A", "quest-accept-1");
+                long boost = api.Store.GetAccount(ticket).Inventory.Goods.Find(good => good.ItemId == api.Store.Items.GetByCode("BOOST_ALL_XP_DSM_2").id).Id;
+                Native(api, native, new NativeInventoryRequest { Method = "GetNonExpiredBuffsOverriddenByBoostItem", GoodId = boost });
+                Native(api, native, new NativeInventoryRequest { Method = "UseBoostItem", GoodId = boost });
+                var account = api.Store.GetAccount(ticket);
+                Assert.DoesNotContain(account.Inventory.Goods, good => good.Id == boost);
+                Assert.Equal(3, account.Quests.Entries["VIP_DSM_01_04"].Status);
+            }
+        }
+
+        [Fact]
+        public void StoryModeGivesANewCharacterItsWelcomeGift()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                var story = api.Call("story-mode", ticket);
+                Assert.Equal(true, story["enabled"]);
+                Assert.Equal("AR_Welcome_Gift_M", story["welcomeGift"]);
+                Assert.Equal("M_Torso_Tshirt_Blue", api.Store.Items.Get(Assert.Single(api.Store.GetAccount(ticket).Inventory.Goods).ItemId).data.code);
             }
         }
     }

@@ -41,7 +41,8 @@ namespace MideNix.Tests
                 api.Call("buy", ticket, new { offerId = offer["Id"], operationId = "buy-operation-1" });
                 var inventory = api.Call("inventory", ticket);
                 Assert.Equal(1000 - (int)offer["SilverPrice"], inventory["silver"]);
-                var good = (Dictionary<string, object>)((ArrayList)inventory["goods"])[0];
+                // goods[0] is the welcome gift every new character holds.
+                var good = (Dictionary<string, object>)((ArrayList)inventory["goods"])[1];
                 Assert.Equal(offer["ItemId"], good["ItemId"]);
                 Dictionary<string, object> error;
                 Assert.Equal(400, api.Post("buy", ticket, new { offerId = "no-such-offer", operationId = "buy-operation-2" }, out error));
