@@ -41,7 +41,8 @@ namespace MideNix.Tests
                 api.Call("buy", ticket, new { offerId = offer["Id"], operationId = "buy-operation-1" });
                 var inventory = api.Call("inventory", ticket);
                 Assert.Equal(1000 - (int)offer["SilverPrice"], inventory["silver"]);
-                var good = (Dictionary<string, object>)((ArrayList)inventory["goods"])[0];
+                // goods[0] is the welcome gift every new character holds.
+                var good = (Dictionary<string, object>)((ArrayList)inventory["goods"])[1];
                 Assert.Equal(offer["ItemId"], good["ItemId"]);
                 Dictionary<string, object> error;
                 Assert.Equal(400, api.Post("buy", ticket, new { offerId = "no-such-offer", operationId = "buy-operation-2" }, out error));
@@ -171,7 +172,7 @@ namespace MideNix.Tests
                 string first = api.Player("runner1", "Runner One"), second = api.Player("runner2", "Runner Two");
                 api.Store.BuyItem(first, "city-tshirt-m", "shirt-purchase");
                 var bought = api.Store.GetAccount(first).Inventory;
-                long shirt = bought.Goods[0].Id;
+                long shirt = bought.Goods[bought.Goods.Count - 1].Id;
                 LocalSession sender = api.EnterCity("runner1", 0, 400);
                 ContentStoreTests.Native(api, sender, new NativeInventoryRequest { Method = "PostalCreateMail",
                     CommunityPayload = json.Serialize(new { Recipient = "Runner Two", Subject = "Silver", CodSilver = 40, Goods = new[] { shirt } }) });
@@ -182,7 +183,7 @@ namespace MideNix.Tests
                 ContentStoreTests.Native(api, recipient, new NativeInventoryRequest { Method = "PostalTakeItem", ObjectiveId = (int)mail["id"], GoodId = shirt });
                 Assert.Equal(bought.Silver - 40, api.Store.GetAccount(first).Inventory.Silver);
                 Assert.Equal(1040, api.Store.GetAccount(second).Inventory.Silver);
-                Assert.Equal(shirt, Assert.Single(api.Store.GetAccount(second).Inventory.Goods).Id);
+                Assert.Contains(api.Store.GetAccount(second).Inventory.Goods, good => good.Id == shirt);
             }
         }
     }
