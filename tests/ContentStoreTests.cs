@@ -15,14 +15,14 @@ namespace MideNix.Tests
         static Dictionary<string, object> Plain(object value) { return (Dictionary<string, object>)json.DeserializeObject(json.Serialize(value)); }
 
         // One request of the game's native inventory channel.
-        static Dictionary<string, object> Native(LocalApi api, LocalSession native, NativeInventoryRequest request)
+        static object Native(LocalApi api, LocalSession native, NativeInventoryRequest request)
         {
             request.Counter = native.LastInventoryCounter + 1;
             request.AvatarId = api.Store.GetAccount(native.Ticket).Avatar.Id;
             request.OperationId = "native-operation-" + request.Counter;
             var reply = Plain(api.Store.ApplyNativeInventoryRequest(native.Ticket, request));
             Assert.Null(reply["error"]);
-            return reply["result"] as Dictionary<string, object>;
+            return reply["result"];
         }
 
         // Runs a 100m race through the sport bridge, as the game reports it.
@@ -166,6 +166,95 @@ namespace MideNix.Tests
                 api.Store.ResetTalents(ticket, "Ski", 100, 0, "talent-reset-2");
                 Assert.Equal("[]", json.Serialize(api.Store.GetOwnedTalents(ticket, "Ski")));
                 Assert.Equal(900, api.Store.GetAccount(ticket).Inventory.Silver);
+            }
+        }
+
+        [Fact]
+        public void BankGoldPaysTheHairdresserTheBeauticianAndABuff()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                LocalSession native = api.EnterCity("runner1", 2000, 150);
+                var bank = api.Call("community-command", ticket, new { kind = "bank", npc = "NPC_Bank_A", payload = json.Serialize(new { Action = "buyGold", Gold = 30 }), operationId = "gold-purchase-1" });
+                Assert.Equal(700, bank["silver"]);
+                Native(api, native, new NativeInventoryRequest { Method = "ChangeHair", Npc = "NPC_Hair_A", AppearanceCode = "Hair-AA-01" });
+                Native(api, native, new NativeInventoryRequest { Method = "ChangeHead", Npc = "NPC_Face_A", AppearanceCode = "Head-AB-01" });
+                Native(api, native, new NativeInventoryRequest { Method = "BuyOffer", ShopCode = "BUFF_ALL_CREDIT_A", OfferId = "vendor-buff-201" });
+                var account = api.Store.GetAccount(ticket);
+                Assert.Equal(0, account.Inventory.Gold);
+                Assert.Equal("Hair-AA-01", account.Avatar.Hair);
+                Assert.Equal("Head-AB-01", account.Avatar.Head);
+                Native(api, native, new NativeInventoryRequest { Method = "UseBuffItem", GoodId = account.Inventory.Goods[0].Id });
+                var buff = (Dictionary<string, object>)Assert.Single((object[])Native(api, native, new NativeInventoryRequest { Method = "GetAllAvatarBuffs" }));
+                Assert.Equal(10, buff["XpPercentageGain"]);
+            }
+        }
+
+        [Fact]
+        public void ClubIsFoundedJoinedAndWrittenTo()
+        {
+            using (var api = new LocalApi())
+            {
+                string first = api.Player("runner1", "Runner One"), second = api.Player("runner2", "Runner Two");
+                LocalSession president = api.EnterCity("runner1", -2000, 150), member = api.EnterCity("runner2", -2000, 150);
+                api.Call("community-command", first, new { kind = "club", npc = "NPC_Club_A", payload = json.Serialize(new { Action = "create", Name = "Runners" }), operationId = "club-create-1" });
+                api.Call("community-command", first, new { kind = "club", npc = "NPC_Club_A", payload = json.Serialize(new { Action = "invite", Recipient = "Runner Two" }), operationId = "club-invite-1" });
+                var club = (Dictionary<string, object>)((ArrayList)api.Call("community", second, new { kind = "club", npc = "NPC_Club_A" })["directory"])[0];
+                Native(api, member, new NativeInventoryRequest { Method = "PostalJoinClub", ObjectiveId = (int)club["id"] });
+                Native(api, president, new NativeInventoryRequest { Method = "PostalSendMailToClubMembers", CommunityPayload = json.Serialize(new { Subject = "Training", Body = "Track at six." }) });
+                Native(api, president, new NativeInventoryRequest { Method = "ClubCommand", CommunityKind = "give", CommunityPayload = "100" });
+                Assert.Equal(1000 - 500 - 100, api.Store.GetAccount(first).Inventory.Silver);
+                Assert.Contains("Track at six.", json.Serialize(Native(api, member, new NativeInventoryRequest { Method = "PostalGetPaginatedMails", PageSize = 20 })));
+            }
+        }
+
+        [Fact]
+        public void HealthGuideInTheMedicalCentreRestoresHealth()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                Race(api, ticket, null, 14000);
+                LocalSession native = api.EnterCity("runner1");
+                const string centre = "Decor/Arabia1/Decor_Ara1_In_MedicalCenter";
+                api.Call("travel", ticket, new { scene = centre });
+                // The game reports the finished room change with the character at the guide.
+                string state = Path.Combine(api.Store.BridgeDirectory, native.Ticket + "-state.json");
+                File.WriteAllText(state, json.Serialize(new { Zone = centre, X = 0, Y = 0, Z = 100, AngleX = 0, AngleY = 0, AngleZ = 0, TravelCompletedId = 1 }));
+                File.SetLastWriteTimeUtc(state, DateTime.UtcNow);
+                api.Store.PollWorldBridge(true);
+                Native(api, native, new NativeInventoryRequest { Method = "RecoverHealthAtGuide", Npc = "NPC_Health_A" });
+                Assert.Equal(100, api.Store.GetAccount(ticket).Avatar.CurrentHealth);
+            }
+        }
+
+        [Fact]
+        public void SkiTrainerOpensTechniquesAndSellsTheHandbook()
+        {
+            using (var api = new LocalApi())
+            {
+                string ticket = api.Player("runner1", "Runner One");
+                LocalSession native = api.EnterCity("runner1", 0, -1800);
+                var techniques = (Dictionary<string, object>)Native(api, native, new NativeInventoryRequest { Method = "OpenTrainerTechniques", Npc = "NPC_SkiTrainer_A" });
+                Assert.Equal("Ski", techniques["activity"]);
+                Native(api, native, new NativeInventoryRequest { Method = "BuyOffer", Npc = "NPC_SkiTrainer_A", OfferId = "vendor-handbook-202" });
+                OwnedGood handbook = Assert.Single(api.Store.GetAccount(ticket).Inventory.Goods);
+                api.Call("use-consumable", ticket, new { goodId = handbook.Id, operationId = "handbook-1" });
+                Assert.Equal(100, Plain(api.Store.GetProgression(ticket, "Ski"))["totalExperience"]);
+            }
+        }
+
+        [Fact]
+        public void NationalityManagerChangesTheNationality()
+        {
+            using (var api = new LocalApi())
+            {
+                api.Player("runner1", "Runner One");
+                LocalSession native = api.EnterCity("runner1", -2000, 150);
+                var changed = (Dictionary<string, object>)Native(api, native, new NativeInventoryRequest { Method = "UpdateNationality", Npc = "NPC_Nation_A", AppearanceCode = "XA" });
+                Assert.Equal("XA", changed["nationality"]);
+                Assert.Equal(900, changed["silver"]);
             }
         }
     }

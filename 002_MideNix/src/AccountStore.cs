@@ -348,8 +348,9 @@ namespace MideNix
                     if (account.Inventory.Receipts.TryGetValue(operationId, out receipt))
                     {
                         if (receipt.Fingerprint != fingerprint) throw new ArgumentException("That operation identifier was already used for a different request.");
-                        // Return the original effect without another balance movement.
-                        return json.DeserializeObject(receipt.Response);
+                        // Return the original effect without another balance movement. Mono's
+                        // serializer refuses a bare "null", which a transaction may return.
+                        return receipt.Response == "null" ? null : json.DeserializeObject(receipt.Response);
                     }
                     object result = action(account);
                     // Purchases and pet submissions can satisfy a gear/egg requirement in the
@@ -374,7 +375,7 @@ namespace MideNix
                     if ((session.Native || session.Sport) && session.AccountId == account.Id)
                         try { WriteProfile(session, account.Avatar); }
                         catch (IOException) { }
-                return json.DeserializeObject(serialized);
+                return serialized == "null" ? null : json.DeserializeObject(serialized);
             }
         }
 
