@@ -10,6 +10,7 @@ namespace MideNix.Tests
 {
     // Launches of the client stand-in from solo play: the page's launch, a launch-sport run, and an
     // activity the city asks for through the native channel.
+    [Collection("Stand-in launches")]
     public class LaunchTests
     {
         static readonly JavaScriptSerializer json = new JavaScriptSerializer();

@@ -21,6 +21,7 @@ using Xunit;
 
 namespace MideNix.Tests
 {
+    [Collection("Stand-in launches")] // The stand-ins launched here and in LaunchTests read BRIRARIA_NATIVE_PORT.
     public class OnlinePlayTests
     {
         static readonly JavaScriptSerializer json = new JavaScriptSerializer();
@@ -52,9 +53,9 @@ namespace MideNix.Tests
             }
 
             // The player's private folder is Folder/<player>; its game bridge folder is Bridge(player).
-            public OnlineHost Host(string player, OnlineServer server = null, int revision = 12)
+            public OnlineHost Host(string player, OnlineServer server = null, int revision = 12, IOnlineGame game = null)
             {
-                var host = new OnlineHost(LocalApi.Root, Path.Combine(Folder, player), server ?? ServerFile, 0, 0, Log.Enqueue, revision);
+                var host = new OnlineHost(LocalApi.Root, Path.Combine(Folder, player), server ?? ServerFile, 0, 0, Log.Enqueue, revision, game);
                 var stop = new ManualResetEventSlim();
                 var pump = new Thread(() =>
                 {
@@ -167,6 +168,30 @@ namespace MideNix.Tests
                     Assert.Equal(1.5, online.Store.GetAccount(ticket1).Avatar.X);
                     Assert.Contains("worldSequence=", World(online.Bridge("first"), ticket1));
                 }
+            }
+        }
+
+        [Fact]
+        public void AnActivityFromTheCityClosesTheStandInCityRunsTheSportAndReopensTheCity()
+        {
+            using (var online = new Online())
+            {
+                // The game's key file where OnlinePlayer writes it, in private/online/<server>.
+                var game = new OnlineGameProcess(LocalApi.Root, Path.Combine(online.Folder, "player", "online", "local"), online.ServerFile.publicKey);
+                OnlineHost host = online.Host("player", game: game);
+                Environment.SetEnvironmentVariable("BRIRARIA_NATIVE_PORT", host.NativePort.ToString());
+                string ticket = Player(host, "runner1", "Runner One"), bridge = online.Bridge("player");
+                using (Process city = Process.GetProcessById((int)Call(host, "launch", new { ticket, autoLogin = true })["pid"]))
+                {
+                    string[] worlds = null;
+                    Until(() => (worlds = Directory.GetFiles(bridge, "*-world.lua")).Length != 0, "city login");
+                    string native = Path.GetFileName(worlds[0]).Replace("-world.lua", "");
+                    File.WriteAllText(Path.Combine(bridge, native + "-inventory-send.json"), json.Serialize(new { Counter = 1, Method = "LaunchSoloActivity", ModeId = "100m", AvatarId = online.Store.GetAccount(ticket).Avatar.Id }));
+                    Assert.True(city.WaitForExit(20000), "The city stayed open: " + World(bridge, native));
+                }
+                Until(() => online.Store.GetAccount(ticket).Results.Count == 1, "sport result");
+                Assert.True((int)Call(host, "progression", new { ticket, activity = "Athletics" })["totalExperience"] > 0);
+                Until(() => online.Store.HasNativeSession(online.Store.GetAccount(ticket).Id), "reopened city");
             }
         }
 

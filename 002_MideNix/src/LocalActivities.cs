@@ -118,7 +118,7 @@ namespace MideNix
             {
                 if (!store.NativeLaunchIntentIsCurrent(intent)) throw new ArgumentException("The activity request expired or its account session changed.");
                 // The game closes on the quit its world snapshot now carries; a city client that
-                // stays open (the stand-in does not read it) is ended, which ends its native session.
+                // stays open is ended, which ends its native session.
                 store.RequestGameExit(intent.CoordinatorTicket);
                 if (!WaitClosed(intent.AccountId, CloseWaitMs)) api.EndCity();
                 if (!WaitClosed(intent.AccountId, 10000)) throw new ArgumentException("The game has not closed yet; the activity was not started.");

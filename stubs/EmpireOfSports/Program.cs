@@ -5,8 +5,9 @@
  * City mode (no --run-script-at-start): with --user, --grant and --key it logs in over the native
  * port 127.0.0.1:50001 (BRIRARIA_NATIVE_PORT overrides it for tests), the credentials encrypted
  * with the RSA public key (XML) in the key file, then stays connected until ended, sending an
- * inactivity probe now and then. Without them it just stays running. Exit 0 when ended, 1 when
- * the login is refused.
+ * inactivity probe now and then. Once logged in it watches its "<ticket>-world.lua" in the
+ * service's bridge folder (found from the key file's folder) and exits on quit=true, as the game
+ * does. Without them it just stays running. Exit 0 when ended, 1 when the login is refused.
  * Sport mode (--run-script-at-start=FILE): reads the start script, and writes a finished result for
  * its mode to "<bridge>-sport-result.json" (name and id from "<bridge>-profile.lua", counter one
  * past the sportAck in "<bridge>-world.lua"), then exits 0.
@@ -71,9 +72,19 @@ namespace ClientStandIn
                 Console.WriteLine("Logged in; staying connected until ended.");
                 ushort sequence = 3;
                 var prober = new Timer(delegate { try { Send(stream, Frame(0, sequence++, null, 0xCC, new byte[0])); } catch (Exception) { } }, null, 30000, 30000);
+                // The reply holds the ticket (length at 8, text from 12); the world file is in the bridge
+                // folder beside the key file (solo play) or two folders up (online: private/online/<server>).
+                string world = Encoding.ASCII.GetString(reply, 12, BitConverter.ToInt32(reply, 8)) + "-world.lua", keyFolder = Path.GetDirectoryName(Path.GetFullPath(key));
+                var watcher = new Timer(delegate
+                {
+                    foreach (string bridge in new[] { Path.Combine(keyFolder, "bridge"), Path.Combine(keyFolder, "..", "..", "bridge") })
+                        try { if (File.ReadAllText(Path.Combine(bridge, world)).Contains("quit=true")) { Console.WriteLine("The world says quit; ending."); Environment.Exit(0); } }
+                        catch (Exception) { } // not there, or being written
+                }, null, 250, 250);
                 try { while (true) Read(stream, out code); }
                 catch (Exception) { Console.WriteLine("The server closed the connection; ending."); }
                 prober.Dispose();
+                watcher.Dispose();
             }
             return 0;
         }
