@@ -199,6 +199,7 @@ namespace MideNix.Tests
                 Assert.True(api.Store.GetAccount(ticket).Avatar.Flight.Eaten);
                 Reach(api, native, CityLocations.FranceOutdoor, Native(api, native, new NativeInventoryRequest { Method = "LandFlight", Scene = "France2" })["travelId"]);
                 Assert.Equal(CityLocations.FranceOutdoor, api.Store.GetAccount(ticket).Avatar.Zone);
+                Assert.DoesNotContain("flight=", File.ReadAllText(Path.Combine(api.Store.BridgeDirectory, native.Ticket + "-world.lua")));
                 // A travel guide outdoors arranges a direct trip instead.
                 var trip = Native(api, native, new NativeInventoryRequest { Method = "TravelByAirportGuide", Npc = "NPC_Fra2_CentralArea_Out_GUI_H", Scene = CityLocations.EnglandOutdoor });
                 Assert.Equal(CityLocations.EnglandOutdoor, trip["scene"]);
@@ -306,8 +307,9 @@ namespace MideNix.Tests
                 var club = (Dictionary<string, object>)((ArrayList)api.Call("community", second, new { kind = "club", npc = "NPC_Club_A" })["directory"])[0];
                 Native(api, member, new NativeInventoryRequest { Method = "PostalJoinClub", ObjectiveId = (int)club["id"] });
                 Native(api, president, new NativeInventoryRequest { Method = "PostalSendMailToClubMembers", CommunityPayload = json.Serialize(new { Subject = "Training", Body = "Track at six." }) });
+                Assert.Equal(1000 - 500 - 10, api.Store.GetAccount(first).Inventory.Silver);
                 Native(api, president, new NativeInventoryRequest { Method = "ClubCommand", CommunityKind = "give", CommunityPayload = "100" });
-                Assert.Equal(1000 - 500 - 100, api.Store.GetAccount(first).Inventory.Silver);
+                Assert.Equal(1000 - 500 - 10 - 100, api.Store.GetAccount(first).Inventory.Silver);
                 Assert.Contains("Track at six.", json.Serialize(Native(api, member, new NativeInventoryRequest { Method = "PostalGetPaginatedMails", PageSize = 20 })));
             }
         }

@@ -218,8 +218,11 @@ public sealed partial class AccountStore
                 throw new ArgumentException("This flight does not land there.");
             // The travel always goes to the stored destination scene, whichever form the caller
             // named. For a flight to "Decor/France2/...", both "France2" and the full scene are
-            // accepted.
-            return RequestNativeTourTravel(nativeTicket, flight.To, true);
+            // accepted. The flight ends once its landing travel has been issued.
+            object travel = RequestNativeTourTravel(nativeTicket, flight.To, true);
+            account.Avatar.Flight = null;
+            Save();
+            return travel;
         }
     }
 

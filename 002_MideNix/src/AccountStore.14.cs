@@ -328,8 +328,9 @@ namespace MideNix
                         // balance in long arithmetic.
                         if ((long)cost * recipients.Count + attached > acc.Inventory.Silver)
                             throw PostalFault("SERVICE_PROBLEM", "You do not have enough silver.");
-                        // The attached silver is taken here, before any letter is created.
-                        if (attached > 0 && !ConsumeInventory(acc, 0, attached))
+                        // The postage for every member and the attached silver are taken here,
+                        // before any letter is created.
+                        if (!ConsumeInventory(acc, 0, cost * recipients.Count + attached))
                             throw PostalFault("SERVICE_PROBLEM", "You do not have enough silver.");
                     }
                     else
