@@ -324,14 +324,6 @@ namespace MideNix
                             if (fellow != null) recipients.Add(fellow);
                         }
                         if (recipients.Count == 0) throw PostalFault("SERVICE_PROBLEM", "No other club member is available.");
-                        // The postage for every member plus the attachment is compared to the
-                        // balance in long arithmetic.
-                        if ((long)cost * recipients.Count + attached > acc.Inventory.Silver)
-                            throw PostalFault("SERVICE_PROBLEM", "You do not have enough silver.");
-                        // The postage for every member and the attached silver are taken here,
-                        // before any letter is created.
-                        if (!ConsumeInventory(acc, 0, cost * recipients.Count + attached))
-                            throw PostalFault("SERVICE_PROBLEM", "You do not have enough silver.");
                     }
                     else
                     {
@@ -361,12 +353,13 @@ namespace MideNix
                         }
                         // Reached when the name list is empty or null.
                         if (recipients.Count == 0) throw PostalFault("TARGET_NOT_FOUND", "Choose at least one recipient.");
-                        // Debited before any letter exists so every guarded error — a
-                        // missing recipient, a full mailbox, your own name — sends nothing.
-                        if ((long)cost * recipients.Count + attached > int.MaxValue ||
-                            !ConsumeInventory(acc, 0, cost * recipients.Count + attached))
-                            throw PostalFault("SERVICE_PROBLEM", "You do not have enough silver.");
                     }
+                    // The postage for every recipient plus the attached silver is debited before
+                    // any letter exists, so every guarded error — a missing recipient, a full
+                    // mailbox, your own name, no club member — sends nothing.
+                    if ((long)cost * recipients.Count + attached > int.MaxValue ||
+                        !ConsumeInventory(acc, 0, cost * recipients.Count + attached))
+                        throw PostalFault("SERVICE_PROBLEM", "You do not have enough silver.");
                     // Goods leave the inventory only after all recipient and silver checks have
                     // passed.
                     foreach (var good in chosen) acc.Inventory.Goods.Remove(good);
