@@ -213,12 +213,19 @@ namespace MideNix.Tests
             {
                 string ticket = api.Player("runner1", "Runner One");
                 LocalSession native = api.EnterCity("runner1");
+                // A reversible objective that the welcome gift (item 101) meets all along stays recorded through every event.
+                string game = Path.Combine(LocalApi.Root, "research", "full-game");
+                var quests = new QuestCatalog(Path.Combine(game, "original-quests.json"), Path.Combine(game, "original-npcs.json"));
+                ((IList)((Dictionary<string, object>)((IList)quests.Definitions["Starter_Tour_01"]["steps"])[0])["objectives"]).Add(new Dictionary<string, object> {
+                    { "id", 5 }, { "reversible", true }, { "validation", new Dictionary<string, object> { { "type", "HaveXObjects" }, { "objectId", 101 }, { "comparator", "GreaterEqual" }, { "number", 1 } } } });
+                api.Store.ConfigureQuests(quests);
                 api.Store.QuestCommand(ticket, "accept", "Starter_Tour_01", "NPC_Guide_A", "quest-accept-1");
                 Assert.Equal(false, Native(api, native, new NativeInventoryRequest { Method = "QuestZoneEvent", ZoneCode = "Decor/Arabia1/Decor_Ara1C_Out_A" })["accepted"]);
                 Assert.Equal(true, Native(api, native, new NativeInventoryRequest { Method = "QuestZoneEvent", ZoneCode = "Decor/Arabia1/Decor_Ara1B_Out_A" })["accepted"]);
                 Assert.Equal(true, Native(api, native, new NativeInventoryRequest { Method = "QuestEntityEvent", EventKind = "EntityTouched", EntityId = "Ara1_Fountain" })["accepted"]);
                 Assert.Equal(true, Native(api, native, new NativeInventoryRequest { Method = "QuestEntityEvent", EventKind = "EntityStateReached", EntityId = "Ara1_Fountain", State = "Ara1_Fountain_On" })["accepted"]);
                 Assert.Equal(2, api.Store.GetAccount(ticket).Quests.Entries["Starter_Tour_01"].Status);
+                Assert.Contains(5L, api.Store.GetAccount(ticket).Quests.Entries["Starter_Tour_01"].Objectives);
                 Assert.Equal(true, Native(api, native, new NativeInventoryRequest { Method = "QuestQuizEvent", QuizCode = "Quiz_Ara1_01", QuizValue = 7 })["accepted"]);
                 Assert.Equal(3, api.Store.GetAccount(ticket).Quests.Entries["Starter_Tour_01"].Status);
             }

@@ -164,6 +164,23 @@ namespace MideNix.Tests
             }
         }
 
+        // A match value too long as a whole is refused, and the acknowledgement of a batch that the
+        // rate limit refuses still counts, so the events it let go don't force a resync.
+        [Fact]
+        public void MatchRelayRefusesALongValueAndKeepsARefusedBatchsAcknowledgement()
+        {
+            var match = new MatchRelay(new MatchSport { Burst = 1, Rate = 0 }, null, 0);
+            match.Join(1, 0); match.Join(2, 0); match.BeginLoading(1, 0);
+            Assert.Equal("A match value is too large.", match.Publish(1, new[] { new MatchAction { Input = "say", Values = new string('x', 3000) } }, 0, 0));
+            Assert.Null(match.Publish(1, new[] { new MatchAction { Input = "say" } }, 0, 0));
+            Assert.Null(match.Publish(2, new[] { new MatchAction { Input = "say" } }, 0, 0));
+            Assert.Null(match.Publish(1, new MatchAction[0], 2, 0));
+            Assert.Contains("rate limit", match.Publish(2, new[] { new MatchAction { Input = "say" } }, 2, 0));
+            bool resync;
+            match.Pending(2, out resync);
+            Assert.False(resync);
+        }
+
         [Fact]
         public void SilverAttachedToANativeLetterReachesItsRecipient()
         {
@@ -181,6 +198,11 @@ namespace MideNix.Tests
                 Assert.Equal(40, mail["goldValue"]);
                 ContentStoreTests.Native(api, recipient, new NativeInventoryRequest { Method = "PostalTakeMoney", ObjectiveId = (int)mail["id"] });
                 ContentStoreTests.Native(api, recipient, new NativeInventoryRequest { Method = "PostalTakeItem", ObjectiveId = (int)mail["id"], GoodId = shirt });
+                // A returned letter brings its silver back to the sender.
+                ContentStoreTests.Native(api, sender, new NativeInventoryRequest { Method = "PostalCreateMail", CommunityPayload = json.Serialize(new { Recipient = "Runner Two", Subject = "Back", CodSilver = 30 }) });
+                mail = (Dictionary<string, object>)((object[])ContentStoreTests.Native(api, recipient, new NativeInventoryRequest { Method = "PostalGetPaginatedMails", PageSize = 20 })["mails"])[0];
+                ContentStoreTests.Native(api, recipient, new NativeInventoryRequest { Method = "PostalReturnMail", ObjectiveId = (int)mail["id"] });
+                ContentStoreTests.Native(api, sender, new NativeInventoryRequest { Method = "PostalTakeMoney", ObjectiveId = (int)mail["id"] });
                 Assert.Equal(bought.Silver - 40, api.Store.GetAccount(first).Inventory.Silver);
                 Assert.Equal(1040, api.Store.GetAccount(second).Inventory.Silver);
                 Assert.Contains(api.Store.GetAccount(second).Inventory.Goods, good => good.Id == shirt);

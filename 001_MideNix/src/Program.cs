@@ -211,7 +211,7 @@ namespace MideNix
             IPEndPoint remote = new IPEndPoint(IPAddress.Any, 0);
             byte[] data;
             try { data = socket.Receive(ref remote); }
-            catch (SocketException e) { if (e.SocketErrorCode == SocketError.TimedOut) return false; throw; }
+            catch (SocketException e) { if (e.SocketErrorCode == SocketError.TimedOut || e.SocketErrorCode == SocketError.ConnectionReset) return false; throw; }
 
             ulong received = MonotonicMilliseconds();
             int current = ++number;

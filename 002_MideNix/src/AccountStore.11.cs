@@ -357,7 +357,7 @@ namespace MideNix
 
         /// <summary>
         /// Starting at the current step, each objective is recorded when satisfied, machine uses
-        /// are counted, and reversible state-based objectives are un-recorded. A step finishes only
+        /// are counted, and unsatisfied reversible state-based objectives are un-recorded. A step finishes only
         /// when every objective id is recorded. Then the step advances, machine counts reset, and
         /// the event arguments are cleared so one event cannot also satisfy the next step, which is
         /// checked for state-based conditions only. Passing the last step sets status 3 and the
@@ -397,7 +397,7 @@ namespace MideNix
                     {
                         progress.Objectives.Add(id);
                     }
-                    else if (QuestCatalog.Flag(objective, "reversible") && PersistentObjective(QuestCatalog.Map(QuestCatalog.Field(objective, "validation"))))
+                    else if (!satisfied && QuestCatalog.Flag(objective, "reversible") && PersistentObjective(QuestCatalog.Map(QuestCatalog.Field(objective, "validation"))))
                     {
                         progress.Objectives.Remove(id);
                     }

@@ -135,13 +135,14 @@ namespace MideNix
       // Publish calls it only to get that check.
       StringBuilder text = new StringBuilder();
       Write(value, text, 0);
+      if (text.Length > MaximumValue) throw new ArgumentException("A match value is too large.");
       return text.ToString();
     }
 
     private static void Write(object value, StringBuilder text, int depth)
     {
       // The length test runs before each value is appended, so it fires as soon as the growing
-      // output has passed MaximumValue.
+      // output has passed MaximumValue; the public Write tests the finished text once more.
       if (depth > 6 || text.Length > MaximumValue) throw new ArgumentException("A match value is too large.");
       if (value == null) { text.Append("null"); return; }
       if (value is bool) { text.Append((bool)value ? "true" : "false"); return; }
@@ -450,7 +451,9 @@ namespace MideNix
         if (problems != null) return problems;
       }
       // Trims up to the lowest Ack among other present members and this call's acknowledgement,
-      // e.g. their acks 7 and 5 with acknowledged 9 remove events through sequence 5.
+      // e.g. their acks 7 and 5 with acknowledged 9 remove events through sequence 5. The
+      // acknowledgement is committed here, so a batch refused below cannot leave it behind Trimmed.
+      member.Ack = acknowledged;
       long keep = acknowledged;
       foreach (MatchMember value in Members) if (!value.Left && value != member) keep = Math.Min(keep, value.Ack);
       int removed = 0;
@@ -462,8 +465,8 @@ namespace MideNix
       // Tokens refill at Rate per second up to Burst, e.g. 2 tokens after 1500 ms at Rate 4 gives
       // 8, and a batch needs one token per action and must fit whole.
       if (actions.Count > 0) { if (now < member.TokensAt) return "The match clock is invalid."; tokens = Math.Min(Sport.Burst, member.Tokens + (now - member.TokensAt) * Sport.Rate / 1000.0); if (actions.Count > tokens) return "The rate limit of match events was reached; retry after a short wait."; }
-      // Acknowledgement and state are committed only once every rejection path has been passed.
-      member.Ack = acknowledged; member.State = state;
+      // State is committed only once every rejection path has been passed.
+      member.State = state;
       if (actions.Count > 0) { member.Tokens = tokens - actions.Count; member.TokensAt = now; }
       foreach (MatchAction action in actions)
       {
