@@ -179,7 +179,7 @@ namespace MideNix
         /// names alone: missing names last, then by name ignoring case, then ordinally. Names are
         /// unique ignoring case, so the order never changes which account a lookup finds.
         /// </summary>
-        private static int LocationCompare(int avatarId, string left, string right)
+        private static int RecipientNameCompare(int avatarId, string left, string right)
         {
             if (left == null || right == null) return left == null ? (right == null ? 0 : 1) : -1;
             int order = string.Compare(left, right, StringComparison.OrdinalIgnoreCase);

@@ -121,8 +121,8 @@ public sealed partial class AccountStore
         sessions.Remove(intent.CoordinatorTicket);
         // The keys are copied into a list first because entries are removed from
         // nativeLaunchGrants while the loop runs over them.
-        List<string> stale = new List<string>(nativeLaunchGrants.Keys);
-        foreach (string native in stale)
+        List<string> grantTickets = new List<string>(nativeLaunchGrants.Keys);
+        foreach (string native in grantTickets)
         {
             NativeLaunchGrant grant = nativeLaunchGrants[native];
             // Several grants can share one WebTicket, and every one that matches is removed.
@@ -172,8 +172,8 @@ public sealed partial class AccountStore
     {
         // The class number chooses the cabin by its zero-based index. An unnamed class gives 3, so
         // the character boards Cabins[2].
-        int cat = FlightClassNumber(className);
-        CityLocation cabin = CityLocations.Cabins[cat - 1];
+        int classNumber = FlightClassNumber(className);
+        CityLocation cabin = CityLocations.Cabins[classNumber - 1];
         // Origin stays null when no airport is in homeRegion. When several airports match, the
         // last one in the array wins.
         string origin = null;
@@ -184,7 +184,7 @@ public sealed partial class AccountStore
         // The travel to the cabin is requested before the FlightRecord is written. If the request
         // throws, no flight is recorded and nothing is saved.
         RequestNativeTourTravel(nativeTicket, cabin.Scene, true);
-        account.Avatar.Flight = new FlightRecord { From = origin, To = destination.Scene, Class = cat };
+        account.Avatar.Flight = new FlightRecord { From = origin, To = destination.Scene, Class = classNumber };
         Save();
         // travelId is read after the travel request, so the client gets the session's id as it
         // stands after that request.
@@ -195,7 +195,7 @@ public sealed partial class AccountStore
             name = destination.Name,
             region = destination.Region,
             cabin = cabin.Scene,
-            flightClass = flightClassNames[cat - 1]
+            flightClass = flightClassNames[classNumber - 1]
         };
     }
 
@@ -295,10 +295,10 @@ public sealed partial class AccountStore
         {
             // A fresh AvatarRecord is used only for its default zone and coordinates. The angles
             // are zeroed and OutdoorReturn is cleared.
-            AvatarRecord beside = new AvatarRecord();
-            avatar.Zone = beside.Zone;
+            AvatarRecord defaults = new AvatarRecord();
+            avatar.Zone = defaults.Zone;
             avatar.OutdoorReturn = null;
-            avatar.X = beside.X; avatar.Y = beside.Y; avatar.Z = beside.Z;
+            avatar.X = defaults.X; avatar.Y = defaults.Y; avatar.Z = defaults.Z;
             avatar.AngleX = 0.0; avatar.AngleY = 0.0; avatar.AngleZ = 0.0;
         }
         // A landing is left pending only when the destination is known and differs from where the
@@ -324,9 +324,9 @@ public sealed partial class AccountStore
         {
             // This is the time since the last world update. If the last update was 4 seconds ago,
             // the landing is issued; if it was 11 seconds ago, it waits.
-            TimeSpan remaining = DateTime.UtcNow - session.LastWorldUpdateUtc;
+            TimeSpan sinceUpdate = DateTime.UtcNow - session.LastWorldUpdateUtc;
             // The landing is held back while the account is still marked for a native launch.
-            if (remaining.TotalSeconds <= 10.0 && !nativeLaunchAccounts.Contains(self.Id))
+            if (sinceUpdate.TotalSeconds <= 10.0 && !nativeLaunchAccounts.Contains(self.Id))
             {
                 // Queues the landing as a travel. Raising TravelRequestedId puts it above
                 // TravelCompletedId until the client finishes, and clearing FlightLanding and

@@ -253,8 +253,8 @@ public sealed partial class AccountStore {
                     // For example, with TravelRequestedId 4 the file must carry TravelCompletedId
                     // 4 and a Zone equal to TravelScene. Otherwise TravelError is set and no
                     // position is applied.
-                    bool macthedTravel = raw.TryGetValue("TravelCompletedId", out completedRaw) && completedRaw is int && (int)completedRaw == session.TravelRequestedId;
-                    if (session.TravelRequestedId <= session.TravelCompletedId || session.TravelScene != updateZone || !macthedTravel) {
+                    bool matchedTravel = raw.TryGetValue("TravelCompletedId", out completedRaw) && completedRaw is int && (int)completedRaw == session.TravelRequestedId;
+                    if (session.TravelRequestedId <= session.TravelCompletedId || session.TravelScene != updateZone || !matchedTravel) {
                         session.TravelError = "The room change was rejected because it did not match an active destination request.";
                         continue;
                     }
@@ -323,10 +323,10 @@ public sealed partial class AccountStore {
             if (force || DateTime.UtcNow >= nextSave) { Save(); nextSave = DateTime.UtcNow.AddSeconds(5); }
         }
         // Each bridge kind runs over every session before the next kind starts.
-        List<LocalSession> chatSessions = new List<LocalSession>(sessions.Values);
-        foreach (LocalSession session in chatSessions) if (session.Native && session.Active) PollChatBridge(session);
-        foreach (LocalSession session in chatSessions) if (session.Native && session.Active) PollNativeInventoryBridge(session);
-        foreach (LocalSession session in chatSessions) if (session.Native && session.Active) PollRaceBridge(session);
+        List<LocalSession> bridgeSessions = new List<LocalSession>(sessions.Values);
+        foreach (LocalSession session in bridgeSessions) if (session.Native && session.Active) PollChatBridge(session);
+        foreach (LocalSession session in bridgeSessions) if (session.Native && session.Active) PollNativeInventoryBridge(session);
+        foreach (LocalSession session in bridgeSessions) if (session.Native && session.Active) PollRaceBridge(session);
         // Write complete pending-slot snapshots only after inventory arrivals have
         // updated the companion bridge and the server-side bought/transferred queues.
         foreach (LocalSession session in new List<LocalSession>(sessions.Values)) {

@@ -489,10 +489,10 @@ namespace MideNix
             if (!won && (result.Outcome != "loss" || result.Value != 0) && (result.Outcome != "draw" || result.Value != 0.5)) return false;
             Dictionary<string, double> stats = result.Statistics;
             if (!TeamSnapshotValid(result.Sport, result.Outcome, stats)) return false;
-            double boolean, official, time, level, size;
+            double matchWon, official, time, level, size;
             // Besides TeamSnapshotValid's checks, the official-mode statistic must agree with
             // result.Official.
-            if (!stats.TryGetValue("match_isMatchWon", out boolean) || boolean != (won ? 1 : 0) || !stats.TryGetValue("match_isOfficialMode", out official) || official != (result.Official ? 1 : 0) || !stats.TryGetValue("match_matchTimeInMs", out time) || !stats.TryGetValue("match_opponentTeamAverageLevel", out level) || !stats.TryGetValue("team_teamSize", out size)) return false;
+            if (!stats.TryGetValue("match_isMatchWon", out matchWon) || matchWon != (won ? 1 : 0) || !stats.TryGetValue("match_isOfficialMode", out official) || official != (result.Official ? 1 : 0) || !stats.TryGetValue("match_matchTimeInMs", out time) || !stats.TryGetValue("match_opponentTeamAverageLevel", out level) || !stats.TryGetValue("team_teamSize", out size)) return false;
             bool soccer = result.Sport == "football"; bool mission = QuestCatalog.Flag(parameters, "isTeamMission"); double scored, conceded;
             if (!stats.TryGetValue(soccer ? "team_goalsScored" : "team_teamScore", out scored) || !stats.TryGetValue(soccer ? "team_goalsConceded" : "team_opponentTeamScore", out conceded)) return false;
             if (QuestCatalog.Flag(parameters, "isVictoryNeeded") && !won) return false;

@@ -423,7 +423,7 @@ namespace MideNix {
             return group != null && (groupId == null || group.Id == groupId);
         }
 
-        private string GroupChatMembers(int avatarId) {
+        private string GroupChatId(int avatarId) {
             var group = FindGroupForAvatar(avatarId);
             // Returns the group id as the chat key, or null when the avatar is in no group.
             return group == null ? null : group.Id;

@@ -620,8 +620,8 @@ public sealed partial class AccountStore
                 foreach (PendingAsk ask in pendingAsks) if (ask.Asker == self) busy++;
                 // An asker may hold at most 16 unanswered asks.
                 if (busy >= 16) throw new ArgumentException("Wait for your earlier requests to be answered.");
-                LocalSession send = GameSessionOfAvatar(other);
-                if (send == null)
+                LocalSession recipientSession = GameSessionOfAvatar(other);
+                if (recipientSession == null)
                 {
                     // An offline recipient creates no pending ask. The asker's own session gets an
                     // error event with code 3 instead.
@@ -630,16 +630,16 @@ public sealed partial class AccountStore
                 }
                 pendingAsks.Add(new PendingAsk { Asker = self, Recipient = other, RequestId = requestId,
                     ExpiresUtc = DateTime.UtcNow.AddMilliseconds(Math.Max(1000, Math.Min(600000, (int)request.Quantity))) });
-                PushNotificationEvent(send, "notification", requestId, code, self, account.Avatar.Name);
+                PushNotificationEvent(recipientSession, "notification", requestId, code, self, account.Avatar.Name);
                 return new { requestId = requestId, delivered = true };
             }
             case "NotificationNotify":
             {
                 if (other == 0 || other == self || code < 0 || code > 255) throw new ArgumentException("Invalid notification.");
-                LocalSession send = GameSessionOfAvatar(other);
-                if (send != null)
+                LocalSession recipientSession = GameSessionOfAvatar(other);
+                if (recipientSession != null)
                 {
-                    PushNotificationEvent(send, "notification", requestId, code, self, account.Avatar.Name);
+                    PushNotificationEvent(recipientSession, "notification", requestId, code, self, account.Avatar.Name);
                     return new { requestId = requestId, delivered = true };
                 }
                 return new { requestId = requestId, delivered = false, kept = request.EquipNow == 1 && PushNotification(other, code, self, account.Avatar.Name, true) };
@@ -652,9 +652,9 @@ public sealed partial class AccountStore
                 PendingAsk found = pendingAsks.Find(delegate(PendingAsk value) { return value.Asker == other && value.RequestId == requestId && value.Recipient == self; });
                 if (found == null) return new { requestId = requestId, delivered = false };
                 pendingAsks.Remove(found);
-                LocalSession back = GameSessionOfAvatar(other);
-                if (back != null) PushNotificationEvent(back, "answer", requestId, code, self, account.Avatar.Name);
-                return new { requestId = requestId, delivered = back != null };
+                LocalSession askerSession = GameSessionOfAvatar(other);
+                if (askerSession != null) PushNotificationEvent(askerSession, "answer", requestId, code, self, account.Avatar.Name);
+                return new { requestId = requestId, delivered = askerSession != null };
             }
             case "NotificationAskList":
             {
@@ -709,8 +709,8 @@ public sealed partial class AccountStore
             if (ask.ExpiresUtc <= now)
             {
                 pendingAsks.RemoveAt(index);
-                LocalSession back = GameSessionOfAvatar(ask.Asker);
-                if (back != null) PushNotificationEvent(back, "timeout", ask.RequestId, 0, 0, null);
+                LocalSession askerSession = GameSessionOfAvatar(ask.Asker);
+                if (askerSession != null) PushNotificationEvent(askerSession, "timeout", ask.RequestId, 0, 0, null);
             }
         }
         // Stale inboxes of vanished sessions are swept only when there are more inboxes than

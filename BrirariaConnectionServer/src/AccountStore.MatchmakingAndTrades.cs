@@ -36,7 +36,7 @@ namespace MideNix {
         portalNotices.RemoveAll(notice => now >= notice.Expires);
         for (int index = 0; index < portalSearches.Count; index++) {
             PortalSearch left = portalSearches[index];
-            MatchSport game = PortalSport(new PortalGame { Activity = left.Activity, Map = left.Map });
+            MatchSport sport = PortalSport(new PortalGame { Activity = left.Activity, Map = left.Map });
             List<PortalSearch> compatible = new List<PortalSearch>();
             compatible.Add(left);
             int members = left.Members.Count;
@@ -54,7 +54,7 @@ namespace MideNix {
             }
             // No room is possible: fewer than two searches, a closed sport, or too few members.
             // The anchor just keeps waiting unless it has passed its time limit.
-            if (compatible.Count < 2 || game == null || members < game.MinMembers) {
+            if (compatible.Count < 2 || sport == null || members < sport.MinMembers) {
                 // MatchingWaitSeconds is in seconds and timestamps are in milliseconds; with 60
                 // seconds, a search started at 1000 times out once now reaches 61000.
                 if (now - left.Started >= portalRules.MatchingWaitSeconds * 1000L) {
@@ -138,19 +138,19 @@ namespace MideNix {
             kind = MatchRelay.Write(gameType);
             if (kind.Length > PortalGamesPerActivity || !(options is IDictionary<string, object>) || MatchRelay.Write(options).Length > 2048) return PortalMap("code","InvalidOptions");
         } catch (ArgumentException) { return PortalMap("code","InvalidOptions"); }
-        PortalSearch left = new PortalSearch { Leader = seat.AvatarId, Activity = seat.Activity, Kind = kind, GameType = gameType, Options = options,
+        PortalSearch search = new PortalSearch { Leader = seat.AvatarId, Activity = seat.Activity, Kind = kind, GameType = gameType, Options = options,
             Map = PortalText(infos,"map",PortalGamesPerActivity), Started = RaceNow(), Group = PortalFlag(data,"group"),
             Low = Math.Max(1, PortalInt(infos, "minSportLevel", portalRules.MatchingLowLevel)), High = Math.Min(100, PortalInt(infos, "maxSportLevel", portalRules.MatchingHighLevel)), Level = ActivityLevel(account, seat.Activity),
             MaxPlayers = PortalInt(infos,"maxPlayers",2), Teams = PortalInt(infos,"numberOfTeams",2), PerTeam = PortalInt(infos,"playersPerTeam",0)};
-        if (left.MaxPlayers < 2 || left.MaxPlayers > 16 || left.Teams < 1 || left.Teams > 8) return PortalMap("code","InvalidOptions");
+        if (search.MaxPlayers < 2 || search.MaxPlayers > 16 || search.Teams < 1 || search.Teams > 8) return PortalMap("code","InvalidOptions");
         // With no players-per-team given, it becomes the ceiling of MaxPlayers / Teams: for 5
         // players and 2 teams, (5 + 1) / 2 = 3.
-        if (left.PerTeam < 1) left.PerTeam = Math.Max(1, (left.MaxPlayers + left.Teams - 1) / left.Teams);
-        if (PortalSport(new PortalGame { Activity = left.Activity, Map = left.Map }) == null) return PortalMap("code","SportClosed");
+        if (search.PerTeam < 1) search.PerTeam = Math.Max(1, (search.MaxPlayers + search.Teams - 1) / search.Teams);
+        if (PortalSport(new PortalGame { Activity = search.Activity, Map = search.Map }) == null) return PortalMap("code","SportClosed");
         // A player whose own level falls outside the requested range cannot create the search.
-        if (left.Level < left.Low || left.Level > left.High) return PortalMap("code","AccessDenied");
-        left.Members.Add(seat.AvatarId);
-        if (left.Group) {
+        if (search.Level < search.Low || search.Level > search.High) return PortalMap("code","AccessDenied");
+        search.Members.Add(seat.AvatarId);
+        if (search.Group) {
             TemporaryGroupRecord group = FindGroupForAvatar(seat.AvatarId);
             // Only the leader of a temporary group may search for the group.
             if (group == null || group.LeaderAvatarId != seat.AvatarId) return PortalMap("code","AccessDeniedToGroupMember");
@@ -162,16 +162,16 @@ namespace MideNix {
                 PortalSeat mate = PortalSeatOfAvatar(avatar);
                 // A group mate joins only if seated in the same activity, not already in a room
                 // and not already searching.
-                if (avatar != seat.AvatarId && !busy.Contains(avatar) && mate != null && mate.Activity == seat.Activity && PortalGameOf(avatar) == null && !PortalSearching(avatar)) left.Members.Add(avatar);
+                if (avatar != seat.AvatarId && !busy.Contains(avatar) && mate != null && mate.Activity == seat.Activity && PortalGameOf(avatar) == null && !PortalSearching(avatar)) search.Members.Add(avatar);
             }
             // A group larger than MaxPlayers is rejected before the search is queued.
-            if (left.Members.Count > left.MaxPlayers) return PortalMap("code","TooManyGroupMembers");
+            if (search.Members.Count > search.MaxPlayers) return PortalMap("code","TooManyGroupMembers");
         }
-        portalSearches.Add(left);
-        PortalTellWaiting(left.Activity, left.Kind);
+        portalSearches.Add(search);
+        PortalTellWaiting(search.Activity, search.Kind);
         // The reply gives the time limit in milliseconds and every avatar id that was added to the
         // search.
-        return PortalMap("code","MatchingOK","players",PortalWaiting(left),"duration",portalRules.MatchingWaitSeconds * 1000,"members",left.Members.ToArray());
+        return PortalMap("code","MatchingOK","players",PortalWaiting(search),"duration",portalRules.MatchingWaitSeconds * 1000,"members",search.Members.ToArray());
     }
     /// <summary>
     /// Builds the portalNotices Lua fragment for the session's avatar, or an empty string when

@@ -185,8 +185,8 @@ namespace MideNix
             int oldDash = before == null ? -1 : before.LastIndexOf('-');
             int newDash = after == null ? -1 : after.LastIndexOf('-');
             if (oldDash < 0 || newDash < 0) return 2;
-            int price = before.Substring(0, oldDash) == after.Substring(0, newDash) ? 0 : 1;
-            return price + (before.Substring(oldDash + 1) == after.Substring(newDash + 1) ? 0 : 1);
+            int changed = before.Substring(0, oldDash) == after.Substring(0, newDash) ? 0 : 1;
+            return changed + (before.Substring(oldDash + 1) == after.Substring(newDash + 1) ? 0 : 1);
         }
 
         /// <summary>

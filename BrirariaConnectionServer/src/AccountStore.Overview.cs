@@ -25,22 +25,22 @@ namespace MideNix
         /// </summary>
         private object ClubPage(AccountRecord account)
         {
-            var pages = new List<object>();
+            var sections = new List<object>();
             var club = ClubOrNone(account.Avatar.Id);
             if (club != null)
             {
                 var information = new List<object> { OverviewRow(false, "Name", club.Name) };
                 if (!String.IsNullOrEmpty(club.Description)) information.Add(OverviewRow(false, "About", club.Description));
                 information.Add(OverviewRow(false, "Members", club.Members.Count.ToString(CultureInfo.InvariantCulture)));
-                pages.Add(OverviewSection("Club", information, new[] { 2, 5 }));
+                sections.Add(OverviewSection("Club", information, new[] { 2, 5 }));
                 var members = new List<object>();
                 // Two passes over the same member list: the true pass keeps only the president,
                 // and the false pass keeps everyone else.
-                foreach (var role in new[] { true, false })
+                foreach (var presidentPass in new[] { true, false })
                 {
                     foreach (var memberId in club.Members)
                     {
-                        if ((memberId == club.PresidentId) != role) continue;
+                        if ((memberId == club.PresidentId) != presidentPass) continue;
                         var member = SocialAvatar(memberId);
                         if (member == null) continue;
                         // The row is marked as the player's own when the member record is the very
@@ -48,15 +48,15 @@ namespace MideNix
                         members.Add(OverviewRow(
                             object.ReferenceEquals(member, account),
                             member.Avatar.Name,
-                            role ? "President" : "Member",
+                            presidentPass ? "President" : "Member",
                             ActivityLevel(member, "Identity").ToString(CultureInfo.InvariantCulture)));
                     }
                 }
-                pages.Add(OverviewSection("Members", members, new[] { 13, 7, 5 }, "Name", "Role", "Level"));
+                sections.Add(OverviewSection("Members", members, new[] { 13, 7, 5 }, "Name", "Role", "Level"));
                 // Extra sections are appended after the member table, so they always come last.
-                ClubPageExtras(account, club, pages);
+                ClubPageExtras(account, club, sections);
             }
-            return new { view = "Club", activity = "City", sections = pages.ToArray() };
+            return new { view = "Club", activity = "City", sections = sections.ToArray() };
         }
 
         /// <summary>
@@ -115,9 +115,9 @@ namespace MideNix
                         president == null ? "" : president.Avatar.Name));
                 }
             }
-            var pages = new List<object>();
-            if (rows.Count > 0) pages.Add(OverviewSection("Clubs", rows, new[] { 12, 5, 8 }, "Name", "Members", "President"));
-            return new { view = "Clubs", activity = "City", sections = pages.ToArray() };
+            var sections = new List<object>();
+            if (rows.Count > 0) sections.Add(OverviewSection("Clubs", rows, new[] { 12, 5, 8 }, "Name", "Members", "President"));
+            return new { view = "Clubs", activity = "City", sections = sections.ToArray() };
         }
 
         /// <summary>
@@ -144,7 +144,7 @@ namespace MideNix
             if (view != "Statistics" && view != "Rankings") throw new ArgumentException("Unknown overview page.");
             if (activity == null || Array.IndexOf(overviewActivities, activity) < 0) throw new ArgumentException("Unknown overview activity.");
             string activityAxis = activity == "City" ? "Identity" : activity;
-            var pages = new List<object>();
+            var sections = new List<object>();
             // Ski and Bobsleigh records get an extra run column from RecordKind, and use different
             // column widths.
             bool winterPresentation = activity == "Ski" || activity == "Bobsleigh";
@@ -172,8 +172,8 @@ namespace MideNix
                     if (index >= OverviewRankingRows && !self) continue;
                     ladderRows.Add(OverviewRow(self, (index + 1).ToString(CultureInfo.InvariantCulture), ladder[index].Key.Avatar.Name, ActivityLevel(ladder[index].Key, activityAxis).ToString(CultureInfo.InvariantCulture), ladder[index].Value.ToString(CultureInfo.InvariantCulture)));
                 }
-                pages.Add(OverviewSection("Ranking", ladderRows, new[] { 3, 13, 5, 7 }, "#", "Name", "Level", "Points"));
-                PortalRankingSection(account, activity, pages);
+                sections.Add(OverviewSection("Ranking", ladderRows, new[] { 3, 13, 5, 7 }, "#", "Name", "Level", "Points"));
+                PortalRankingSection(account, activity, sections);
                 var records = new List<object>();
                 foreach (var worldEvent in RecordEvents(activity))
                 {
@@ -189,10 +189,10 @@ namespace MideNix
                         records.Add(OverviewRow(mine, RecordName(worldEvent), MarkText(worldEvent, mark), holder));
                 }
                 if (records.Count > 0)
-                    pages.Add(winterPresentation
+                    sections.Add(winterPresentation
                         ? OverviewSection("Records", records, new[] { 10, 6, 5, 7 }, "Track", "Run", "Record", "Holder")
                         : OverviewSection("Records", records, new[] { 9, 7, 10 }, "Event", "Record", "Holder"));
-                return new { view = view, activity = activity, sections = pages.ToArray() };
+                return new { view = view, activity = activity, sections = sections.ToArray() };
             }
 
             var progress = ReadProgress(account, activityAxis);
@@ -225,13 +225,13 @@ namespace MideNix
                 }
                 summary.Add(OverviewRow(false, "Quests completed", finishedQuests.ToString(CultureInfo.InvariantCulture)));
                 summary.Add(OverviewRow(false, "Titles", (account.OwnedTitles == null ? 0 : account.OwnedTitles.Count).ToString(CultureInfo.InvariantCulture)));
-                pages.Add(OverviewSection("Character", summary, new[] { 3, 2 }));
+                sections.Add(OverviewSection("Character", summary, new[] { 3, 2 }));
                 var sports = new List<object>();
                 foreach (var sportActivity in overviewActivities)
                 {
                     if (sportActivity != "City") sports.Add(OverviewRow(false, OverviewSportName(sportActivity), ActivityLevel(account, sportActivity).ToString(CultureInfo.InvariantCulture), ReadProgress(account, sportActivity).Completions.ToString(CultureInfo.InvariantCulture)));
                 }
-                pages.Add(OverviewSection("Sports", sports, new[] { 3, 1, 1 }, "Sport", "Level", "Played"));
+                sections.Add(OverviewSection("Sports", sports, new[] { 3, 1, 1 }, "Sport", "Level", "Played"));
             }
             else
             {
@@ -249,7 +249,7 @@ namespace MideNix
                     // so 1 win in 8 decided matches, which is 12.5, shows as 12 %.
                     if (decided > 0) summary.Add(OverviewRow(false, "Matches won", Math.Round(100.0 * progress.Wins / decided).ToString(CultureInfo.InvariantCulture) + " %"));
                 }
-                pages.Add(OverviewSection("Progress", summary, new[] { 3, 2 }));
+                sections.Add(OverviewSection("Progress", summary, new[] { 3, 2 }));
                 var bestRows = new List<object>();
                 var bests = SportBests(account);
                 foreach (var worldEvent in RecordEvents(activity))
@@ -266,7 +266,7 @@ namespace MideNix
                     else bestRows.Add(OverviewRow(false, RecordName(worldEvent), recorded ? MarkText(worldEvent, mark) : "--"));
                 }
                 if (bestRows.Count > 0)
-                    pages.Add(winterPresentation
+                    sections.Add(winterPresentation
                         ? OverviewSection("Personal bests", bestRows, new[] { 13, 8, 7 }, "Track", "Run", "Best")
                         : OverviewSection("Personal bests", bestRows, new[] { 3, 2 }));
             }
@@ -293,8 +293,8 @@ namespace MideNix
                         ResultText(result)));
                 }
             }
-            if (results.Count > 0) pages.Add(OverviewSection("Last results", results, new[] { 5, 13, 7 }));
-            return new { view = view, activity = activity, sections = pages.ToArray() };
+            if (results.Count > 0) sections.Add(OverviewSection("Last results", results, new[] { 5, 13, 7 }));
+            return new { view = view, activity = activity, sections = sections.ToArray() };
         }
 
         /// <summary>

@@ -290,15 +290,15 @@ namespace MideNix
                 // The same 6000-character payload limit as for single letters applies here.
                 if (request.CommunityPayload == null || request.CommunityPayload.Length > 6000)
                     throw PostalFault("SERVICE_PROBLEM", "This letter is empty or exceeds its limit.");
-                var several = json.Deserialize<PostalLetter>(request.CommunityPayload);
-                if (several == null) throw PostalFault("SERVICE_PROBLEM", "This letter is empty.");
+                var letter = json.Deserialize<PostalLetter>(request.CommunityPayload);
+                if (letter == null) throw PostalFault("SERVICE_PROBLEM", "This letter is empty.");
                 InventoryTransaction(session.Ticket, operation, "postal-several", acc => {
                     EnsureCommunity();
-                    var subject = Clean(several.Subject, 40);
-                    var body = Clean(several.Body, 2000);
+                    var subject = Clean(letter.Subject, 40);
+                    var body = Clean(letter.Body, 2000);
                     // Ids stay in a list with repeats, so [7, 7] yields one chosen good against
                     // two ids and is refused as PRODUCT_LOST.
-                    var goods = several.Goods == null ? new List<long>() : new List<long>(several.Goods.Select(id => (long)id));
+                    var goods = letter.Goods == null ? new List<long>() : new List<long>(letter.Goods.Select(id => (long)id));
                     var chosen = new List<OwnedGood>();
                     foreach (var good in acc.Inventory.Goods) if (goods.Contains(good.Id)) chosen.Add(good);
                     // Mirrors the official "must not choose same goods multiple times."
@@ -306,7 +306,7 @@ namespace MideNix
                     if (chosen.Any(good => !Tradable(good)))
                         throw PostalFault("SERVICE_PROBLEM", "Bound, worn or equipped items cannot be mailed.");
                     // Negative attached silver is treated as none.
-                    int attached = Math.Max(0, several.CodSilver);
+                    int attached = Math.Max(0, letter.CodSilver);
                     // Postage per recipient is MessageSilver for up to five goods, and beyond that
                     // MessageSilver * (5 + (n - 5) * 10); seven goods cost 25 * MessageSilver.
                     int cost = chosen.Count <= 5 ? Items.Prices.MessageSilver
@@ -330,15 +330,15 @@ namespace MideNix
                         // Names are de-duplicated case-insensitively, so "Ann" and "ann" count
                         // once.
                         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                        foreach (var name in several.Names ?? new List<string>())
+                        foreach (var name in letter.Names ?? new List<string>())
                         {
                             // A null or blank name finds no one and fails the whole send as
                             // TARGET_NOT_FOUND.
                             string wanted = (name ?? "").Trim();
-                            // Before each lookup, accounts are reordered by LocationCompare
+                            // Before each lookup, accounts are reordered by RecipientNameCompare
                             // relative to the sender, and Find returns the first matching name in
                             // that order.
-                            database.Accounts.Sort((left, right) => LocationCompare(acc.Avatar.Id, left.Avatar == null ? null : left.Avatar.Name, right.Avatar == null ? null : right.Avatar.Name));
+                            database.Accounts.Sort((left, right) => RecipientNameCompare(acc.Avatar.Id, left.Avatar == null ? null : left.Avatar.Name, right.Avatar == null ? null : right.Avatar.Name));
                             var recipient = string.IsNullOrEmpty(wanted) ? null :
                                 database.Accounts.Find(item => item.Avatar != null && string.Equals(item.Avatar.Name, wanted, StringComparison.OrdinalIgnoreCase));
                             if (recipient == null) throw PostalFault("TARGET_NOT_FOUND", "Missing recipient: " + name);
@@ -525,8 +525,8 @@ namespace MideNix
         private string[] ItemBags(int itemId)
         {
             string category = Items.Get(itemId).data.category;
-            foreach (var eye in bagViews)
-                if (Array.IndexOf(eye.Value, category) >= 0) return new[] { eye.Key };
+            foreach (var bagView in bagViews)
+                if (Array.IndexOf(bagView.Value, category) >= 0) return new[] { bagView.Key };
             // Otherwise the item belongs to every activity whose equipment it fits.
             var views = new List<string>();
             foreach (string activity in brokerActivities)

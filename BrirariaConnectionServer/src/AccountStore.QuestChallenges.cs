@@ -256,16 +256,16 @@ WinterThreshold(parameters,result,"countOrangeZone","countOrangeZone",QuestCatal
 /// coordinates.
 /// </summary>
 public object GetNearbyNpcs(string ticket) { lock(gate) { AccountRecord account=RequirePlayer(ticket);
-var owned=new List<object>();
+var nearby=new List<object>();
 const double radius=1500d;
 foreach(OriginalQuestNpc npc in Quests.Npcs.Values) if(npc.Scene==account.Avatar.Zone) {
 double x=npc.X-account.Avatar.X;double y=npc.Y-account.Avatar.Y;double z=npc.Z-account.Avatar.Z;
 double distance=Math.Sqrt(x*x+y*y+z*z);
 // Distance is reported divided by 100, and interaction needs 500 or less. An NPC offset by (300,
 // 400, 0) is at 500, so it shows as 5 and can interact.
-if(distance<=radius) owned.Add(new { name=npc.Name,attributes=npc.Attributes,distance=distance/100d,canInteract=distance<=500d });
+if(distance<=radius) nearby.Add(new { name=npc.Name,attributes=npc.Attributes,distance=distance/100d,canInteract=distance<=500d });
 }
-return new { scene=account.Avatar.Zone,npcs=owned };
+return new { scene=account.Avatar.Zone,npcs=nearby };
 } }
 /// <summary>
 /// Handbook trainers and club traders open to this account pass directly. Any other NPC needs the
@@ -316,5 +316,5 @@ internal static bool LuaNpcPattern(string pattern,string name) { if(name==null)r
 /// A quest counts as public when its visible flag is set or its codeName is one of the five listed
 /// values.
 /// </summary>
-private static bool PublicQuest(Dictionary<string,object> definition) { string source=QuestCatalog.Text(definition,"codeName"); return QuestCatalog.Flag(definition,"visible") || source=="WP_CHOOSE_TENNIS" || source=="WP_CHOOSE_BASKET" || source=="WP_CHOOSE_FOOT" || source=="WP_CHOOSE_SKI" || source=="WP_CHOOSE_BOBSLEIGH"; }
+private static bool PublicQuest(Dictionary<string,object> definition) { string codeName=QuestCatalog.Text(definition,"codeName"); return QuestCatalog.Flag(definition,"visible") || codeName=="WP_CHOOSE_TENNIS" || codeName=="WP_CHOOSE_BASKET" || codeName=="WP_CHOOSE_FOOT" || codeName=="WP_CHOOSE_SKI" || codeName=="WP_CHOOSE_BOBSLEIGH"; }
 } }

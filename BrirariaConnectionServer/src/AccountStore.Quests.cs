@@ -402,17 +402,17 @@ namespace MideNix
                 // A legitimate duplicate click removed by the client cannot
                 // reward twice. One carrying a new operation identifier before
                 // a repaired quest flow has advanced is cleanly ignored.
-                OperationReceipt receiptValue;
+                OperationReceipt receipt;
                 if (account.Inventory != null && account.Inventory.Receipts != null
-                    && account.Inventory.Receipts.TryGetValue(operationId, out receiptValue))
+                    && account.Inventory.Receipts.TryGetValue(operationId, out receipt))
                 {
-                    if (receiptValue.Fingerprint != fingerprint)
+                    if (receipt.Fingerprint != fingerprint)
                     {
                         throw new ArgumentException("That operation identifier was already used for a different request.");
                     }
                     // A reused identifier with the same fingerprint returns the stored response
                     // instead of applying the event again.
-                    return json.DeserializeObject(receiptValue.Response);
+                    return json.DeserializeObject(receipt.Response);
                 }
                 // If no objective is current, the method answers accepted false and returns before
                 // InventoryTransaction, so this path records no receipt.
@@ -462,12 +462,12 @@ namespace MideNix
                 // double, so 12.5 always yields "quiz:code:12.5". Two scores that differ only in
                 // later digits give different fingerprints.
                 string fingerprint = "quiz:" + quizCode + ":" + value.ToString("R", CultureInfo.InvariantCulture);
-                OperationReceipt receiptValue;
+                OperationReceipt receipt;
                 if (account.Inventory != null && account.Inventory.Receipts != null
-                    && account.Inventory.Receipts.TryGetValue(operationId, out receiptValue))
+                    && account.Inventory.Receipts.TryGetValue(operationId, out receipt))
                 {
-                    if (receiptValue.Fingerprint != fingerprint) throw new ArgumentException("That operation identifier was already used for a different request.");
-                    return json.DeserializeObject(receiptValue.Response);
+                    if (receipt.Fingerprint != fingerprint) throw new ArgumentException("That operation identifier was already used for a different request.");
+                    return json.DeserializeObject(receipt.Response);
                 }
                 if (!HasCurrentQuizObjective(account, quizCode)) return new Dictionary<string, object> { { "accepted", false } };
             }
@@ -502,15 +502,15 @@ namespace MideNix
             {
                 AccountRecord account = RequirePlayer(ticket);
                 string fingerprint = "zone:" + zone;
-                OperationReceipt receiptValue;
+                OperationReceipt receipt;
                 if (account.Inventory != null && account.Inventory.Receipts != null
-                    && account.Inventory.Receipts.TryGetValue(operationId, out receiptValue))
+                    && account.Inventory.Receipts.TryGetValue(operationId, out receipt))
                 {
-                    if (receiptValue.Fingerprint != fingerprint)
+                    if (receipt.Fingerprint != fingerprint)
                     {
                         throw new ArgumentException("That operation identifier was already used for a different request.");
                     }
-                    return json.DeserializeObject(receiptValue.Response);
+                    return json.DeserializeObject(receipt.Response);
                 }
                 // Both the pre-check and the transaction require an outdoor saved zone and a
                 // matching current objective. A failed check answers accepted false instead of

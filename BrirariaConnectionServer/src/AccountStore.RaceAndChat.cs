@@ -194,8 +194,8 @@ namespace MideNix
             // update within the last 10 seconds.
             if (senderAccount.Avatar == null || (DateTime.UtcNow - sender.LastWorldUpdateUtc).TotalSeconds > 10)
                 throw new ArgumentException("Enter the city and wait for your character to appear before chatting.");
-            string groupMembers = request.Scope == "group" ? GroupChatMembers(senderAccount.Avatar.Id) : null;
-            if (request.Scope == "group" && groupMembers == null) throw new ArgumentException("You are not in a temporary group.");
+            string groupId = request.Scope == "group" ? GroupChatId(senderAccount.Avatar.Id) : null;
+            if (request.Scope == "group" && groupId == null) throw new ArgumentException("You are not in a temporary group.");
             long clubId = request.Scope == "club" ? ClubChatId(senderAccount.Avatar.Id) : 0L;
             if (request.Scope == "club" && clubId == 0L) throw new ArgumentException("You don't have a club for now.");
             AccountRecord recipient = null;
@@ -234,7 +234,7 @@ namespace MideNix
                 // distance of at most 5000 units (25,000,000 is 5000 squared) with no block check.
                 // The remaining scope, city, matches on faction alone.
                 bool eligible = request.Scope == "whisper" ? session.AccountId == sender.AccountId || session.AccountId == recipient.Id
-                    : request.Scope == "group" ? IsTemporaryGroupMember(account.Avatar.Id, groupMembers) && !blocked
+                    : request.Scope == "group" ? IsTemporaryGroupMember(account.Avatar.Id, groupId) && !blocked
                     : request.Scope == "club" ? ClubChatId(account.Avatar.Id) == clubId && !blocked
                     : request.Scope == "nearby" ? account.Avatar.Zone == senderAccount.Avatar.Zone
                         && DistanceSquared(account.Avatar, senderAccount.Avatar) <= 25000000.0

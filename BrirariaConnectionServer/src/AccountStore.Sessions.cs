@@ -241,7 +241,7 @@ namespace MideNix {
     /// Trims the name before matching it: "  Ann " becomes "Ann". The first character must be a
     /// letter or digit, and the whole name must be 3 to 24 characters.
     /// </summary>
-    AvatarRecord CreateAvatar(string ticket, string name, int height, double build, string gender, string head, string hair, bool recoveredCreationControls) {
+    AvatarRecord CreateAvatar(string ticket, string name, int height, double build, string gender, string head, string hair, bool presetCreationControls) {
       if (name != null) name = name.Trim();
       if (name == null || !Regex.IsMatch(name, @"\A[A-Za-z0-9][A-Za-z0-9 _-]{2,23}\z")) throw new ArgumentException("Use 3–24 letters, numbers, spaces, underscores or hyphens for the character name.");
       if (gender != "M" && gender != "F") throw new ArgumentException("Choose a supported character appearance.");
@@ -250,7 +250,7 @@ namespace MideNix {
       head = head ?? CharacterAppearanceCatalog.DefaultHead(gender);
       hair = hair ?? CharacterAppearanceCatalog.DefaultHair(gender);
       if (!CharacterAppearanceCatalog.IsHead(head) || !CharacterAppearanceCatalog.IsHair(hair)) throw new ArgumentException("Choose a face and hairstyle from the original character-creation catalog.");
-      if (recoveredCreationControls) {
+      if (presetCreationControls) {
         // The native slider is in centimetres: the male range is 1.75-1.95m
         // and the female range is 1.60-1.80m. The three prototype positions
         // therefore map to the visible minimum, middle and maximum values.

@@ -51,15 +51,15 @@ namespace MideNix {
             foreach (OriginalTrickLeaf leaf in tree.leaves) {
                 OriginalTrick trick = Items.Tricks.Require(leaf.code);
                 bool usable = Items.Tricks.Usable(trick.itemId);
-                bool quest = Items.Tricks.QuestOnly(leaf.code);
+                bool questOnly = Items.Tricks.QuestOnly(leaf.code);
                 // Unusable and quest-only leaves report a cost of zero; they can never be learned
                 // here anyway.
-                int cost = usable && !quest ? Items.Tricks.LearningCost(leaf.code) : 0;
+                int cost = usable && !questOnly ? Items.Tricks.LearningCost(leaf.code) : 0;
                 bool prerequisites = TalentTrees.PrerequisitesLearned(leaf.code, owned);
-                bool learnable = usable && !quest && !owned.Contains(leaf.code) && prerequisites && cost <= available;
+                bool learnable = usable && !questOnly && !owned.Contains(leaf.code) && prerequisites && cost <= available;
                 talents.Add(new { code = leaf.code, itemId = trick.itemId, data = trick.data,
                     parents = leaf.parents, cost = cost, owned = owned.Contains(leaf.code),
-                    questOnly = quest, enabled = usable, unlocked = prerequisites, canLearn = learnable });
+                    questOnly = questOnly, enabled = usable, unlocked = prerequisites, canLearn = learnable });
             }
             // The reset prices fall back to 0 when no progression rules are configured. These are
             // the flat configured prices, while GetTalentResetCosts and ResetTalents may scale the
@@ -424,14 +424,14 @@ namespace MideNix {
                     // The filters map active, ready and completed to statuses 2, 3 and 4;
                     // unstarted quests are excluded by any filter other than all.
                     if (filter != "all" && (q == null || q.Status != (filter == "active" ? 2 : filter == "ready" ? 3 : 4))) continue;
-                    string campaign = null;
+                    string challengeMode = null;
                     // The challenge mode is reported only for active quests with an unofficial
                     // challenge. An ArgumentException from the lookup is swallowed and leaves the
                     // mode null.
-                    if (q != null && q.Status == 2) { try { QuestChallengeSpec challenge = QuestChallenge(account, code); campaign = challenge.Official ? null : challenge.SportModeId; } catch (ArgumentException) { } }
+                    if (q != null && q.Status == 2) { try { QuestChallengeSpec challenge = QuestChallenge(account, code); challengeMode = challenge.Official ? null : challenge.SportModeId; } catch (ArgumentException) { } }
                     entries.Add(new { code = code, id = QuestCatalog.Number(definition, "id", 0), status = q == null ? 1 : q.Status, step = q == null ? 0 : q.Step,
                         objectives = q == null ? new long[0] : new List<long>(q.Objectives).ToArray(), completions = q == null ? 0L : q.Completions,
-                        available = QuestAvailable(account, definition), canAccept = QuestNpcPoint(definition, "starting", npc), canClaim = QuestNpcPoint(definition, "ending", npc), canTalk = q != null && QuestTalkPoint(definition, q, npc, false), challengeMode = campaign,
+                        available = QuestAvailable(account, definition), canAccept = QuestNpcPoint(definition, "starting", npc), canClaim = QuestNpcPoint(definition, "ending", npc), canTalk = q != null && QuestTalkPoint(definition, q, npc, false), challengeMode = challengeMode,
                         guidance = npc == null ? QuestNpcGuidance(definition, q) : new object[0], definition = definition });
                 }
                 // Pages hold 30 entries. For example, with 65 entries, page 2 covers 30 to 59 with

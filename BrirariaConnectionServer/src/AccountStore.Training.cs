@@ -77,8 +77,8 @@ public sealed partial class AccountStore {
         // Only machine types 1, 7 and 10 produce an offer; every other type found for the NPC
         // gives an empty array.
         int type=trainingCatalog.FindMachineType(npc.Scene,npc.Name); if(type!=1&&type!=7&&type!=10)return new object[0];
-        OriginalTrainingDescription d=trainingCatalog.Require(type);
-        return new object[]{new{npc=npc.Name,scene=npc.Scene,machine=npc.Name,machineType=type,title=d.title,provenance="original-npc-machine-definition"}};
+        OriginalTrainingDescription description=trainingCatalog.Require(type);
+        return new object[]{new{npc=npc.Name,scene=npc.Scene,machine=npc.Name,machineType=type,title=description.title,provenance="original-npc-machine-definition"}};
     }
     /// <summary>
     /// Maps an outdoor NPC's Title attribute to a tutorial module name. Indoor scenes, a missing
@@ -191,9 +191,9 @@ public sealed partial class AccountStore {
     /// difficulty. Difficulty 3 with neither map therefore becomes "Level3".
     /// </summary>
     string MachineHighscoreKey(int machineType,int difficulty,string clientMap){
-        OriginalTrainingDescription d=trainingCatalog.Require(machineType);
-        string map=!String.IsNullOrEmpty(d.gameMap)?d.gameMap:(!String.IsNullOrEmpty(clientMap)?clientMap:"Level"+difficulty.ToString(CultureInfo.InvariantCulture));
-        return HighscoreKey(d.activityId,d.gameMode,map);
+        OriginalTrainingDescription description=trainingCatalog.Require(machineType);
+        string map=!String.IsNullOrEmpty(description.gameMap)?description.gameMap:(!String.IsNullOrEmpty(clientMap)?clientMap:"Level"+difficulty.ToString(CultureInfo.InvariantCulture));
+        return HighscoreKey(description.activityId,description.gameMode,map);
     }
     /// <summary>
     /// Builds Records once from the saved results while it is still null, keeping the best score
@@ -258,8 +258,8 @@ public sealed partial class AccountStore {
     /// sums throw on overflow.
     /// </summary>
     void AddExperience(AccountRecord account,string activity,int experience,bool completion){
-        ActivityProgress c=ReadProgress(account,activity);if(account.Progression==null)account.Progression=new PlayerProgression();
-        account.Progression.Activities[activity]=new ActivityProgress{Experience=checked(c.Experience+experience),Completions=checked(c.Completions+(completion?1:0)),Wins=c.Wins,Losses=c.Losses,Draws=c.Draws};
+        ActivityProgress progress=ReadProgress(account,activity);if(account.Progression==null)account.Progression=new PlayerProgression();
+        account.Progression.Activities[activity]=new ActivityProgress{Experience=checked(progress.Experience+experience),Completions=checked(progress.Completions+(completion?1:0)),Wins=progress.Wins,Losses=progress.Losses,Draws=progress.Draws};
     }
     /// <summary>
     /// Validation and the record key are computed before the transaction, and the serialized

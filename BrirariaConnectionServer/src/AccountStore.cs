@@ -657,10 +657,10 @@ namespace MideNix
                     if (shared != null && !dressed.Contains(shared)) dressed.Add(shared);
                 }
                 HashSet<long> replaced = new HashSet<long>();
-                foreach (OriginalSlot damaged in dressed)
+                foreach (OriginalSlot dressedSlot in dressed)
                 {
                     long worn;
-                    if (loadout.TryGetValue(damaged.id.ToString(CultureInfo.InvariantCulture), out worn)) replaced.Add(worn);
+                    if (loadout.TryGetValue(dressedSlot.id.ToString(CultureInfo.InvariantCulture), out worn)) replaced.Add(worn);
                 }
                 // Every key holding a replaced good is removed. A card's own earlier keys are
                 // removed too, so a card moves between slots instead of occupying two.
@@ -668,7 +668,7 @@ namespace MideNix
                 foreach (KeyValuePair<string, long> entry in loadout)
                     if (replaced.Contains(entry.Value) || (card && entry.Value == good.Id)) exiles.Add(entry.Key);
                 foreach (string key in exiles) loadout.Remove(key);
-                foreach (OriginalSlot damaged in dressed) loadout[damaged.id.ToString(CultureInfo.InvariantCulture)] = good.Id;
+                foreach (OriginalSlot dressedSlot in dressed) loadout[dressedSlot.id.ToString(CultureInfo.InvariantCulture)] = good.Id;
                 // TrickLoadouts gets a true entry for this activity each time a card is equipped
                 // here.
                 if (card) account.Inventory.TrickLoadouts[slot.Activity] = true;

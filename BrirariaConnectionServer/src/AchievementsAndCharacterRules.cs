@@ -32,8 +32,8 @@ namespace MideNix
         {
             // Descriptions are a sibling of their name.
             var texts = new Dictionary<string, string>(StringComparer.Ordinal);
-            var katalog = File.ReadAllLines(path, Encoding.UTF8);
-            foreach (string line in katalog)
+            var lines = File.ReadAllLines(path, Encoding.UTF8);
+            foreach (string line in lines)
             {
                 int split = line.IndexOf('=');
                 if (split < 1) continue;

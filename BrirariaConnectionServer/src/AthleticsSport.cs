@@ -145,10 +145,10 @@ namespace MideNix {
 				return valid ? null : "A message of athletics (" + name + ") is incomplete or outside its bounds.";
 			}
 			// Every other message is checked as one of the 100 m's own messages.
-			string state100m = shared.Check(match, member, state, name, values, now);
+			string problem = shared.Check(match, member, state, name, values, now);
 			// Error texts from the 100 m check are reworded, so "the 100 m's" must be replaced
 			// before the shorter "the 100 m".
-			return state100m == null ? null : state100m.Replace("the 100 m's", "this event's").Replace("the 100 m", "athletics");
+			return problem == null ? null : problem.Replace("the 100 m's", "this event's").Replace("the 100 m", "athletics");
 		}
 
 		public override void Published(MatchRelay match, MatchMember member, string name, object values, long now) {
@@ -160,7 +160,7 @@ namespace MideNix {
 				map.TryGetValue("f", out first);
 				map.TryGetValue("s", out second);
 			}
-			double metres;
+			double number;
 			// The index is clamped to the last event, so messages that arrive after the final
 			// event are applied to it.
 			string current = events[Math.Min(run.Event, events.Length - 1)];
@@ -174,8 +174,8 @@ namespace MideNix {
 				case "Ires"://  outside the jumps, a progress sample records the member's result of the event.
 					// Each sample overwrites the previous one, so the last progress sample of the
 					// event is the result that gets scored.
-					if (!Jump(current) && MatchRelay.Number(first, out metres)) {
-						run.Performance[run.Event][member.Id] = metres;
+					if (!Jump(current) && MatchRelay.Number(first, out number)) {
+						run.Performance[run.Event][member.Id] = number;
 					}
 					break;
 				case "JSyn"://  a jump's final result: kept unless an earlier, better jump is held already.
@@ -184,8 +184,8 @@ namespace MideNix {
 						if (run.Jumped.Contains(member.Id)) {break;}
 						run.Jumped.Add(member.Id);
 						double previous;
-						if (Metres(first, out metres) && (!run.Performance[run.Event].TryGetValue(member.Id, out previous) || metres > previous)) {
-							run.Performance[run.Event][member.Id] = metres;
+						if (Metres(first, out number) && (!run.Performance[run.Event].TryGetValue(member.Id, out previous) || number > previous)) {
+							run.Performance[run.Event][member.Id] = number;
 						}
 					}
 					break;
@@ -195,8 +195,8 @@ namespace MideNix {
 				case "Sync"://  the time at which the next event starts.
 					// Only the first Sync without an "s" value sets the next start, and never
 					// during the last event, so Event can't pass the last index.
-					if (second == null && run.NextAt == 0 && run.Event < events.Length - 1 && MatchRelay.Number(first, out metres)) {
-						run.NextAt = (long) metres;
+					if (second == null && run.NextAt == 0 && run.Event < events.Length - 1 && MatchRelay.Number(first, out number)) {
+						run.NextAt = (long) number;
 						match.Send("NxTm", new Dictionary<string, object> { { "f", run.NextAt } }, now);
 					}
 					break;
@@ -283,21 +283,21 @@ namespace MideNix {
 			foreach (MatchMember member in match.Members) {
 				int points = 0;
 				List<object> performances = new List<object>();
-				double total = 0;
-				for (int event_ = 0; event_ < events.Length; event_++) {
-					double metres;
+				double lastPerformance = 0;
+				for (int eventIndex = 0; eventIndex < events.Length; eventIndex++) {
+					double performance;
 					// An event with no recorded result counts as 0, which scores 0 points.
-					if (!run.Performance[event_].TryGetValue(member.Id, out metres)) {
-						metres = 0;
+					if (!run.Performance[eventIndex].TryGetValue(member.Id, out performance)) {
+						performance = 0;
 					}
-					performances.Add(metres);
-					points += Points(events[event_], metres);
-					// total ends as the last event's value, which is the only event's value when
+					performances.Add(performance);
+					points += Points(events[eventIndex], performance);
+					// lastPerformance ends as the last event's value, which is the only event's value when
 					// ranking by time.
-					total = metres;
+					lastPerformance = performance;
 				}
 				// Members who left keep their listed performances but score 0 points.
-				list.Add(new Dictionary<string, object> { { "id", member.Id }, { "points", member.Left ? 0 : points }, { "performances", performances.ToArray() }, { "left", member.Left }, { "time", total } });
+				list.Add(new Dictionary<string, object> { { "id", member.Id }, { "points", member.Left ? 0 : points }, { "performances", performances.ToArray() }, { "left", member.Left }, { "time", lastPerformance } });
 			}
 			// Members who left always sort after those still present. By time, a smaller positive
 			// time ranks higher and a time of zero or less ranks last. By points, more points rank

@@ -242,11 +242,11 @@ namespace MideNix
                         ? "A pilot sends no balance." : null;
                 case "Move":
                     // the steering code, 0 or a sum of the five codes
-                    double number2 = 0;
+                    double code = 0;
                     // The code must be whole, from 0 to 255, with the three lowest bits clear. For
                     // example, 136 = 128 + 8 passes, while 12 & 7 = 4 is refused.
                     if (!Only(map, ",c,") || !Whole(control, 0, 255) ||
-                        !MatchRelay.Number(control, out number2) || ((int)number2 & 7) != 0)
+                        !MatchRelay.Number(control, out code) || ((int)code & 7) != 0)
                         return "A steering code is a sum of 128, 64, 32, 16 and 8.";
                     if (!MayPilot(match, member)) return "Only the pilot steers the sled.";
                     return null;
@@ -261,21 +261,21 @@ namespace MideNix
                     // Finish: { "t": the run's time in seconds, "p": the pilot
                     // of the member's own sled }, the time agreeing with the
                     // time since the start
-                    double skied, pair;
+                    double seconds, pilotId;
                     // The time must be from 0 to 3600 seconds, and p must be a whole number from 1
                     // to 2147483647, so that it fits an int id.
                     if (!Only(map, ",t,p,") || !Between(time, 0, 3600) ||
-                        !Whole(pilot, 1, 2147483647) || !MatchRelay.Number(pilot, out pair))
+                        !Whole(pilot, 1, 2147483647) || !MatchRelay.Number(pilot, out pilotId))
                         return "A finish carries the time in seconds and the pilot.";
-                    MatchMember pilotOfSled = match.Find((int)pair);
+                    MatchMember pilotOfSled = match.Find((int)pilotId);
                     // The named pilot must be a member found by match.Find and riding on the
                     // sender's sled.
                     if (pilotOfSled == null || Sled(pilotOfSled) != Sled(member))
                         return "A finish names a pilot of the player's own sled.";
-                    MatchRelay.Number(time, out skied);
+                    MatchRelay.Number(time, out seconds);
                     // For example, a start at 100000, now at 160000 and t = 58 differ by 2000 ms
                     // and pass; t = 50 differs by 10000 ms and is refused.
-                    if (Math.Abs(skied * 1000 - (now - match.StartTime)) > FinishToleranceMs)
+                    if (Math.Abs(seconds * 1000 - (now - match.StartTime)) > FinishToleranceMs)
                         return "A finish time must agree with the time since the start.";
                     // After this flag is set, Check refuses every further message from the player
                     // except @status and @result.
@@ -289,17 +289,17 @@ namespace MideNix
             if (name != "Finish") return;
             Run run = Of(match);
             IDictionary<string, object> map = (IDictionary<string, object>)values;
-            double skied;
-            MatchRelay.Number(map["t"], out skied);
-            double pair;
-            MatchRelay.Number(map["p"], out pair);
+            double seconds;
+            MatchRelay.Number(map["t"], out seconds);
+            double pilotId;
+            MatchRelay.Number(map["p"], out pilotId);
             // Check allows one Finish per player, so each member has one reported time.
-            run.Reported[member.Id] = skied;
+            run.Reported[member.Id] = seconds;
             int sled = Sled(member);
             // The pilot's first own time decides its sled.
-            if ((int)pair == member.Id && MayPilot(match, member) && !run.SledTime.ContainsKey(sled))
+            if ((int)pilotId == member.Id && MayPilot(match, member) && !run.SledTime.ContainsKey(sled))
             {
-                run.SledTime[sled] = skied;
+                run.SledTime[sled] = seconds;
                 run.SledPilot[sled] = member.Id;
             }
         }
@@ -322,7 +322,7 @@ namespace MideNix
             List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
             foreach (KeyValuePair<int, List<MatchMember>> pair in sleds)
             {
-                double skied = 0;
+                double seconds = 0;
                 int pilot = 0;
                 bool live = false;
                 List<object> members = new List<object>();
@@ -333,21 +333,21 @@ namespace MideNix
                 }
                 // Without a pilot's own time, the time comes from the lowest-placed remaining
                 // member who reported one, and that member's id is shown as the pilot.
-                if (live && run.SledTime.TryGetValue(pair.Key, out skied)) pilot = run.SledPilot[pair.Key];
+                if (live && run.SledTime.TryGetValue(pair.Key, out seconds)) pilot = run.SledPilot[pair.Key];
                 else if (live)
                     foreach (MatchMember value in pair.Value)
-                        if (!value.Left && run.Reported.TryGetValue(value.Id, out skied))
+                        if (!value.Left && run.Reported.TryGetValue(value.Id, out seconds))
                         {
                             pilot = value.Id;
                             break;
                         }
                 // A pilot of 0 marks the sled withdrawn, with time 0.
-                if (pilot == 0) skied = 0;
+                if (pilot == 0) seconds = 0;
                 rows.Add(new Dictionary<string, object> {
                     { "sled", pair.Key },
                     { "members", members.ToArray() },
                     { "pilot", pilot },
-                    { "time", skied },
+                    { "time", seconds },
                     { "withdrawn", pilot == 0 } });
             }
             // Withdrawn sleds share the rank below every finisher.

@@ -24,12 +24,12 @@ namespace MideNix {
         /// <summary>
         /// Any file problem ends construction with InvalidDataException, so a catalog that exists
         /// has passed every check below. Items are loaded first because collector codes, prices,
-        /// offers and seller offers all look items up by id or code. A firstPurse of 0 or more
+        /// offers and seller offers all look items up by id or code. A startingSilver of 0 or more
         /// replaces the starting silver before the rules are checked, so it too must lie between 0
         /// and 100000.
         /// </summary>
         public ItemCatalog(string originalItems, string recoveryRules,
-            string collectorItems = null, int firstPurse = -1) {
+            string collectorItems = null, int startingSilver = -1) {
             // The serializer's length limit is raised to 16 MiB so the large item file
             // deserializes, and the same serializer reads all three JSON files.
             var serializer = new JavaScriptSerializer { MaxJsonLength = 16777216 };
@@ -77,7 +77,7 @@ namespace MideNix {
             // file.
             this.EquipmentSlots = new SlotCatalog(Path.Combine(
                 Path.GetDirectoryName(originalItems), "original-slots.json"));
-            if (this.Rules != null && firstPurse >= 0) this.Rules.StartingSilver = firstPurse;
+            if (this.Rules != null && startingSilver >= 0) this.Rules.StartingSilver = startingSilver;
             // Construction stops on null rules, a version other than 2, a different provenance
             // marker, starting silver outside 0 to 100000, or a missing offer list.
             if (this.Rules == null || this.Rules.Version != 2 ||
@@ -745,11 +745,11 @@ namespace MideNix {
                 if (!this.CanEquip(offer.ItemId, gender)) continue;
                 if (seller != null && !this.AvailableAtSeller(offer, seller)) continue;
                 if (allowedSlots != null) {
-                    bool sport = false;
+                    bool fitsActivitySlot = false;
                     foreach (OriginalSlot slot in allowedSlots) {
-                        if (this.FitsCategory(offer.ItemId, slot.Category)) { sport = true; break; }
+                        if (this.FitsCategory(offer.ItemId, slot.Category)) { fitsActivitySlot = true; break; }
                     }
-                    if (!sport) continue;
+                    if (!fitsActivitySlot) continue;
                 }
                 OriginalItem item = this.Get(offer.ItemId);
                 // Categories are collected before the category and search filters run. The

@@ -187,15 +187,15 @@ public sealed class NativeAuthProbe {
   /// <summary>
   /// Writes the ticket length at 8, the ticket from 12, and the partition at the next 4-aligned
   /// offset. The buffer then runs to the following 8-aligned offset plus 25 zero bytes. For a
-  /// 32-character ticket: tableOffset is (12+32+3)&amp;~3 = 44, c32 and c64 are 48, and the reply
+  /// 32-character ticket: tableOffset is (12+32+3)&amp;~3 = 44, partitionEnd and alignedEnd are 48, and the reply
   /// is 73 bytes.
   /// </summary>
   static byte[] AuthenticationSuccess(string ticket, uint partition) {
-    byte[] ASCII = Encoding.ASCII.GetBytes(ticket);
-    int tableOffset = (12 + ASCII.Length + 3) & ~3, c32 = tableOffset + 4;
-    int c64 = (c32 + 7) & ~7; byte[] reply = new byte[c64 + 25];
-    GameProtocol.Write32(reply, 8, (uint)ASCII.Length);
-    Buffer.BlockCopy(ASCII, 0, reply, 12, ASCII.Length);
+    byte[] ticketBytes = Encoding.ASCII.GetBytes(ticket);
+    int tableOffset = (12 + ticketBytes.Length + 3) & ~3, partitionEnd = tableOffset + 4;
+    int alignedEnd = (partitionEnd + 7) & ~7; byte[] reply = new byte[alignedEnd + 25];
+    GameProtocol.Write32(reply, 8, (uint)ticketBytes.Length);
+    Buffer.BlockCopy(ticketBytes, 0, reply, 12, ticketBytes.Length);
     GameProtocol.Write32(reply, tableOffset, partition);
     return reply;
   }

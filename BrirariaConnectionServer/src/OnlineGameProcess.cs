@@ -14,35 +14,35 @@ namespace MideNix
   public sealed class OnlineGameProcess : IOnlineGame
   {
     private readonly string root;
-    private readonly string key;
+    private readonly string keyPath;
     public AccountApi Api;
 
     public OnlineGameProcess(string projectRoot, string saveDirectory, string publicKey)
     {
       root = projectRoot;
       Directory.CreateDirectory(saveDirectory);
-      key = Path.Combine(saveDirectory, "server-login-key.pb");
+      keyPath = Path.Combine(saveDirectory, "server-login-key.pb");
       // ASCII encoding writes any non-ASCII character as a question mark.
-      File.WriteAllText(key, publicKey, new ASCIIEncoding());
+      File.WriteAllText(keyPath, publicKey, new ASCIIEncoding());
     }
 
     public int StartCity(bool tour, string username, string grant)
     {
-      return Api.StartOnlineGame(tour, username, grant, key);
+      return Api.StartOnlineGame(tour, username, grant, keyPath);
     }
 
     public int StartSport(string module, string startup)
     {
-      string standardRoot = Path.Combine(root, "working", "installed-client-1.230");
+      string clientDirectory = Path.Combine(root, "working", "installed-client-1.230");
       // The environment variable is set only so the child inherits it at launch. The finally block
       // restores the earlier value even if starting fails, and a null earlier value removes it
       // again.
-      string global = Environment.GetEnvironmentVariable("F4_START_GAME");
+      string previousModule = Environment.GetEnvironmentVariable("F4_START_GAME");
       try
       {
         Environment.SetEnvironmentVariable("F4_START_GAME", module);
-        ProcessStartInfo info = new ProcessStartInfo(Path.Combine(standardRoot, "EmpireOfSports.exe"), "--passphrase=\"All your base are belong to us\" --overridecfg=\"" + Path.Combine(root, "local-service", "local-clock.cfg") + "\" --run-script-at-start=" + Quote(startup));
-        info.WorkingDirectory = standardRoot;
+        ProcessStartInfo info = new ProcessStartInfo(Path.Combine(clientDirectory, "EmpireOfSports.exe"), "--passphrase=\"All your base are belong to us\" --overridecfg=\"" + Path.Combine(root, "local-service", "local-clock.cfg") + "\" --run-script-at-start=" + Quote(startup));
+        info.WorkingDirectory = clientDirectory;
         info.UseShellExecute = false;
         info.WindowStyle = ProcessWindowStyle.Normal;
         // Only the id is kept; disposing the handle does not stop the process.
@@ -53,7 +53,7 @@ namespace MideNix
       }
       finally
       {
-        Environment.SetEnvironmentVariable("F4_START_GAME", global);
+        Environment.SetEnvironmentVariable("F4_START_GAME", previousModule);
       }
     }
 

@@ -62,15 +62,15 @@ public sealed class TrickCatalog
         Dictionary<string,string> activities=new Dictionary<string,string> {{"TNS","Tennis"},{"SCR","Soccer"},{"SKI","Ski"},{"BSK","Basket"},{"BOB","Bobsleigh"}};
         foreach(OriginalTrick trick in document.tricks)
         {
-            string parts;
-            if(trick==null || trick.code==null || trick.code.Length<5 || !activities.TryGetValue(trick.code.Substring(0,3),out parts) || trick.activity!=parts || trick.data==null || trick.itemId<1 || codes.ContainsKey(trick.code) || ids.ContainsKey(trick.itemId))
+            string expectedActivity;
+            if(trick==null || trick.code==null || trick.code.Length<5 || !activities.TryGetValue(trick.code.Substring(0,3),out expectedActivity) || trick.activity!=expectedActivity || trick.data==null || trick.itemId<1 || codes.ContainsKey(trick.code) || ids.ContainsKey(trick.itemId))
                 throw new InvalidDataException("Invalid original talent definition.");
             OriginalItem item=items.Get(trick.itemId);
             // This is the single allowed mismatch, where the codes differ only in letter case;
             // every other trick needs itemCode identical to its own code, on an item of category
             // "Trick".
-            bool mapped=trick.code=="SKI_ClearSight1" && trick.itemId==514 && trick.itemCode=="SKI_Clearsight1";
-            if(item.data.category!="Trick" || item.data.code!=trick.itemCode || (!mapped && trick.code!=trick.itemCode))
+            bool knownCaseMismatch=trick.code=="SKI_ClearSight1" && trick.itemId==514 && trick.itemCode=="SKI_Clearsight1";
+            if(item.data.category!="Trick" || item.data.code!=trick.itemCode || (!knownCaseMismatch && trick.code!=trick.itemCode))
                 throw new InvalidDataException("Original talent item mapping mismatch.");
             codes.Add(trick.code,trick);
             ids.Add(trick.itemId,trick);
@@ -165,11 +165,11 @@ public sealed class TrickTreeCatalog
         // Arrays are indexed by position in activities; for example "Ski" at index 2 needs
         // Interface/Titan/SkiMainTree.ui, 38 leaves and 3 references. The counts sum to 233, which
         // matches the final leaf check.
-        int[] counts={34,45,38,60,56};int[] offsets={649876,655840,25602764,25613612,26480648};int[] sizes={3992,6555,4296,6691,6071};int[] references={2,1,3,4,0};
+        int[] counts={34,45,38,60,56};int[] offsets={649876,655840,25602764,25613612,26480648};int[] sizes={3992,6555,4296,6691,6071};int[] referenceCounts={2,1,3,4,0};
         foreach(OriginalTrickTree tree in document.trees)
         {
             int index=tree==null?-1:Array.IndexOf(activities,tree.activity);
-            if(index<0 || trees.ContainsKey(tree.activity) || tree.record!=1 || tree.resource!="Interface/Titan/"+resources[index]+"MainTree.ui" || tree.offset!=offsets[index] || tree.bytes!=sizes[index] || tree.sha256==null || tree.sha256.Length!=64 || tree.leaves==null || tree.leaves.Count!=counts[index] || tree.references==null || tree.references.Count!=references[index])
+            if(index<0 || trees.ContainsKey(tree.activity) || tree.record!=1 || tree.resource!="Interface/Titan/"+resources[index]+"MainTree.ui" || tree.offset!=offsets[index] || tree.bytes!=sizes[index] || tree.sha256==null || tree.sha256.Length!=64 || tree.leaves==null || tree.leaves.Count!=counts[index] || tree.references==null || tree.references.Count!=referenceCounts[index])
                 throw new InvalidDataException("Original talent tree source differs.");
             Dictionary<string,OriginalTrickLeaf> local=new Dictionary<string,OriginalTrickLeaf>(StringComparer.Ordinal);
             HashSet<string> visited=new HashSet<string>(StringComparer.Ordinal);List<string> order=new List<string>();
@@ -187,11 +187,11 @@ public sealed class TrickTreeCatalog
             HashSet<string> links=new HashSet<string>(StringComparer.Ordinal);
             foreach(OriginalTrickLeaf leaf in tree.leaves)
             {
-                HashSet<string> folded=new HashSet<string>(StringComparer.Ordinal);
+                HashSet<string> seenParents=new HashSet<string>(StringComparer.Ordinal);
                 for(int parent=0;parent<leaf.parents.Length;parent++)
                 {
                     string code=leaf.parents[parent];
-                    if(code==null || code==leaf.code || !local.ContainsKey(code) || !folded.Add(code))
+                    if(code==null || code==leaf.code || !local.ContainsKey(code) || !seenParents.Add(code))
                         throw new InvalidDataException("Invalid original talent prerequisite.");
                     if(parent>0) links.Add(code+":"+leaf.code);
                 }

@@ -194,8 +194,8 @@ public static class GameProtocol
         if(!Room(at,1,end)){reason="missing message count";return false;}
         // The message count is a single byte, so a frame holds at most 255 messages, each with a
         // 16-bit length and a one-byte code.
-        int count2=bytes[at++];var list=new GameMessage[count2];
-        for(int i=0;i<count2;i++)
+        int messageCount=bytes[at++];var list=new GameMessage[messageCount];
+        for(int i=0;i<messageCount;i++)
         {
             if(!Room(at,3,end)){reason="short message header";return false;}
             int length=ClockProtocol.Read16(bytes,at);byte code=bytes[at+2];at+=3;

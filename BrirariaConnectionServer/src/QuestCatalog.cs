@@ -97,11 +97,11 @@ namespace MideNix
                     throw new InvalidDataException("Invalid or duplicate original clickable objective.");
             }
 
-            var npcs = serializer.Deserialize<OriginalQuestNpcDocument>(File.ReadAllText(npcsPath));
-            if (npcs == null || String.IsNullOrEmpty(npcs.provenance) || npcs.npcs == null || npcs.npcCount < 1 ||
-                npcs.npcs.Length != npcs.npcCount)
+            var npcDocument = serializer.Deserialize<OriginalQuestNpcDocument>(File.ReadAllText(npcsPath));
+            if (npcDocument == null || String.IsNullOrEmpty(npcDocument.provenance) || npcDocument.npcs == null || npcDocument.npcCount < 1 ||
+                npcDocument.npcs.Length != npcDocument.npcCount)
                 throw new InvalidDataException("The original NPC catalog is incomplete.");
-            foreach (OriginalQuestNpc npc in npcs.npcs)
+            foreach (OriginalQuestNpc npc in npcDocument.npcs)
             {
                 if (npc == null || String.IsNullOrEmpty(npc.Name) || String.IsNullOrEmpty(npc.Scene) || npc.Attributes == null ||
                     !Finite(npc.X) || !Finite(npc.Y) || !Finite(npc.Z) || Npcs.ContainsKey(npc.Name))

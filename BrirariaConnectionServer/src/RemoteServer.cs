@@ -124,9 +124,9 @@ namespace MideNix
             if (operation == "hello")
             {
                 object said;
-                int client = data != null && data.TryGetValue("revision", out said) && said is int ? (int)said : 0;
-                if (client != revision)
-                    throw new RemoteServiceException("Version", "This server plays version " + revision + "; client version " + client + " is not supported.");
+                int clientRevision = data != null && data.TryGetValue("revision", out said) && said is int ? (int)said : 0;
+                if (clientRevision != revision)
+                    throw new RemoteServiceException("Version", "This server plays version " + revision + "; client version " + clientRevision + " is not supported.");
                 connection.Verified = true;
                 return new { revision = revision };
             }

@@ -302,10 +302,10 @@ namespace MideNix
                 case "Finish":
                     double skied;
                     MatchRelay.Number(map["t"], out skied);
-                    SkiRun afterFinish = race.Runs.Of(member.Id);
+                    SkiRun skiRun = race.Runs.Of(member.Id);
                     // The counts are read before Runs.Finish is called, so the Result carries them
                     // as they stood at the finish.
-                    int passed = afterFinish.Passed, missed = afterFinish.Missed;
+                    int passed = skiRun.Passed, missed = skiRun.Missed;
                     // Seconds become milliseconds, for example 52.3 becomes 52300. A Result is
                     // sent only when Finish returns more than 0, and its time is converted back to
                     // seconds.
@@ -366,10 +366,10 @@ namespace MideNix
             // until Now reaches DoneAt, and Now only moves with Update or Published.
             if (!results && race.Now < race.DoneAt) return false;
             // The ranking gets every member, with the leavers listed separately.
-            List<int> all2 = new List<int>(), left = new List<int>();
+            List<int> memberIds = new List<int>(), left = new List<int>();
             foreach (MatchMember skier in match.Members)
             {
-                all2.Add(skier.Id);
+                memberIds.Add(skier.Id);
                 if (skier.Left) left.Add(skier.Id);
             }
             match.Decide(new Dictionary<string, object> {
@@ -377,7 +377,7 @@ namespace MideNix
                 { "map", Text(match.Options, "map") },
                 { "gameType", Text(match.Options, "gameType") },
                 { "timedOut", race.TimedOut },
-                { "ranking", race.Runs.Ranking(all2, left) }
+                { "ranking", race.Runs.Ranking(memberIds, left) }
             });
             return true;
         }

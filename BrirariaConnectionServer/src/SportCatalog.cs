@@ -29,19 +29,19 @@ namespace MideNix
             var modes = new List<SportMode>(basic);
             // Ids take the form "skiing-TrackKA-SuperG". These modes pass no mission code and set
             // no Tutorial, so ResultUnit gives them "ms".
-            foreach (var tr in new[] { "TrackKA", "EasyTrack01", "EasyTrack02", "EasyTrack03", "EasyTrack04",
+            foreach (var track in new[] { "TrackKA", "EasyTrack01", "EasyTrack02", "EasyTrack03", "EasyTrack04",
                 "IntermediateTrack01", "IntermediateTrack02", "IntermediateTrack02A", "ExpertTrack01",
                 "TrackI", "TrackJ", "TrackLA", "TrackMR", "TrackPA", "TrackPB" })
-            foreach (var gt in new[] { "SuperG", "Downhill", "TimeTrial" })
-                modes.Add(new SportMode("skiing-" + tr + "-" + gt, "Skiing: " + tr + " (" + gt + ")",
-                    "Whisky", "StartLoading", "ms") { Track = tr, GameType = gt });
+            foreach (var gameType in new[] { "SuperG", "Downhill", "TimeTrial" })
+                modes.Add(new SportMode("skiing-" + track + "-" + gameType, "Skiing: " + track + " (" + gameType + ")",
+                    "Whisky", "StartLoading", "ms") { Track = track, GameType = gameType });
             // Ids take the form "bobsleigh-Igls-4", where the last part is the crew size 1, 2 or
             // 4.
-            foreach (var tr in new[] { "Winterberg", "StMoritz", "LaPlagne", "Igls", "Cortina", "LakePlacid" })
+            foreach (var track in new[] { "Winterberg", "StMoritz", "LaPlagne", "Igls", "Cortina", "LakePlacid" })
                 foreach (var crew in new[] { 1, 2, 4 })
-                    modes.Add(new SportMode("bobsleigh-" + tr + "-" + crew,
-                        "Bobsleigh: " + tr + " (" + crew + " crew)",
-                        "Jambabob", "StartOfflineGame", "ms") { Track = tr, Crew = crew });
+                    modes.Add(new SportMode("bobsleigh-" + track + "-" + crew,
+                        "Bobsleigh: " + track + " (" + crew + " crew)",
+                        "Jambabob", "StartOfflineGame", "ms") { Track = track, Crew = crew });
             return modes.ToArray();
         }
 

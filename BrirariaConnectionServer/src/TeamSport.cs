@@ -167,25 +167,25 @@ namespace MideNix
         {
             // Only options the members left unset get defaults, while gameType, nbrPlayer and the
             // football flags are always overwritten.
-            var def = match.Options;
-            if (!def.ContainsKey(Period)) { def[Period] = football ? 180 : 90; }
-            if (!def.ContainsKey("aiLevel")) { def["aiLevel"] = 0; }
-            if (!def.ContainsKey("fastWinnerDecision")) { def["fastWinnerDecision"] = 0; }
-            def["gameType"] = gameType;
+            var options = match.Options;
+            if (!options.ContainsKey(Period)) { options[Period] = football ? 180 : 90; }
+            if (!options.ContainsKey("aiLevel")) { options["aiLevel"] = 0; }
+            if (!options.ContainsKey("fastWinnerDecision")) { options["fastWinnerDecision"] = 0; }
+            options["gameType"] = gameType;
             // Counts both teams including goalkeepers: perTeam 3 with keeper set gives 2 × (3 + 1)
             // = 8.
-            def["nbrPlayer"] = 2 * (perTeam + (keeper ? 1 : 0));
+            options["nbrPlayer"] = 2 * (perTeam + (keeper ? 1 : 0));
             if (football)
             {
-                def["useGoalKeeper"] = keeper ? 1 : 0;
-                def["isTeamManagerMode"] = 0;
+                options["useGoalKeeper"] = keeper ? 1 : 0;
+                options["isTeamManagerMode"] = 0;
             }
 
             // A member keeps the place it came to.
             var placed = new Dictionary<int, MatchMember>();
             // Members whose place is out of range, or already taken by an earlier member in list
             // order, are collected here and given a free place afterwards.
-            var without = new List<MatchMember>();
+            var unplaced = new List<MatchMember>();
             foreach (var member in match.Members)
             {
                 if (!member.Left)
@@ -196,12 +196,12 @@ namespace MideNix
                         // Even places are team 0 and odd places team 1.
                         member.Team = member.Place % 2;
                     }
-                    else { without.Add(member); }
+                    else { unplaced.Add(member); }
                 }
             }
             // The first search looks for a free place of the same parity as the member's current
             // Team, and the second takes any free place.
-            foreach (var member in without)
+            foreach (var member in unplaced)
             {
                 int free = -1;
                 for (int i = 0; i < 2 * perTeam && free < 0; i++)
@@ -344,16 +344,16 @@ namespace MideNix
             if (named == "OnRefereeStartTransmition")
             {
                 var info = Get(data, "_requestingTransmitBallInfo") as IDictionary<string, object>;
-                double ask2, another;
-                int one;
+                double requestedDate, another;
+                int ghostId;
                 // The requested date must lie from 5 s before now to 60 s after it; with now at
                 // 100000 that is 95000 to 160000.
-                if (info == null || info.Count > 48 || !Num(Get(info, "_dateToTransmitBall"), out ask2)
-                    || ask2 < now - 5000 || ask2 > now + 60000)
+                if (info == null || info.Count > 48 || !Num(Get(info, "_dateToTransmitBall"), out requestedDate)
+                    || requestedDate < now - 5000 || requestedDate > now + 60000)
                 {
                     return "A request for the ball is incomplete or outside its bounds.";
                 }
-                if (!Whole(Get(info, "_ghostId"), 1, 2e9, out one) || !Masters(match, member, one)) { return "That player is not run by this member's machine."; }
+                if (!Whole(Get(info, "_ghostId"), 1, 2e9, out ghostId) || !Masters(match, member, ghostId)) { return "That player is not run by this member's machine."; }
                 // Every entry of the request must be a boolean or a number, so nothing else is
                 // queued.
                 foreach (var entry in info)
@@ -371,7 +371,7 @@ namespace MideNix
             if (named == (football ? "OnRefereeStartScoring" : "OnRefereeUpdateScore"))
             {
                 int scored, total;
-                double so;
+                double claimed;
                 if (!match.Ran) { return "The match has not started."; }
                 if (!Whole(Get(data, "_scoringTeamId"), 1, 2, out scored) || !Whole(Get(data, "_newScore"), 1, 100000, out total))
                 {
@@ -380,8 +380,8 @@ namespace MideNix
                 // The accepted total is the highest of the server's score and this member's last
                 // accepted claim. Football must add exactly 1, and basketball 1 to 3, so from 4
                 // the next total may be 5, 6 or 7.
-                state.TryGetValue("score" + scored, out so);
-                int already = Math.Max(play.Score[scored], (int)so);
+                state.TryGetValue("score" + scored, out claimed);
+                int already = Math.Max(play.Score[scored], (int)claimed);
                 if (total <= already || total > already + (football ? 1 : 3)) { return "A score does not follow the one before it."; }
                 state["score" + scored] = total;
             }
@@ -412,22 +412,22 @@ namespace MideNix
                 var info = (IDictionary<string, object>)data["_requestingTransmitBallInfo"];
                 // Each request is queued rather than answered, so Update can compare requests
                 // arriving close together.
-                double ask; Num(info["_dateToTransmitBall"], out ask);
+                double requestedDate; Num(info["_dateToTransmitBall"], out requestedDate);
                 int ghost; Whole(info["_ghostId"], 1, 2e9, out ghost);
                 int action;
                 bool move = Whole(Get(info, "_actionType"), 0, 100, out action) && action == MoveAction;
-                play.Asks.Add(new Ask { Info = info, Date = ask, Ghost = ghost, Move = move, Referee = e["s"] });
+                play.Asks.Add(new Ask { Info = info, Date = requestedDate, Ghost = ghost, Move = move, Referee = e["s"] });
             }
             else if (football && named == "OnRefereeStartKickOff")
             {   // After a period break the kick-off goes to the other team, after a goal to the
                 // team that did not score.
-                bool comes = (bool)data["_kickOffComesFromPeriodBreak"];
+                bool fromPeriodBreak = (bool)data["_kickOffComesFromPeriodBreak"];
                 int kick;
                 // The first kick-off goes to PeriodTeam, which starts at 1. Each period break
                 // flips it, and after a goal the team that did not score kicks: if team 2 scored,
                 // team 1 kicks.
                 if (play.KickOffs == 0) { kick = play.PeriodTeam; }
-                else if (comes) { play.PeriodTeam = 3 - play.PeriodTeam; kick = play.PeriodTeam; }
+                else if (fromPeriodBreak) { play.PeriodTeam = 3 - play.PeriodTeam; kick = play.PeriodTeam; }
                 else { kick = play.ScoringTeam > 0 ? 3 - play.ScoringTeam : play.PeriodTeam; }
                 play.KickOffs++;
                 play.ScoringTeam = 0;

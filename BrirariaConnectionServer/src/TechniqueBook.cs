@@ -147,9 +147,9 @@ namespace MideNix
 
         public static string[] Techniques(string activity)
         {
-            string[] slots;
+            string[] sportTechniques;
             // Returns the stored array itself, and an empty array for an unknown or null sport.
-            return activity != null && techniques.TryGetValue(activity, out slots) ? slots : new string[0];
+            return activity != null && techniques.TryGetValue(activity, out sportTechniques) ? sportTechniques : new string[0];
         }
 
         /// <summary>

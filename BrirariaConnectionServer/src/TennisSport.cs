@@ -342,12 +342,12 @@ namespace MideNix {
                     return "Only the machine that controls an avatar sends its events.";
                 if (dated != null && !Fits(dated, N)) return "An avatar event's date is not a number.";
 
-                string declare = text == "OnGhostStartExchange"
+                string shapeError = text == "OnGhostStartExchange"
                     ? Shape(parameter, declared, text)
                     : text == "OnGhostStartServing" || text == "OnGhostAdjust"
                         ? Shape(parameter, declared, text, "_adjustZone", "_ballHitPos", "_targetInsidePos")
                         : Shape(parameter, declared, text, "pos");
-                if (declare != null) return declare;
+                if (shapeError != null) return shapeError;
                 // Shape has proved _adjustZone numeric; here it must also be whole, from 0 to 6.
                 if (text == "OnGhostStartServing" || text == "OnGhostAdjust")
                     if (!Whole(parameter["_adjustZone"], 0, 6, out whole))
@@ -435,10 +435,10 @@ namespace MideNix {
                     // Example: after a decision, striker 7 of team 0 is accepted; 7's teammate is
                     // then refused, 7 again is accepted, and any team 1 stroke is accepted and
                     // becomes the last stroke.
-                    bool wins = text == "OnGhostStartServing" || (play.LastTeam != side || play.LastStriker == striker);
+                    bool accepted = text == "OnGhostStartServing" || (play.LastTeam != side || play.LastStriker == striker);
                     // A stroke is accepted when it is a serve, comes from another team than
                     // the last accepted stroke, or comes from that same striker again.
-                    if (wins) {
+                    if (accepted) {
                         play.LastTeam = side;
                         play.LastStriker = striker;
                     }
@@ -455,7 +455,7 @@ namespace MideNix {
                     else when = now;
                     // Sent even when refused, with _accepted false, so the striker learns the
                     // outcome.
-                    match.Send("Ref", Referee("OnAdjustACK", "_avatarId", striker, "_accepted", wins, "_adjustACKDate", when), now);
+                    match.Send("Ref", Referee("OnAdjustACK", "_avatarId", striker, "_accepted", accepted, "_adjustACKDate", when), now);
                     return;
                 }
             }
@@ -517,13 +517,13 @@ namespace MideNix {
             game[team]++;
             // With games 6: 6-4 wins the set, 6-5 does not, 7-5 does. A won tie-break game takes
             // the set outright, so a 6-6 set ends 7-6; with games 1 the first game takes the set.
-            bool conceded = play.TieBreak || (game[team] >= games && (games == 1 || game[team] - game[other] >= 2));
+            bool setWon = play.TieBreak || (game[team] >= games && (games == 1 || game[team] - game[other] >= 2));
             // With tie-breaks off, a set level at or above the target continues until one team
             // leads by two games.
-            play.TieBreak = !conceded && TieBreakOn(match)
+            play.TieBreak = !setWon && TieBreakOn(match)
                             && play.Games[play.Games.Count - 1][0] >= games && play.Games[play.Games.Count - 1][1] >= games
                             && play.Games[play.Games.Count - 1][0] == play.Games[play.Games.Count - 1][1];
-            if (!conceded) return false;
+            if (!setWon) return false;
             play.TieBreak = false;
             play.Sets[team]++;
             // With sets 2, a team's second set ends the match without adding a new games pair.
