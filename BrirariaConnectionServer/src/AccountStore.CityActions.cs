@@ -44,8 +44,7 @@ public sealed partial class AccountStore
             // The return location must be a known city location and the main position must be
             // present and valid. The outdoor position may be null; when it is null, only the main
             // position is checked.
-            CityLocation returns = CityLocations.Find(intent.ReturnLocation);
-            if (returns == null || intent.ReturnPosition == null
+            if (CityLocations.Find(intent.ReturnLocation) == null || intent.ReturnPosition == null
                 || !ValidPosition(intent.ReturnPosition)
                 || intent.ReturnOutdoorPosition != null
                    && !ValidPosition(intent.ReturnOutdoorPosition))

@@ -109,7 +109,7 @@ namespace MideNix
             if (previous < recoveryAfter) previous = recoveryAfter;
             long elapsedSeconds = (now.Ticks - previous.Ticks) / TimeSpan.TicksPerSecond;
             if (elapsedSeconds < 1) return false;
-            int boundedSeconds = (int)Math.Min(elapsedSeconds, (long)HealthConfiguration.MaximumRegenerationSeconds);
+            int boundedSeconds = (int)Math.Min(elapsedSeconds, HealthConfiguration.MaximumRegenerationSeconds);
             avatar.CurrentHealth = (int)Math.Min(avatar.MaxHealth, avatar.CurrentHealth + (long)boundedSeconds * HealthConfiguration.RegenerationPointsPerSecond);
             // Unless the cap was hit or health is full, the timestamp advances only by the whole
             // seconds credited, carrying the fraction over. For example, from 10:00:00.0 to

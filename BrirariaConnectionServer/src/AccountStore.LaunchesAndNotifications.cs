@@ -629,7 +629,7 @@ public sealed partial class AccountStore
                     return new { requestId = requestId, delivered = false };
                 }
                 pendingAsks.Add(new PendingAsk { Asker = self, Recipient = other, RequestId = requestId,
-                    ExpiresUtc = DateTime.UtcNow.AddMilliseconds(Math.Max(1000, Math.Min(600000, (int)request.Quantity))) });
+                    ExpiresUtc = DateTime.UtcNow.AddMilliseconds(Math.Max(1000, Math.Min(600000, request.Quantity))) });
                 PushNotificationEvent(recipientSession, "notification", requestId, code, self, account.Avatar.Name);
                 return new { requestId = requestId, delivered = true };
             }

@@ -99,8 +99,7 @@ private int PortalAverageLevel(PortalGame game)
       Dictionary<string, object> info = PortalEntry(game);
       var people = new List<object>();
       foreach (PortalMember member in game.Players) { people.Add(PortalPlayer(game, member)); }
-      Dictionary<string, object> advanced = PortalAdvanced(game);
-      info["owner"] = advanced["owner"];
+      info["owner"] = PortalAdvanced(game)["owner"];
       info["players"] = people;
       return info;
     }
@@ -263,8 +262,7 @@ private void PortalObserve(RaceRoom room, bool closing)
       if (game.State == "Ended") { return; }
       game.State = "Ended";
       game.RoomId = null;
-      Dictionary<string, object> result = PortalSettle(game, match);
-      PortalTellGame(game, 0, "state", "state", "Ended", "result", result);
+      PortalTellGame(game, 0, "state", "state", "Ended", "result", PortalSettle(game, match));
       portalGames.Remove(game);
     }
     /// <summary>

@@ -498,8 +498,7 @@ namespace MideNix
                     throw new ArgumentException("That location is unavailable in this tour.");
                 session.TravelScene = location.Scene;
                 session.TravelError = null;
-                int request = ++session.TravelRequestedId;
-                return new { travelId = request, scene = location.Scene, name = location.Name, region = location.Region };
+                return new { travelId = ++session.TravelRequestedId, scene = location.Scene, name = location.Name, region = location.Region };
             }
         }
 
@@ -733,7 +732,7 @@ namespace MideNix
             if (request.Options != null && request.Options.Count > 16)
                 throw new ArgumentException("Race-room request exceeds its limit.");
             string fingerprint = json.Serialize(new object[] { request.Counter, request.Method, request.RoomId,
-                request.Sport, request.Options == null ? null : MatchRelay.Write((object)request.Options),
+                request.Sport, request.Options == null ? null : MatchRelay.Write(request.Options),
                 request.Team, request.Place });
             if (fingerprint.Length > 1024) throw new ArgumentException("Race-room request exceeds its limit.");
             // Room cleanup runs before the counter checks, so even a replayed or refused command

@@ -346,7 +346,7 @@ namespace MideNix
             result.RewardExperience = targetExperience;
             // Silver is clipped so that the balance never passes int.MaxValue: with 2,147,483,000
             // held and 1,000 earned, 647 is credited and recorded.
-            result.RewardSilver = (int)Math.Min((long)targetSilver, 2147483647L - account.Inventory.Silver);
+            result.RewardSilver = (int)Math.Min(targetSilver, 2147483647L - account.Inventory.Silver);
             result.RewardProvenance = progressionRules.Provenance;
             account.Inventory.Silver += result.RewardSilver;
         }

@@ -501,7 +501,7 @@ namespace MideNix
                         int before = PortalRankingPoints(account, game.Activity);
                         // The sum is worked in long and clamped to 0 through 1000000000. For
                         // example, 100 points with 2 beaten at 15 and 1 ahead at 10 becomes 120.
-                        int after = (int)Math.Max(0L, Math.Min(1000000000L, (long)before + (long)beaten * portalRules.PointsPerOpponentBeaten - (long)ahead * portalRules.PointsPerOpponentAhead));
+                        int after = (int)Math.Max(0L, Math.Min(1000000000L, before + (long)beaten * portalRules.PointsPerOpponentBeaten - (long)ahead * portalRules.PointsPerOpponentAhead));
                         account.Competition.RankingPoints[game.Activity] = after;
                         matchRecord.PointsChange = after - before;
                     }

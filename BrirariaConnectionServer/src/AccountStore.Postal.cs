@@ -63,7 +63,7 @@ namespace MideNix
                                 OutOfNativeBox(candidate)) continue;
                             // A letter that NativeInvitation does not turn into an invitation view
                             // (it returns null) is shown as ordinary mail.
-                            snapshot.Add(NativeInvitation(candidate) ?? (object)NativeMail(candidate));
+                            snapshot.Add(NativeInvitation(candidate) ?? NativeMail(candidate));
                         }
                         all = snapshot.ToArray();
                         // Kept per avatar, so a second page-1 request overwrites the listing that
@@ -259,7 +259,7 @@ namespace MideNix
                     };
                     // A set removes repeated ids, so offering the same id twice attaches that good
                     // once.
-                    var sent = letter.Goods == null ? new HashSet<long>() : new HashSet<long>(letter.Goods.Select(id => (long)id));
+                    var sent = letter.Goods == null ? new HashSet<long>() : new HashSet<long>(letter.Goods);
                     foreach (var good in acc.Inventory.Goods) if (sent.Contains(good.Id)) mail.Goods.Add(good);
                     // A count mismatch means at least one offered id is not in the inventory.
                     if (mail.Goods.Count != sent.Count) throw new ArgumentException("One offered item is no longer owned.");
@@ -298,7 +298,7 @@ namespace MideNix
                     var body = Clean(letter.Body, 2000);
                     // Ids stay in a list with repeats, so [7, 7] yields one chosen good against
                     // two ids and is refused as PRODUCT_LOST.
-                    var goods = letter.Goods == null ? new List<long>() : new List<long>(letter.Goods.Select(id => (long)id));
+                    var goods = letter.Goods == null ? new List<long>() : new List<long>(letter.Goods);
                     var chosen = new List<OwnedGood>();
                     foreach (var good in acc.Inventory.Goods) if (goods.Contains(good.Id)) chosen.Add(good);
                     // Mirrors the official "must not choose same goods multiple times."
@@ -641,7 +641,7 @@ namespace MideNix
                 price = classified.Silver, seller = classified.Seller,
                 mine = classified.SellerId == viewer.Avatar.Id,
                 secondsLeft = Math.Max(0L, (long)(BrokerTime(classified.ExpiresUtc) - BrokerClock()).TotalSeconds),
-                bonuses = (object)NativeBonuses(item)
+                bonuses = NativeBonuses(item)
             };
         }
         /// <summary>

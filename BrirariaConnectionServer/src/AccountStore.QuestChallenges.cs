@@ -274,7 +274,7 @@ return new { scene=account.Avatar.Zone,npcs=nearby };
 private OriginalQuestNpc RequireShopNpc(AccountRecord account,string npc) {
 OriginalQuestNpc definition=RequireNearbyNpc(account,npc);
 if(IsHandbookTrainer(definition) || IsClubTraderOpenTo(account,definition)) return definition;
-string code;if(!definition.Attributes.TryGetValue("JobCode",out code) || Convert.ToString(code,CultureInfo.InvariantCulture)!="Shop") throw new ArgumentException("This NPC is not an original item vendor.");return definition;
+string code;if(!definition.Attributes.TryGetValue("JobCode",out code) || code!="Shop") throw new ArgumentException("This NPC is not an original item vendor.");return definition;
 }
 /// <summary>
 /// The transaction key joins action, code, npc and objective id, for example "quest:accept:C:N:0".

@@ -118,8 +118,8 @@ namespace MideNix
             catch (Exception) { return false; }
             if (Double.IsNaN(ratio) || Double.IsInfinity(ratio) || ratio < 0 || ratio > 1) return false;
             if (QuestCatalog.Text(validation, "comparator") != "LowerEqual") return false;
-            // Both sides are cast to double so the ratio is not truncated by integer division.
-            return ((double)account.Avatar.CurrentHealth / (double)account.Avatar.MaxHealth) <= ratio;
+            // The health is cast to double so the ratio is not truncated by integer division.
+            return ((double)account.Avatar.CurrentHealth / account.Avatar.MaxHealth) <= ratio;
         }
 
         /// <summary>

@@ -119,8 +119,7 @@ public sealed partial class AccountStore {
     /// trainer gives lessons but no technique offer.
     /// </summary>
     static string TrainerTechniqueActivity(OriginalQuestNpc npc){
-        string module=TrainerModule(npc);
-        switch(module){case "Cyclop":return "Tennis";case "Rina":return "Soccer";case "Drunk":return "Basket";case "Whisky":return "Ski";case "Jambabob":return "Bobsleigh";default:return null;}
+        switch(TrainerModule(npc)){case "Cyclop":return "Tennis";case "Rina":return "Soccer";case "Drunk":return "Basket";case "Whisky":return "Ski";case "Jambabob":return "Bobsleigh";default:return null;}
     }
     internal object[] GetNativeTrainerTechniqueOffers(string npcName){
         OriginalQuestNpc npc;
@@ -290,7 +289,7 @@ public sealed partial class AccountStore {
             // to 11.
             DateTime now=DateTime.UtcNow;int baseExperience=positive?reward.Experience:0;int experience=Raised(baseExperience,BuffGain(account,"XP",null,now));
             // Silver is capped so the inventory total cannot pass int.MaxValue.
-            int silver=positive?(int)Math.Min((long)Raised(reward.Silver,BuffGain(account,"SILVER",null,now)),int.MaxValue-(long)account.Inventory.Silver):0;
+            int silver=positive?(int)Math.Min(Raised(reward.Silver,BuffGain(account,"SILVER",null,now)),int.MaxValue-(long)account.Inventory.Silver):0;
             AddExperience(account,"Identity",experience,true);
             // Each sport gain raises its gauge by TrainingGaugeGain times the gain weight times
             // efficiency clamped to at most 1, scaled by the TECH buff and capped at 100. With

@@ -100,14 +100,14 @@ namespace MideNix
         {
             // The list is never empty, because it holds the member itself.
             MatchMember pilot = CrewOf(match, Sled(member))[0];
-            return pilot.Left || (object)pilot == (object)member;
+            return pilot.Left || pilot == member;
         }
 
         private bool IsPilot(MatchRelay match, MatchMember member)
         {
             // Unlike MayPilot, this is true only for the first member, whether or not that member
             // has left.
-            return (object)CrewOf(match, Sled(member))[0] == (object)member;
+            return CrewOf(match, Sled(member))[0] == member;
         }
 
         // Members still in the match fill the teams in place order, no team

@@ -215,7 +215,7 @@ public sealed class NativeAuthProbe {
     offset = (offset + 3) & ~3;
     if (offset > bytes.Length - 4) throw new InvalidDataException("Short CDR string length.");
     uint count32 = ClockProtocol.Read32(bytes, offset); offset += 4;
-    if (count32 > 1024u || (ulong)count32 > (ulong)(bytes.Length - offset))
+    if (count32 > 1024u || count32 > (ulong)(bytes.Length - offset))
       throw new InvalidDataException("Short CDR string bytes.");
     start = offset; count = (int)count32; offset += count;
   }
@@ -341,8 +341,7 @@ public static class NativeBrowserSetup {
   /// Throws on the first of the six required pages that does not exist.
   /// </summary>
   public static void ValidatePages(string root) {
-    string page = ShopPage(root);
-    if (!File.Exists(page)) throw new ArgumentException("The replacement shop page is missing.");
+    if (!File.Exists(ShopPage(root))) throw new ArgumentException("The replacement shop page is missing.");
     if (!File.Exists(NpcPage(root)))
       throw new ArgumentException("The replacement NPC page is missing.");
     if (!File.Exists(QuestJournalPage(root)))

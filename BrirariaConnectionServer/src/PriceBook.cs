@@ -111,7 +111,7 @@ namespace MideNix
             long step = rules.LevelEquipment.RoundTo;
             // Rounds to the nearest multiple of RoundTo, with midpoints going up. With a step of
             // 50, 1,225 becomes 24.5, then 25, then 1,250.
-            long rounded = (long)Math.Round(silver / (double)step, MidpointRounding.AwayFromZero) * step;
+            long rounded = (long)Math.Round(silver / step, MidpointRounding.AwayFromZero) * step;
             // The floor of one step means no rule price is ever below RoundTo. With a step of 50,
             // a raw 20 rounds to 0 and comes back as 50.
             return (int)Math.Max(step, Math.Min(rounded, 1000000000L));

@@ -290,7 +290,7 @@ public sealed class F4StreamBuffer
         while(pending.Count>=4)
         {
             if(pending[0]!=0xE8||pending[1]!=0xF4)throw new InvalidDataException("Unrecognized TCP framing magic.");
-            int length=((int)pending[2]|((int)pending[3]<<8))+4;
+            int length=(pending[2]|(pending[3]<<8))+4;
             // 10 matches the smallest frame GameProtocol.TryParse accepts, so stored length values
             // below 6 are rejected.
             if(length<10)throw new InvalidDataException("Invalid TCP F4 frame length.");

@@ -225,7 +225,7 @@ namespace MideNix
                     // or later is refused.
                     if (now + Rules.RunDelayMs >= deadline) return "The ski race's time is over.";
                     state["in"] = 1;
-                    state["start"] = (long)(now + Rules.RunDelayMs);
+                    state["start"] = now + Rules.RunDelayMs;
                     // Raising run makes gate keys from earlier runs stale. Published calls
                     // Runs.Begin with the same start time, computed from the same now.
                     state["run"] = run + 1;
