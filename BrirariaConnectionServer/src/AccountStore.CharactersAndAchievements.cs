@@ -320,7 +320,7 @@ public sealed partial class AccountStore
     /// Dates that do not parse are left pending.
     /// </summary>
     void LapseClubInvitations() {
-        DateTime limit = DateTime.UtcNow.AddDays(-14);
+        DateTime limit = DateTime.UtcNow.AddDays(-ClubInvitationDays);
         foreach (CommunityMail mail in database.Mail) {
             DateTime created;
             if (!PendingInvitation(mail)) continue;

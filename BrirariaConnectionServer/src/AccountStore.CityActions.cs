@@ -453,7 +453,7 @@ public sealed partial class AccountStore
                 return "This certificate belongs to an offer that has ended, and the game's "
                     + "files do not say what it gave. It stays in your bag.";
             return "There is nothing to do with it: while it is in your bag you gain "
-                + 3.ToString(CultureInfo.InvariantCulture)
+                + DevicePercent.ToString(CultureInfo.InvariantCulture)
                 + "% more experience in every sport. It stays in your bag.";
         }
         if (category == "GoodPack")

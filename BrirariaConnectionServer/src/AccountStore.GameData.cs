@@ -518,7 +518,7 @@ namespace MideNix
                 // E.g. last step at 12:00:00 and now 12:01:00 gives 60 seconds, which removes the
                 // exchange: the asker gets a timeout carrying the correlator, and the partner gets
                 // a cancel naming the asker.
-                if (!exchange.Open && (now - exchange.LastStepUtc).TotalSeconds >= 60)
+                if (!exchange.Open && (now - exchange.LastStepUtc).TotalSeconds >= ExchangeAskSeconds)
                 {
                     exchanges.RemoveAt(index);
                     PushExchange(a, new ExchangeEvent { Kind = "timeout", Correlator = exchange.Correlator });
@@ -527,7 +527,7 @@ namespace MideNix
                 }
                 // An open exchange with no step for five minutes ends in a cancel for both
                 // players.
-                if (exchange.Open && (now - exchange.LastStepUtc).TotalSeconds >= 300)
+                if (exchange.Open && (now - exchange.LastStepUtc).TotalSeconds >= ExchangeIdleSeconds)
                 {
                     exchanges.RemoveAt(index);
                     PushExchange(a, new ExchangeEvent { Kind = "cancel", AvatarId = b });

@@ -86,7 +86,7 @@ public sealed partial class AccountStore
         // With 512 or more queued events, all seat state is reset and only a payload-free "resync"
         // event is queued. The sequence number keeps rising, so the resync gets the next number
         // rather than restarting at 1.
-        if (seat.Events.Count >= 512)
+        if (seat.Events.Count >= PortalEventsKept)
         {   // A runaway queue is replaced by a single resync event.
             seat.Events.Clear();
             seat.Listing = false;

@@ -318,7 +318,7 @@ private void PortalLeaveGame(int avatar, string reason)
         bool linked = sessions.TryGetValue(seat.Ticket, out session) && session.Active && !session.Quit;
         // A seat is dropped when its session is missing, inactive or quit, or when LastSeen is
         // more than 30000 behind now.
-        if (!linked || now - seat.LastSeen > 30000L) { PortalDropSeat(seat); }
+        if (!linked || now - seat.LastSeen > PortalSilenceMs) { PortalDropSeat(seat); }
       }
       // Iterates over copies because PortalEnd and PortalRemove change these lists.
       foreach (PortalGame game in new List<PortalGame>(portalGames))
@@ -368,7 +368,7 @@ private void PortalLeaveGame(int avatar, string reason)
       // Options must be a string-keyed dictionary that serializes to at most 2048 characters, and
       // gameType has a length limit too. An ArgumentException while serializing also makes the
       // request invalid.
-      try { if ((options != null && !(options is IDictionary<string, object>)) || MatchRelay.Write(options).Length > 2048 || (gameType != null && MatchRelay.Write(gameType).Length > PortalGamesPerActivity)) { valid = false; } }
+      try { if ((options != null && !(options is IDictionary<string, object>)) || MatchRelay.Write(options).Length > MatchRelay.MaximumValue || (gameType != null && MatchRelay.Write(gameType).Length > PortalGamesPerActivity)) { valid = false; } }
       catch (ArgumentException) { valid = false; }
       // Only Friendly games with zero stake and zero spectator fee are accepted.
       if (matchType != "Friendly" || !valid || PortalInt(infos, "stake", 0) != 0 || PortalInt(infos, "spectatorFee", 0) != 0) { return PortalMap("code", "InvalidOptions"); }

@@ -136,7 +136,7 @@ namespace MideNix {
             // A value that cannot be serialized throws ArgumentException and is reported as
             // InvalidOptions.
             kind = MatchRelay.Write(gameType);
-            if (kind.Length > PortalGamesPerActivity || !(options is IDictionary<string, object>) || MatchRelay.Write(options).Length > 2048) return PortalMap("code","InvalidOptions");
+            if (kind.Length > PortalGamesPerActivity || !(options is IDictionary<string, object>) || MatchRelay.Write(options).Length > MatchRelay.MaximumValue) return PortalMap("code","InvalidOptions");
         } catch (ArgumentException) { return PortalMap("code","InvalidOptions"); }
         PortalSearch search = new PortalSearch { Leader = seat.AvatarId, Activity = seat.Activity, Kind = kind, GameType = gameType, Options = options,
             Map = PortalText(infos,"map",PortalGamesPerActivity), Started = RaceNow(), Group = PortalFlag(data,"group"),
@@ -372,15 +372,15 @@ namespace MideNix {
             // the target is offline, 5 if either side has blocked the other, 2 if the target is
             // trading, 4 if they are not together. An offline target that is also blocked reports
             // 1.
-            int code = exchange != null ? 3 : GameSessionOfAvatar(target) == null ? 1 : HasId(account.BlockedAvatarIds, target) || HasId(peer.BlockedAvatarIds, avatar) ? 5 : ExchangeOf(target) != null ? 2 : !ExchangeTogether(avatar, target) ? 4 : 0;
-            if (code != 0) PushExchange(avatar, new ExchangeEvent { Kind = "failed", Correlator = correlator, Code = code, Name = code == 3 ? ExchangeName(exchange.Other(avatar).Avatar) : peer.Avatar.Name });
+            int code = exchange != null ? ExchangeFailedSelfBusy : GameSessionOfAvatar(target) == null ? ExchangeFailedAway : HasId(account.BlockedAvatarIds, target) || HasId(peer.BlockedAvatarIds, avatar) ? ExchangeFailedBlocked : ExchangeOf(target) != null ? ExchangeFailedPartnerBusy : !ExchangeTogether(avatar, target) ? ExchangeFailedScene : 0;
+            if (code != 0) PushExchange(avatar, new ExchangeEvent { Kind = "failed", Correlator = correlator, Code = code, Name = code == ExchangeFailedSelfBusy ? ExchangeName(exchange.Other(avatar).Avatar) : peer.Avatar.Name });
             else { exchanges.Add(new PlayerExchange { Correlator = correlator, LastStepUtc = ExchangeNow(), Asker = new ExchangeSide { Avatar = avatar }, Partner = new ExchangeSide { Avatar = target } }); PushExchange(target, new ExchangeEvent { Kind = "exchange", Correlator = correlator, AvatarId = avatar, Name = account.Avatar.Name }); }
             break; }
         case "ExchangeAck":
             // Only the invited partner can acknowledge, naming the asker and the same correlator.
             // Mismatched requests are ignored.
             if (exchange == null || exchange.Open || exchange.Partner.Avatar != avatar || exchange.Asker.Avatar != target || exchange.Correlator != request.SlotId) break;
-            if (!ExchangeTogether(avatar,target)) { FailExchange(exchange, avatar, 4); break; }
+            if (!ExchangeTogether(avatar,target)) { FailExchange(exchange, avatar, ExchangeFailedScene); break; }
             exchange.Open = true; exchange.LastStepUtc = ExchangeNow();
             PushExchange(target, new ExchangeEvent { Kind = "ack", Correlator = exchange.Correlator, AvatarId = avatar });
             break;
@@ -397,7 +397,7 @@ namespace MideNix {
             // The page comes from Page and the slot from PageSize; both must be 0..9 and form the
             // key, e.g. page 2, slot 7 gives "2_7".
             int page = request.Page, slot = request.PageSize; long goodId = request.GoodId;
-            if (page < 0 || page > 9 || slot < 0 || slot > 9) { FailExchange(exchange, avatar, 6); break; }
+            if (page < 0 || page > 9 || slot < 0 || slot > 9) { FailExchange(exchange, avatar, ExchangeFailedItem); break; }
             string field = page.ToString(CultureInfo.InvariantCulture) + "_" + slot.ToString(CultureInfo.InvariantCulture);
             // Quantity 0 removes the good, but only if that slot holds that good id; otherwise the
             // request is ignored.
@@ -412,7 +412,7 @@ namespace MideNix {
                 OwnedGood owned = account.Inventory.Goods.Find(value => value.Id == goodId);
                 // Offers are one tradable good per slot; an occupied slot or a good already
                 // offered elsewhere fails with code 6.
-                if (owned == null || !Tradable(owned) || request.Quantity != 1 || side.Items.ContainsKey(field) || side.Items.ContainsValue(goodId)) { FailExchange(exchange, avatar, 6); break; }
+                if (owned == null || !Tradable(owned) || request.Quantity != 1 || side.Items.ContainsKey(field) || side.Items.ContainsValue(goodId)) { FailExchange(exchange, avatar, ExchangeFailedItem); break; }
                 side.Items[field] = goodId; exchange.Asker.Accepted = false; exchange.Partner.Accepted = false; exchange.LastStepUtc = ExchangeNow();
                 PushExchange(exchange.Other(avatar).Avatar, new ExchangeEvent { Kind = "item", AvatarId = avatar, GoodId = goodId, TypeId = owned.ItemId, Quantity = 1, PosX = page, PosY = slot });
             }
@@ -421,7 +421,7 @@ namespace MideNix {
             if (exchange != null && exchange.Open) {
                 // Silver is checked against the current balance here and checked again at
                 // settlement.
-                if (request.SilverAmount < 0 || request.SilverAmount > account.Inventory.Silver) FailExchange(exchange, avatar, 7);
+                if (request.SilverAmount < 0 || request.SilverAmount > account.Inventory.Silver) FailExchange(exchange, avatar, ExchangeFailedMoney);
                 else {
                     exchange.Side(avatar).Silver = request.SilverAmount; exchange.Asker.Accepted = false; exchange.Partner.Accepted = false; exchange.LastStepUtc = ExchangeNow();
                     PushExchange(exchange.Other(avatar).Avatar, new ExchangeEvent { Kind = "money", AvatarId = avatar, Quantity = request.SilverAmount });
@@ -469,7 +469,7 @@ namespace MideNix {
         } catch (Exception) { database = json.Deserialize<AccountDatabase>(before); if (database.SocialRequests == null) database.SocialRequests = new List<SocialRequestRecord>(); }
         // Both avatars receive "finished"; otherwise each receives "failed" with code 8 and the
         // other's name.
-        foreach (int avatar in new int[] { asker, partner }) PushExchange(avatar, settled ? new ExchangeEvent { Kind = "finished" } : new ExchangeEvent { Kind = "failed", Correlator = exchange.Correlator, Code = 8, Name = ExchangeName(avatar == asker ? partner : asker) });
+        foreach (int avatar in new int[] { asker, partner }) PushExchange(avatar, settled ? new ExchangeEvent { Kind = "finished" } : new ExchangeEvent { Kind = "failed", Correlator = exchange.Correlator, Code = ExchangeFailedSettle, Name = ExchangeName(avatar == asker ? partner : asker) });
     }
     /// <summary>
     /// Returns null if any offered good is no longer owned or is no longer tradable, which makes

@@ -35,7 +35,7 @@ namespace MideNix
             if (values != null) foreach (KeyValuePair<string, string> item in values)
             {
                 if (RemoteOptionText(item.Key, RemoteOptionKeyLength, true) &&
-                    RemoteOptionText(item.Value, 512, false))
+                    RemoteOptionText(item.Value, RemoteOptionValueLength, false))
                 {
                     if (!first) text.Append(',');
                     first = false; text.Append('['); LuaOptionString(text, item.Key); text.Append("]=");

@@ -275,7 +275,7 @@ namespace MideNix
             {
                 // Walks the results backwards from the last stored entry and stops once five rows
                 // are collected.
-                for (int index = account.Results.Count - 1; index >= 0 && results.Count < 5; index--)
+                for (int index = account.Results.Count - 1; index >= 0 && results.Count < OverviewResultRows; index--)
                 {
                     var result = account.Results[index];
                     if (result == null || result.Sport == null) continue;

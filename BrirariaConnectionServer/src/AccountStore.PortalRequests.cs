@@ -236,7 +236,7 @@ namespace MideNix
                 {
                     // Options whose serialized form exceeds 2048 characters are refused, as are
                     // options the writer rejects with an ArgumentException.
-                    if (valid && MatchRelay.Write(options).Length > 2048) { valid = false; }
+                    if (valid && MatchRelay.Write(options).Length > MatchRelay.MaximumValue) { valid = false; }
                 }
                 catch (ArgumentException) { valid = false; }
                 if (!valid)

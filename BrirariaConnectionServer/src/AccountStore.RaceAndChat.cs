@@ -127,8 +127,8 @@ namespace MideNix
                 // Any failure here throws before state changes, so the counter does not advance.
                 // Counter must be 1 to int.MaxValue - 1, RoomId exactly 24 uppercase hex
                 // characters (the \A and \z anchors forbid extra text), and there may be at most
-                // PortalGamesPerActivity actions. An empty array is accepted.
-                if (request == null || request.Counter < 1 || request.Counter == int.MaxValue || request.RoomId == null || !Regex.IsMatch(request.RoomId, "\\A[A-F0-9]{24}\\z") || request.AcknowledgeSequence < 0 || request.Actions == null || request.Actions.Length > PortalGamesPerActivity) throw new ArgumentException("Invalid match event batch.");
+                // MatchRelay.MaximumBatch actions. An empty array is accepted.
+                if (request == null || request.Counter < 1 || request.Counter == int.MaxValue || request.RoomId == null || !Regex.IsMatch(request.RoomId, "\\A[A-F0-9]{24}\\z") || request.AcknowledgeSequence < 0 || request.Actions == null || request.Actions.Length > MatchRelay.MaximumBatch) throw new ArgumentException("Invalid match event batch.");
                 RaceRoom room = RequireRaceRoom(session, request.RoomId); RaceMember member = room.Seat(session.Ticket);
                 if (member == null || !RaceConnected(session)) throw new ArgumentException("Reconnect your game character before sending match events.");
                 string fingerprint; string refusal = null;

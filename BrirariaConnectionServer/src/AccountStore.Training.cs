@@ -363,14 +363,14 @@ public sealed partial class AccountStore {
     int BuffGain(AccountRecord account,string kind,string activity,DateTime now){
         int id=activity==null?-1:Array.IndexOf(buffActivities,activity);int percent=0;
         foreach(ActiveBuff buff in LiveBuffs(account,now))if(buff.Kind==kind&&(buff.ActivityId==0||buff.ActivityId==id))percent=checked(percent+buff.Percent);
-        if(kind=="XP"&&HeldExperienceDevice(account)!=null)percent+=3;
+        if(kind=="XP"&&HeldExperienceDevice(account)!=null)percent+=DevicePercent;
         return Math.Min(percent,1000);
     }
     /// <summary>
     /// Multiplies by (100 + percent) / 100, rounds half away from zero and caps the result at
     /// int.MaxValue.
     /// </summary>
-    static int Raised(int amount,int percent){return (int)Math.Min(2147483647d,Math.Round(amount*(100d+percent)/100d,MidpointRounding.AwayFromZero));}
+    static int Raised(int amount,int percent){return (int)Math.Min(int.MaxValue,Math.Round(amount*(100d+percent)/100d,MidpointRounding.AwayFromZero));}
     /// <summary>
     /// For the two kinds the buff does not carry, the field groups get -2 as the activity id and 0
     /// as the gain. Remaining time is rounded up to whole seconds and is never below 1.
@@ -380,7 +380,7 @@ public sealed partial class AccountStore {
     /// A held experience device is listed after the timed buffs with origin 2, duration -1 and a 3
     /// percent XP gain for activity 0, matching BuffGain.
     /// </summary>
-    object NativeBuffs(AccountRecord account){DateTime now=DateTime.UtcNow;List<object> buffs=new List<object>();foreach(ActiveBuff buff in LiveBuffs(account,now))buffs.Add(NativeBuff(buff,now));string activeDevice=HeldExperienceDevice(account);if(activeDevice!=null)buffs.Add(new{BuffOrigin=2,GoodTypeCode=activeDevice,DurationLeft=-1,XpBuffActivityId=0,XpPercentageGain=3,GoldBuffActivityId=-2,GoldPercentageGain=0,CharacsBuffActivityId=-2,CharacsPercentageGain=0});return buffs.ToArray();}
+    object NativeBuffs(AccountRecord account){DateTime now=DateTime.UtcNow;List<object> buffs=new List<object>();foreach(ActiveBuff buff in LiveBuffs(account,now))buffs.Add(NativeBuff(buff,now));string activeDevice=HeldExperienceDevice(account);if(activeDevice!=null)buffs.Add(new{BuffOrigin=2,GoodTypeCode=activeDevice,DurationLeft=-1,XpBuffActivityId=0,XpPercentageGain=DevicePercent,GoldBuffActivityId=-2,GoldPercentageGain=0,CharacsBuffActivityId=-2,CharacsPercentageGain=0});return buffs.ToArray();}
     /// <summary>
     /// Lists the live buffs that using this good would replace: those with the same kind and
     /// activity id. A good that is not a buff item yields an empty array.
@@ -407,7 +407,7 @@ public sealed partial class AccountStore {
         int experience;
         if(item.data.category=="ExperienceItem"&&TryHandbook(item.data.code,out activity,out experience))return new{xpBuffActivity=BonusActivityField,activityId=Array.IndexOf(buffActivities,activity)};
         if(item.data.category=="ExperienceItem"&&ExperienceItemActivityId(item.data.code)>=0)return new{xpBuffActivity=BonusActivityField,activityId=ExperienceItemActivityId(item.data.code)};
-        if(IsExperienceDevice(item.data.code))return new{xpBuffGain=3,xpBuffActivity=BonusActivityField,activityId=0};
+        if(IsExperienceDevice(item.data.code))return new{xpBuffGain=DevicePercent,xpBuffActivity=BonusActivityField,activityId=0};
         Dictionary<string,int> bonuses=Items.Bonuses(item.id);if(bonuses.Count>0)return bonuses;return new object[0];
     }
     /// <summary>

@@ -265,7 +265,7 @@ namespace MideNix
                     // The time must be from 0 to 3600 seconds, and p must be a whole number from 1
                     // to 2147483647, so that it fits an int id.
                     if (!Only(map, ",t,p,") || !Between(time, 0, 3600) ||
-                        !Whole(pilot, 1, 2147483647) || !MatchRelay.Number(pilot, out pilotId))
+                        !Whole(pilot, 1, int.MaxValue) || !MatchRelay.Number(pilot, out pilotId))
                         return "A finish carries the time in seconds and the pilot.";
                     MatchMember pilotOfSled = match.Find((int)pilotId);
                     // The named pilot must be a member found by match.Find and riding on the

@@ -337,7 +337,7 @@ namespace MideNix {
                 if (text == null || !avatarEvents.TryGetValue(text, out declared))
                     return "That is not an event a tennis master sends.";
                 // The sender must be the avatar itself or the manager of that computer player.
-                if (!Whole(avatar, 1, 2147483647, out whole)) return "An avatar event names its avatar.";
+                if (!Whole(avatar, 1, int.MaxValue, out whole)) return "An avatar event names its avatar.";
                 if (!Masters(match, member, whole))
                     return "Only the machine that controls an avatar sends its events.";
                 if (dated != null && !Fits(dated, N)) return "An avatar event's date is not a number.";
@@ -373,7 +373,7 @@ namespace MideNix {
                     return "That is not a referee event a client asks for.";
                 // The requestingAvatarId must be the sender's own member id, so a manager cannot
                 // ask in its computer player's name.
-                if (!Whole(asker, 1, 2147483647, out whole) || whole != member.Id)
+                if (!Whole(asker, 1, int.MaxValue, out whole) || whole != member.Id)
                     return "A referee event is asked for in its sender's own name.";
                 if (text == "NewServiceStart") {
                     string shape = Shape(parameter, new[] { "requestingAvatarId", N, "_serverId", N, "_servePos", V, "_serviceDate", N }, text,
@@ -383,7 +383,7 @@ namespace MideNix {
                     // Shape has proved _serviceDate present and numeric. With now at 100,000 ms
                     // the accepted window below is 90,000 to 160,000.
                     MatchRelay.Number(parameter["_serviceDate"], out date);
-                    if (!Whole(parameter["_serverId"], 1, 2147483647, out whole) || TeamOf(match, whole) < 0)
+                    if (!Whole(parameter["_serverId"], 1, int.MaxValue, out whole) || TeamOf(match, whole) < 0)
                         return "The server of a point is a player of the match.";
                     // A service is dated from ten seconds before now to a minute after.
                     if (date < now - 10000 || date > now + 60000)
@@ -396,7 +396,7 @@ namespace MideNix {
                                       "winningId", "reason");
                 if (answer != null) return answer;
                 parameter.TryGetValue("winningId", out winner);
-                if (!Whole(winner, 1, 2147483647, out whole) || TeamOf(match, whole) < 0)
+                if (!Whole(winner, 1, int.MaxValue, out whole) || TeamOf(match, whole) < 0)
                     return "A point is won by a player of the match.";
                 if (!Whole(parameter["reason"], 0, 4, out whole))
                     return "A point's reason is one of the five.";
