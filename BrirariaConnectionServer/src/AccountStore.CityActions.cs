@@ -18,8 +18,6 @@ using System.Web.Script.Serialization;
 
 namespace MideNix
 {
-#region Account persistence
-
 public sealed partial class AccountStore
 {
     // Returns the character to where the coordinator found them, undoing the
@@ -846,5 +844,4 @@ public sealed partial class AccountStore
         };
     }
 }
-#endregion
 }
